@@ -1,0 +1,10 @@
+namespace DorlaZo.Mobile
+{
+	public class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+	{
+		public Resource() : 
+				base()
+		{
+		}
+	}
+}

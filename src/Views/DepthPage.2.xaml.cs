@@ -1,0 +1,8 @@
+using Microsoft.Maui.Controls;
+
+namespace DorlaZo.Mobile.Views;
+
+[QueryProperty("Symbol", "symbol")]
+public partial class DepthPage : ContentPage
+{
+}

@@ -1,0 +1,14 @@
+using DorlaZo.Mobile.ViewModels;
+
+namespace DorlaZo.Mobile.Views;
+
+public partial class OrdersTab : ContentPage
+{
+	public OrdersTab(OrdersTabViewModel vm)
+	{
+		InitializeComponent();
+		BindingContext = vm;
+		// Constructors can't await, so loading runs without blocking page creation.
+		vm.LoadOrdersAsync().SafeFireAndForget();
+	}
+}
