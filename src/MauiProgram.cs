@@ -1,4 +1,6 @@
+#if ANDROID
 using Android.Webkit;
+#endif
 using CommunityToolkit.Maui;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Handlers;
@@ -31,6 +33,7 @@ public static class MauiProgram
 				fonts.AddFont("InstrumentSans-Bold.ttf", "InstrumentSansBold");
 			});
 
+#if ANDROID
 		// Let the Android WebView load the local chart page: file access,
 		// DOM storage and JavaScript are enabled, while access from file
 		// URLs to other files or origins stays disabled.
@@ -47,6 +50,7 @@ public static class MauiProgram
 			settings.DomStorageEnabled = true;
 			settings.JavaScriptEnabled = true;
 		});
+#endif
 
 		// Services
 		builder.Services.AddSingleton<IChartSnapshotService, ChartSnapshotService>();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Android.Graphics;
+using Paint = Android.Graphics.Paint;
 
 namespace DorlaZo.Mobile.Services;
 

@@ -5,7 +5,7 @@ using Microsoft.Maui.Graphics;
 using DorlaZo.Mobile.Converters;
 using DorlaZo.Mobile.Models;
 using DorlaZo.Mobile.Services;
-using DorlaZo.Mobile.Services.CopyProvenance;
+using static DorlaZo.Mobile.Services.CopyProvenance;
 
 namespace DorlaZo.Mobile.ViewModels;
 

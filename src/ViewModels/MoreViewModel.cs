@@ -62,7 +62,7 @@ public partial class MoreViewModel : ObservableObject
         });
     }
 
-    public string[] Languages { get; } = Loc.Languages.Select(l => l.Display).ToArray();
+    public string[] Languages { get; } = Loc.Languages.Select(l => l.Name).ToArray();
     public int LanguageIndex
     {
         get => System.Array.FindIndex(Loc.Languages, l => l.Code == Loc.Code);

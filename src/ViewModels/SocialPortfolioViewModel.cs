@@ -106,9 +106,9 @@ namespace DorlaZo.Mobile.ViewModels
                 // summed, so each ticket maps to a single realized profit.
                 var closedProfit = historyOrders
                     .Where(o => (o.Type is "Buy" or "Sell") && o.CloseTime != null)
-                    .GroupBy(o => o.Ticket)
+                    .GroupBy(o => (long)o.Ticket)
                     .ToDictionary(g => g.Key, g => g.Sum(o => o.Profit));
-                var openTickets = openOrders.Select(o => o.Ticket).ToHashSet();
+                var openTickets = openOrders.Select(o => (long)o.Ticket).ToHashSet();
                 var ownStart = ReportMath.OpeningBalance(ReportMath.SplitHistory(historyOrders),
                     _dashboard.Account?.Balance);
 

@@ -261,7 +261,7 @@ public partial class TicketsViewModel : ObservableObject
                 : "—";
             // A null stats result or an average of zero or less shows a dash.
             AvgResponseStr = (stats?.AverageResponseTimeMs > 0)
-                ? HumanDuration(stats!.AverageResponseTimeMs)
+                ? HumanDuration(stats!.AverageResponseTimeMs.Value)
                 : "—";
         });
     }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using CommunityToolkit.Maui.Alerts;
 using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
