@@ -10,13 +10,13 @@ namespace DorlaZo.Mobile.Services;
 public class ApiService
 {
     // Fixed backend endpoint.
-    public const string FixedBaseUrl = "https://mt5srv.trading-hub.example";
+    public static readonly string FixedBaseUrl = Environment.GetEnvironmentVariable("DORLAZO_API_BASE") ?? "https://mt5srv.trading-hub.example";
 
     /// <summary>
     /// RestoreTokensAsync resets this to FixedBaseUrl, and SetServer leaves it unchanged, so every
     /// request goes to the fixed endpoint.
     /// </summary>
-    private string _baseUrl = "https://mt5srv.trading-hub.example";
+    private string _baseUrl = FixedBaseUrl;
 
     /// <summary>
     /// Read a per-user setting from the server (Settings documents key).

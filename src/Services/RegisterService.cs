@@ -30,7 +30,7 @@ public sealed class FormSpec
 /// front-end (its registration form and country list are both public, no login needed).
 public class SaphyteService
 {
-    private const string Api = "https://quaroto.saphyteapi.com";
+    private static readonly string Api = Environment.GetEnvironmentVariable("DORLAZO_REGISTER_API") ?? "https://quaroto.saphyteapi.com";
     private const string Slug = "YOUR_FORM_SLUG";
     private const string FormOrigin = "https://quaroto.hosted-form.com";
 
