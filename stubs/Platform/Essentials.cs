@@ -80,16 +80,19 @@ sealed class StandInPreferences(JsonStore store) : IPreferences
         var t = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
         try
         {
-            object? v = t == typeof(string) ? text
-                : t == typeof(bool) ? bool.Parse(text)
-                : t == typeof(int) ? int.Parse(text, Inv)
-                : t == typeof(long) ? long.Parse(text, Inv)
-                : t == typeof(float) ? float.Parse(text, Inv)
-                : t == typeof(double) ? double.Parse(text, Inv)
-                : t == typeof(decimal) ? decimal.Parse(text, Inv)
-                : t == typeof(DateTime) ? DateTime.FromBinary(long.Parse(text, Inv))
-                : t == typeof(DateTimeOffset) ? DateTimeOffset.Parse(text, Inv, DateTimeStyles.RoundtripKind)
-                : throw new NotSupportedException($"Preferences: type {typeof(T)} is not supported.");
+            object v = t switch
+            {
+                _ when t == typeof(string) => text,
+                _ when t == typeof(bool) => bool.Parse(text),
+                _ when t == typeof(int) => int.Parse(text, Inv),
+                _ when t == typeof(long) => long.Parse(text, Inv),
+                _ when t == typeof(float) => float.Parse(text, Inv),
+                _ when t == typeof(double) => double.Parse(text, Inv),
+                _ when t == typeof(decimal) => decimal.Parse(text, Inv),
+                _ when t == typeof(DateTime) => DateTime.FromBinary(long.Parse(text, Inv)),
+                _ when t == typeof(DateTimeOffset) => DateTimeOffset.Parse(text, Inv, DateTimeStyles.RoundtripKind),
+                _ => throw new NotSupportedException($"Preferences: type {typeof(T)} is not supported."),
+            };
             return (T)v;
         }
         catch (FormatException) { return defaultValue; }
