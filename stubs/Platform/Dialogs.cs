@@ -22,7 +22,12 @@ static class DialogAnswers
     internal const string SheetKey = "Microsoft.Maui.Controls.DisplayActionSheet";
     internal const string PromptKey = "Microsoft.Maui.Controls.DisplayPrompt";
 
-    static object? Next() => PhonePlatform.Answers.TryDequeue(out var a) ? a : null;
+    static async Task<object?> Next(DialogKind kind, string? title, string? message, IEnumerable<string?> buttons)
+    {
+        if (PhonePlatform.Answers.TryDequeue(out var a)) return a;
+        var ask = PhonePlatform.Ask;
+        return ask == null ? null : await ask(kind, title, message, buttons.Where(b => !string.IsNullOrEmpty(b)).Select(b => b!).ToList());
+    }
 
     static void Record(DialogKind kind, Page page, string? title, string? message, IEnumerable<string?> buttons, string? answer)
     {
@@ -32,9 +37,9 @@ static class DialogAnswers
         PhonePlatform.RaiseDialogShown(r);
     }
 
-    internal static Task<bool> Alert(Page page, AlertArguments a)
+    internal static async Task<bool> Alert(Page page, AlertArguments a)
     {
-        var ans = Next();
+        var ans = await Next(DialogKind.Alert, a.Title, a.Message, new[] { a.Accept, a.Cancel });
         bool result = ans switch
         {
             bool b => b,
@@ -43,29 +48,29 @@ static class DialogAnswers
             _ => false,
         };
         Record(DialogKind.Alert, page, a.Title, a.Message, new[] { a.Accept, a.Cancel }, result ? "true" : "false");
-        return Task.FromResult(result);
+        return result;
     }
 
-    internal static Task<string> ActionSheet(Page page, ActionSheetArguments a)
+    internal static async Task<string> ActionSheet(Page page, ActionSheetArguments a)
     {
-        var ans = Next();
+        var buttons = (a.Buttons ?? Enumerable.Empty<string>()).Prepend(a.Destruction).Append(a.Cancel);
+        var ans = await Next(DialogKind.ActionSheet, a.Title, null, buttons);
         string? result = ans switch
         {
             string s => s,
             int i when a.Buttons != null && i >= 0 && i < a.Buttons.Count() => a.Buttons.ElementAt(i),
             _ => a.Cancel,
         };
-        var buttons = (a.Buttons ?? Enumerable.Empty<string>()).Prepend(a.Destruction).Append(a.Cancel);
         Record(DialogKind.ActionSheet, page, a.Title, null, buttons, result);
-        return Task.FromResult(result!);
+        return result!;
     }
 
-    internal static Task<string> Prompt(Page page, PromptArguments a)
+    internal static async Task<string> Prompt(Page page, PromptArguments a)
     {
-        var ans = Next();
+        var ans = await Next(DialogKind.Prompt, a.Title, a.Message, new[] { a.Accept, a.Cancel });
         string? result = ans switch { null => null, string s => s, var o => o.ToString() };
         Record(DialogKind.Prompt, page, a.Title, a.Message, new[] { a.Accept, a.Cancel }, result);
-        return Task.FromResult(result!);
+        return result!;
     }
 }
 

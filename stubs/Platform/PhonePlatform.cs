@@ -52,6 +52,8 @@ public static class PhonePlatform
     /// <summary>Answers for the next dialogs: bool (alert), button text or index (action sheet), text (prompt).</summary>
     public static ConcurrentQueue<object?> Answers { get; } = new();
     public static event Action<DialogRecord>? DialogShown;
+    /// <summary>Asked for the answer when none is queued (the host asks its user): kind, title, message, buttons.</summary>
+    public static Func<DialogKind, string?, string?, IReadOnlyList<string>, Task<object?>>? Ask { get; set; }
     internal static void RaiseDialogShown(DialogRecord r) => DialogShown?.Invoke(r);
 
     /// <summary>Exceptions that escaped work on the UI thread (on a phone: a crash).</summary>
