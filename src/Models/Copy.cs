@@ -154,6 +154,7 @@ public class MasterProfileUpdate
 {
     public string? Name { get; set; }
     public string? Bio { get; set; }
+    public string? LogoUrl { get; set; }
     public bool Open { get; set; }
     public bool Public { get; set; }
     public double? FeePercent { get; set; }

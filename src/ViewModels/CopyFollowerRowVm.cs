@@ -20,9 +20,9 @@ namespace DorlaZo.Mobile.ViewModels
 
         public Color AvatarColor => CopyAvatar.ColorFor(_r.Login);
         /// <summary>
-        /// The initial comes from the "#"-prefixed login string, not the raw number.
+        /// Strips the "#" so the initial comes from the login number itself, not the prefix.
         /// </summary>
-        public string AvatarText => CopyAvatar.Initial(LoginStr);
+        public string AvatarText => CopyAvatar.Initial(LoginStr.TrimStart('#'));
 
         /// <summary>
         /// Any sizing other than "fixed" or "multiplier", including null, shows as proportional

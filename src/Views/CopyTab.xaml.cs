@@ -1,5 +1,16 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Platform;
+using DorlaZo.Mobile.Models;
+using DorlaZo.Mobile.Services;
 using DorlaZo.Mobile.ViewModels;
+#if ANDROID
+using Android.Content;
+using Android.Provider;
+using Android.Util;
+using Android.Views;
+using Android.Views.InputMethods;
+#endif
 
 namespace DorlaZo.Mobile.Views;
 
