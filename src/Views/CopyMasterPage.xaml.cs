@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
