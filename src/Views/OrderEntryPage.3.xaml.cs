@@ -1,13 +1,7 @@
-using System.Diagnostics;
 using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
 
-[QueryProperty(nameof(Symbol), "symbol")]
-[QueryProperty(nameof(Side), "side")]
-[QueryProperty(nameof(Lots), "lots")]
-[QueryProperty(nameof(OrderKind), "type")]
-[QueryProperty(nameof(Price), "price")]
 public partial class OrderEntryPage : ContentPage
 {
     /// <summary>

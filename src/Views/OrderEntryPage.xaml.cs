@@ -22,6 +22,8 @@ public partial class OrderEntryPage : ContentPage
         InitializeComponent();
         _vm = vm;
         BindingContext = vm;
+        FormHost.Add(BuildOrderForm());
+        FormHost.Add(BuildOrderOptions());
     }
 
     public string? Symbol { get => _symbol; set { _symbol = value; if (!string.IsNullOrEmpty(value)) _vm.Symbol = value; } }
