@@ -1,4 +1,3 @@
-using DorlaZo.Mobile.Effects;
 using DorlaZo.Mobile.ViewModels;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -6,7 +5,6 @@ using Microsoft.Maui.Devices;
 
 namespace DorlaZo.Mobile.Views;
 
-[QueryProperty(nameof(SymbolParam), "symbol")]
 public partial class ChartPage : ContentPage
 {
     private static DataTemplate CreateChartTemplateItemTemplate()

@@ -7,7 +7,6 @@ using Microsoft.Maui.Graphics.Text;
 
 namespace DorlaZo.Mobile.Views;
 
-[QueryProperty(nameof(SymbolParam), "symbol")]
 public partial class ChartPage : ContentPage
 {
     // Inner drawable: chart area only
@@ -255,7 +254,7 @@ public partial class ChartPage : ContentPage
             if (started)
             {
                 float badgeY = PyR(lastVal);
-                canvas.FillColor = Color.FromArgb("#707œ");
+                canvas.FillColor = Color.FromArgb("#707070");
                 canvas.FillRectangle(dr.X + cw, badgeY - 8, 45, 16);
                 canvas.FontColor = Colors.White;
                 canvas.FontSize  = 9;

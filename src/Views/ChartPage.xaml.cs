@@ -21,6 +21,7 @@ public partial class ChartPage : ContentPage
          _vm.SetJsEvaluator(async js => await ChartWebView.EvaluateJavaScriptAsync(js));
 
         ChartWebView.Navigating += OnChartNavigating;
+        TemplatesList.ItemTemplate = new DataTemplate(() => new dy().LoadDataTemplate());
     }
 
      private string? _symbolParam;
@@ -33,6 +34,7 @@ public partial class ChartPage : ContentPage
             if (!string.IsNullOrEmpty(value))
             {
                 _vm.Symbol = value;
+                ApplySymbolParam(value);
             }
         }
     }
