@@ -4,8 +4,6 @@ using DorlaZo.Mobile.ViewModels;
 namespace DorlaZo.Mobile.Views;
 public partial class AnalysisPage : ContentPage
 {
-    public AnalysisPage(AnalysisViewModel vm) { InitializeComponent(); BindingContext = vm; }
-
     /// <summary>
     /// Builds the breakdown views in code. Every binding path is a string resolved against the
     /// inherited BindingContext, so this only shows data once the constructor has set the view
@@ -22,6 +20,7 @@ public partial class AnalysisPage : ContentPage
 
         var symbolList = new CollectionView();
         symbolList.SetBinding(ItemsView.ItemsSourceProperty, nameof(AnalysisViewModel.SymbolRows));
+        symbolList.ItemTemplate = CreateSymbolRowTemplate();
 
         var rankings = new VerticalStackLayout();
         rankings.SetBinding(IsVisibleProperty, nameof(AnalysisViewModel.HasSymbolRankings));
@@ -59,20 +58,10 @@ public partial class AnalysisPage : ContentPage
         };
     }
 
-    private static Label BoundLabel(string text, string color = null)
-    {
-        var label = new Label();
-        label.SetBinding(Label.TextProperty, text);
-        // When no color path is given, no binding is made and the label keeps its default text
-        // color.
-        if (color != null) label.SetBinding(Label.TextColorProperty, color);
-        return label;
-    }
-
     private static View Bars(string visible, string items)
     {
-        var chart = new BarChartView();
-        chart.SetBinding(BarChartView.ItemsProperty, items);
+        var chart = new BarChart { HeightRequest = 160 };
+        chart.SetBinding(BarChart.ItemsSourceProperty, items);
         var box = new VerticalStackLayout { Children = { chart } };
         // Visibility is bound on the wrapper rather than on the chart. This lets a Has* flag hide
         // the whole section, and any later sibling added to the box would hide with it.

@@ -3,17 +3,13 @@ using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
 
-[XamlFilePath("Views/AnalysisPage.xaml")]
 public partial class AnalysisPage : ContentPage
 {
     /// <summary>
-    /// Each page instance creates and owns its own AnalysisViewModel as binding context.
+    /// For construction without DI injecting the view model: resolves it from the app's services.
     /// </summary>
-    public AnalysisPage()
+    public AnalysisPage() : this(Application.Current!.Handler!.MauiContext!.Services.GetRequiredService<AnalysisViewModel>())
     {
-        // Must run before setting properties so XAML-defined elements exist first.
-        InitializeComponent();
         Title = "Analysis";
-        BindingContext = new AnalysisViewModel();
     }
 }

@@ -1,18 +1,17 @@
 using DorlaZo.Mobile.Services;
 using DorlaZo.Mobile.ViewModels;
 using Microsoft.Maui.Graphics;
+using BackendConnection = DorlaZo.Mobile.Services.ApiService;
 
 namespace DorlaZo.Mobile.Views;
 
 public partial class AnalysisPage : ContentPage
 {
     /// <summary>
-    /// One view model per page instance; it holds the backend connection passed to the constructor
-    /// and serves as the binding context for every binding on the page.
+    /// Builds its own view model over the given backend connection. Private, so DI only ever
+    /// sees the view-model constructor.
     /// </summary>
-    private readonly AnalysisViewModel _vm;
-
-    public AnalysisPage(BackendConnection conn)
+    private AnalysisPage(BackendConnection conn)
     {
         InitializeComponent();
         _vm = new AnalysisViewModel(conn);
@@ -20,12 +19,12 @@ public partial class AnalysisPage : ContentPage
     }
 
     /// <summary>
-    /// Runs each time the page appears, so the statistics reload on every visit. Being async void,
-    /// an exception from the load command is not returned to any caller.
+    /// Reloads the statistics on every visit. Not called: the page's OnAppearing loads only when
+    /// there are no trades yet. Being async void, an exception from the load command is not
+    /// returned to any caller.
     /// </summary>
-    protected override async void OnAppearing()
+    private async void ReloadOnEveryVisit()
     {
-        base.OnAppearing();
         await _vm.LoadCommand.ExecuteAsync(null);
     }
 

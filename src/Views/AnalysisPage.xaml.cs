@@ -7,6 +7,8 @@ namespace DorlaZo.Mobile.Views;
 public partial class AnalysisPage : ContentPage
 {
     private GraphicsView CurveView = null!;
+    private Grid CurveHost = null!;
+    private Microsoft.Maui.Controls.Shapes.Polyline Curve = null!;
     private Border PeriodResultBar = null!;
 
     // Page layout: period selector, verdict bar, findings, performance curve and statistics.
@@ -60,6 +62,7 @@ public partial class AnalysisPage : ContentPage
         findings.SetBinding(IsVisibleProperty, nameof(AnalysisViewModel.HasFindings));
         var findingsList = new CollectionView();
         findingsList.SetBinding(ItemsView.ItemsSourceProperty, nameof(AnalysisViewModel.Findings));
+        findingsList.ItemTemplate = CreateFindingTemplate();
         findings.Add(findingsList);
         results.Add(findings);
 
@@ -69,7 +72,9 @@ public partial class AnalysisPage : ContentPage
 
         CurveView = new GraphicsView { HeightRequest = 200 };
         CurveView.SizeChanged += CurveView_SizeChanged;
-        results.Add(CurveView);
+        Curve = new Microsoft.Maui.Controls.Shapes.Polyline { StrokeThickness = 2 };
+        CurveHost = new Grid { HeightRequest = 200, Children = { CurveView, Curve } };
+        results.Add(CurveHost);
 
         var stats = new VerticalStackLayout { Spacing = 4 };
         stats.Add(BoundLabel(nameof(AnalysisViewModel.NetProfitStr), nameof(AnalysisViewModel.NetProfitColor)));
@@ -83,6 +88,7 @@ public partial class AnalysisPage : ContentPage
         stats.Add(BoundLabel(nameof(AnalysisViewModel.GrossLossStr)));
         stats.Add(BoundLabel(nameof(AnalysisViewModel.SwapsStr)));
         results.Add(stats);
+        results.Add(CreateBreakdownSections());
 
         root.Add(results);
 
