@@ -6,7 +6,6 @@ using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
 
-[XamlFilePath("Views/ExploreTab.xaml")]
 public partial class ExploreTab : ContentPage
 {
     private readonly ExploreViewModel _vm;
