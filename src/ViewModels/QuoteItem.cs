@@ -62,6 +62,7 @@ public partial class QuoteItem : ObservableObject
     public string Spread => Math.Round((AskRaw - BidRaw) * Math.Pow(10, Digits)).ToString(CultureInfo.InvariantCulture);
     public string DayPctStr => (DayPctRaw >= 0 ? "+" : "") + DayPctRaw.ToString("0.00", CultureInfo.InvariantCulture) + "%";
     public bool IsUp => DayPctRaw >= 0;
+    public Color DayPctColor => IsUp ? Color.FromArgb("#26D0A5") : Color.FromArgb("#FF5D6C");
     public bool HasSwapData => SwapLongRaw != 0 || SwapShortRaw != 0;
     public string SwapLong => SwapLongRaw.ToString("0.00", CultureInfo.InvariantCulture);
     public string SwapShort => SwapShortRaw.ToString("0.00", CultureInfo.InvariantCulture);

@@ -29,9 +29,8 @@ public partial class QuotesTab : ContentPage
         }
     }
 
-    public QuotesTab()
+    private void InitThemeAndChips()
     {
-        InitializeComponent();
         ApplyTabDark();
         // This keeps the palette in step when the system theme flips while the page is already on
         // screen.
@@ -54,7 +53,7 @@ public partial class QuotesTab : ContentPage
             if (e.Parameter is string sym && movers[i].Symbol == sym)
             {
                 // SelectedSymbol is set before the chart command runs.
-                DashboardViewModel.SelectedSymbol = movers[i].Symbol;
+                vm.SelectedSymbol = movers[i].Symbol;
                 vm.OpenChartCommand.Execute(movers[i].Symbol);
                 return;
             }

@@ -74,12 +74,14 @@ public partial class QuotesTab : ContentPage
                     symbol,
                     description,
                     chart,
+                    SheetSparkHost,
                     StatRow("Low", "SheetItem.LowStr"),
                     StatRow("High", "SheetItem.HighStr"),
                     StatRow("Spread", "SheetItem.Spread"),
                     swapLong,
                     swapShort,
-                    sell
+                    sell,
+                    BuildSheetPriceSection()
                 }
             }
         };

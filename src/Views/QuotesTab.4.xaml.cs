@@ -8,13 +8,13 @@ public partial class QuotesTab : ContentPage
 {
     #region === [CONTROL_FLOW_REF #2:CORE-INITIALIZERS] ==================
     // To initialize a QuotesTab component:
-    public QuotesTab()
-    {
-      // Define the Component
-      InitializeComponent();
+    private DashboardViewModel? _viewModel;
+    private static QuotesTab? _globalRef;
 
+    private void RegisterGlobalRef()
+    {
       // Define the UI Dependency Chain
-      BindingContext = _viewModel = new DashboardViewModel();
+      _viewModel = BindingContext as DashboardViewModel;
 
       // Define Global References for the target partial class components
       _globalRef = this;
@@ -27,6 +27,7 @@ public partial class QuotesTab : ContentPage
     {
       // The base call comes first, then the page reference is cleared.
       base.OnDisappearing();
+      StopQuoteStream();
 
       // Clear the reference so no updates are pushed to a page that is no longer visible.
       _globalRef = null;
@@ -108,7 +109,7 @@ public partial class QuotesTab : ContentPage
       var closeButton = new Button();
       closeButton.SetBinding(Button.CommandProperty, nameof(DashboardViewModel.CloseSpecCommand));
 
-      var specList = new CollectionView();
+      var specList = new CollectionView { ItemTemplate = CreateSpecRowTemplate() };
       specList.SetBinding(ItemsView.ItemsSourceProperty, nameof(DashboardViewModel.SpecRows));
 
       // Running state and visibility share IsSpecLoading, so the indicator takes up no space once

@@ -2,12 +2,11 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class QuotesTab : ContentPage
 {
-    protected override void OnAppearing()
+    private void StartQuoteStream()
     {
-        base.OnAppearing();
         // Pattern match skips the call when BindingContext is null or another type, so pages
         // without this view model do nothing.
-        if (BindingContext is ZT5.Mobile.ViewModels.QuotesTabViewModel vm)
+        if (BindingContext is ViewModels.DashboardViewModel vm)
             _ = vm.StartAsync();
     }
 
@@ -15,10 +14,9 @@ public partial class QuotesTab : ContentPage
     /// Stopping here ties the quote stream to visibility; without it updates keep running after the
     /// page is left.
     /// </summary>
-    protected override void OnDisappearing()
+    private void StopQuoteStream()
     {
-        base.OnDisappearing();
-        if (BindingContext is ZT5.Mobile.ViewModels.QuotesTabViewModel vm)
+        if (BindingContext is ViewModels.DashboardViewModel vm)
             vm.Stop();
     }
 }

@@ -6,11 +6,6 @@ namespace DorlaZo.Mobile.Views
 {
     public partial class QuotesTab : ContentPage
     {
-        public QuotesTab()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds the template for one spec row; every row contains all three parts, and IsHeader
         /// decides which are shown, so a row renders either as a title or as a name/value pair with

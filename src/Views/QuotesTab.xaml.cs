@@ -7,7 +7,18 @@ namespace DorlaZo.Mobile.Views;
 public partial class QuotesTab : ContentPage
 {
     private readonly DashboardViewModel _vm;
-    public QuotesTab(DashboardViewModel vm) { InitializeComponent(); BindingContext = vm; _vm = vm; _vm.PropertyChanged += OnVmChanged; SheetSparkHost.SizeChanged += (_,_) => RedrawSheetSpark(); }
+    public QuotesTab(DashboardViewModel vm)
+    {
+        InitializeComponent(); BindingContext = vm; _vm = vm; _vm.PropertyChanged += OnVmChanged; SheetSparkHost.SizeChanged += (_,_) => RedrawSheetSpark();
+        // The sheet, the spec overlay and the status line are built in code; the sparkline host
+        // moves from the page into the sheet.
+        RootGrid.Remove(SheetSparkHost);
+        TopBar.Add(BuildStatusLabel());
+        RootGrid.Add(BuildSymbolSheet(), 0, 0); Grid.SetRowSpan((View)RootGrid[^1], 2);
+        RootGrid.Add(BuildSpecOverlay(), 0, 0); Grid.SetRowSpan((View)RootGrid[^1], 2);
+        InitThemeAndChips();
+        RegisterGlobalRef();
+    }
     public QuotesTab() : this(Application.Current!.Handler.MauiContext!.Services.GetRequiredService<DashboardViewModel>()) { }
 
     void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -18,7 +29,10 @@ public partial class QuotesTab : ContentPage
             Dispatcher.Dispatch(() => SearchEntry.Focus()); // O.04: open search = jump straight to typing
         // O.01: keep the selected filter chip in view when the rail mode changes
         if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == nameof(DashboardViewModel.RailMode))
+        {
+            ApplyTabDark();
             ScrollStripToActiveChip(animate: true);
+        }
     }
 
     void ScrollStripToActiveChip(bool animate)
@@ -38,6 +52,7 @@ public partial class QuotesTab : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
+        StartQuoteStream();
         // Chips aren't laid out until the page appears; without this the strip starts
         // scrolled away and the active chip renders off-screen. Deferred so the scroller has a bounded size first.
         Dispatcher.DispatchDelayed(System.TimeSpan.FromMilliseconds(200), () => ScrollStripToActiveChip(animate: false));
@@ -62,5 +77,32 @@ public partial class QuotesTab : ContentPage
         // Centres the 7×7 dot on the last point.
         AbsoluteLayout.SetLayoutBounds(SheetLastDot, new Rect(last.X - 3.5, last.Y - 3.5, 7, 7));
         SheetLastDot.IsVisible = true;
+    }
+
+    /// <summary>Page background and the chips' selected look for the current theme.</summary>
+    void ApplyTabDark()
+    {
+        SetDynamicResource(BackgroundColorProperty, "Bg");
+        foreach (var chip in RailChipRow.Children.OfType<Border>())
+            ApplyRailChipSelection(chip, chip.ClassId == _vm.RailMode);
+    }
+
+    /// <summary>One chip per RailChipOrder key, in that order; a tap selects (or clears) the chip.</summary>
+    void BuildRailChips()
+    {
+        RailChipRow.Clear();
+        foreach (var key in RailChipOrder)
+        {
+            var chip = new Border
+            {
+                ClassId = key,
+                Padding = new Thickness(12, 6),
+                StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 14 },
+                Content = new Label { Text = DashboardViewModel.RailLabel(key), FontSize = 11 },
+            };
+            chip.GestureRecognizers.Add(new TapGestureRecognizer { Command = _vm.SelectRailCommand, CommandParameter = key });
+            ApplyRailChipSelection(chip, key == _vm.RailMode);
+            RailChipRow.Add(chip);
+        }
     }
 }
