@@ -24,6 +24,8 @@ public partial class ModifyOrderViewModel : ObservableObject
     private int _digits = 5;
     private double _currentPrice;
     private bool _isBuy = true;
+    private double _openPrice;
+    private double _riskPts = 100;
 
     public bool HasError => !string.IsNullOrEmpty(ErrorMessage);
 
@@ -71,6 +73,8 @@ public partial class ModifyOrderViewModel : ObservableObject
 
         LotsStr = _order.Lots.ToString("F2", CultureInfo.InvariantCulture);
         OpenPriceStr = _order.OpenPrice.ToString("F" + _digits, CultureInfo.InvariantCulture);
+        _openPrice = _order.OpenPrice;
+        _riskPts = _order.StopLoss > 0 ? Math.Round(Math.Abs(_order.OpenPrice - _order.StopLoss) / PointSize) : 100;
         ProfitStr = _order.ProfitStr;
 
         var quote = _dashboard.AllQuotes.FirstOrDefault(q => q.Symbol == _order.Symbol);
@@ -110,26 +114,33 @@ public partial class ModifyOrderViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Set the stop loss or target a fixed number of points from the current
+    /// Set the stop loss or target a multiple of the risk (R) from the open
     /// price, on the correct side for the position direction. Saves the user
-    /// working out which way "closer" is each time.
+    /// working out which way "closer" is each time. R is the order's own stop
+    /// distance, or the seeded 100 points when it has none.
     /// </summary>
     [RelayCommand]
     private void Quick(string spec)
     {
-        // spec is "sl:<points>" or "tp:<points>"
+        // spec is "sl:<R>" or "tp:<R>", "sl:be" (stop at the open price) or "sl|tp:clear" (no level)
         var parts = (spec ?? "").Split(':');
-        if (parts.Length != 2 || !int.TryParse(parts[1], out var pts))
-            return;
+        if (parts.Length != 2) return;
 
         var tp = parts[0].Equals("tp", StringComparison.OrdinalIgnoreCase);
-        // A buy's target sits above the price and its stop below, and a sell is the reverse. Any
-        // prefix other than "tp" is treated as a stop.
-        var direction = tp ? (_isBuy ? 1 : -1) : (_isBuy ? -1 : 1);
-        // Rounding to the symbol's digits drops floating-point residue from the point
-        // multiplication.
-        var price = Math.Round(_currentPrice + direction * pts * PointSize, _digits);
-        var text = price.ToString("F" + _digits, CultureInfo.InvariantCulture);
+        string text;
+        if (parts[1] == "clear") text = "0";
+        else if (parts[1] == "be") text = _openPrice.ToString("F" + _digits, CultureInfo.InvariantCulture);
+        else if (double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var r))
+        {
+            // A buy's target sits above the price and its stop below, and a sell is the reverse. Any
+            // prefix other than "tp" is treated as a stop.
+            var direction = tp ? (_isBuy ? 1 : -1) : (_isBuy ? -1 : 1);
+            // Rounding to the symbol's digits drops floating-point residue from the point
+            // multiplication.
+            var price = Math.Round(_openPrice + direction * r * _riskPts * PointSize, _digits);
+            text = price.ToString("F" + _digits, CultureInfo.InvariantCulture);
+        }
+        else return;
         if (tp) TakeProfit = text;
         else StopLoss = text;
     }

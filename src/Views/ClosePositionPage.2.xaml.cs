@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorlaZo.Mobile.ViewModels;
 
@@ -8,24 +9,10 @@ namespace DorlaZo.Mobile.Views;
 /// Close (full or partial) of an open position. The position's ticket
 /// arrives as the <c>ticket</c> query parameter.
 /// </summary>
-[QueryProperty(nameof(Ticket), "ticket")]
 public partial class ClosePositionPage : ContentPage
 {
-    private readonly ClosePositionViewModel? _vm;
-
-    /// <summary>
-    /// Write-only: Shell assigns it from the "ticket" query parameter, and blank values are ignored
-    /// rather than reaching the view model.
-    /// </summary>
-    public string Ticket { set => Apply(value); }
-
-    public ClosePositionPage()
+    public ClosePositionPage() : this(Application.Current!.Handler.MauiContext!.Services.GetRequiredService<ClosePositionViewModel>())
     {
-        InitializeComponent();
-        Shell.SetNavBarIsVisible(this, false);
-        // Null when the XAML sets no ClosePositionViewModel as BindingContext; every later use is
-        // null-guarded.
-        _vm = BindingContext as ClosePositionViewModel;
     }
 
     void Apply(string? ticket)

@@ -25,9 +25,10 @@ public partial class ClosePositionPage : ContentPage
         set
         {
             _ticket = value;
-            // A non-numeric or missing ticket is kept as text but loads nothing, so the view model
-            // keeps its previous state.
+            // A non-numeric ticket may still be URL-encoded digits (Apply decodes them); a blank one
+            // loads nothing, so the view model keeps its previous state.
             if (int.TryParse(value, out var t)) _vm.Load(t);
+            else Apply(value);
         }
     }
 }

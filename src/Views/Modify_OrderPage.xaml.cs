@@ -1,4 +1,5 @@
 using DorlaZo.Mobile.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DorlaZo.Mobile.Views;
 
@@ -7,10 +8,9 @@ namespace DorlaZo.Mobile.Views;
 /// Opened through Shell navigation with the order's ticket passed as
 /// the "ticket" query parameter.
 /// </summary>
-[QueryProperty(nameof(Ticket), "ticket")]
 public partial class ModifyOrderPage : ContentPage
 {
-    public ModifyOrderPage() => InitializeComponent();
+    public ModifyOrderPage() : this(Application.Current!.Handler.MauiContext!.Services.GetRequiredService<ModifyOrderViewModel>()) { }
 
     /// <summary>
     /// Builds the view tree in code. All bindings are by property name against the inherited
@@ -52,7 +52,7 @@ public partial class ModifyOrderPage : ContentPage
         summary.Add(new HorizontalStackLayout { Spacing = 8, Children = { orderType, symbol, lots } }, 0);
         summary.Add(profit, 1);
 
-        var trigger = InfoRow("Trigger", nameof(ModifyOrderViewModel.TriggerPrice));
+        var trigger = InfoRow("Trigger", nameof(ModifyOrderViewModel.TriggerPrice), editable: true);
         trigger.SetBinding(IsVisibleProperty, nameof(ModifyOrderViewModel.IsPending));
 
         var prices = new VerticalStackLayout
@@ -134,12 +134,14 @@ public partial class ModifyOrderPage : ContentPage
     }
 
     /// <summary>
-    /// Builds a caption on the left and a right-aligned bound value.
+    /// Builds a caption on the left and a right-aligned bound value (an entry when editable).
     /// </summary>
-    private static Grid InfoRow(string caption, string path)
+    private static Grid InfoRow(string caption, string path, bool editable = false)
     {
-        var value = new Label { HorizontalOptions = LayoutOptions.End };
-        value.SetBinding(Label.TextProperty, path);
+        // The pending order's trigger price is edited in place; the other rows only show a value.
+        View value = editable ? new Entry { Keyboard = Keyboard.Numeric, HorizontalTextAlignment = TextAlignment.End }
+                              : new Label { HorizontalOptions = LayoutOptions.End };
+        value.SetBinding(editable ? Entry.TextProperty : Label.TextProperty, path);
 
         var row = new Grid
         {

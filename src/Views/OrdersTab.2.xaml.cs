@@ -72,7 +72,7 @@ public partial class OrdersTab : ContentPage
             swipeView.SetValue(SwipeView.RightItemsProperty, swipeItems);
 
             var grid2 = new Grid();
-            grid2.SetValue(Layout.PaddingProperty, new Thickness(14d, 10d));
+            grid2.SetValue(Microsoft.Maui.Controls.Layout.PaddingProperty, new Thickness(14d, 10d));
             grid2.SetValue(Grid.RowSpacingProperty, 3d);
             grid2.SetDynamicResource(VisualElement.BackgroundColorProperty, "Bg");
             var rowDefinition = new RowDefinition();

@@ -1,13 +1,11 @@
 using DorlaZo.Mobile.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DorlaZo.Mobile.Views;
 
 public partial class OrdersTab : ContentPage
 {
-	public OrdersTab()
+	public OrdersTab() : this(Application.Current!.Handler.MauiContext!.Services.GetRequiredService<OrdersViewModel>())
 	{
-		// Context is set before markup loads, so bindings resolve against this view model.
-		BindingContext = new OrdersViewModel();
-		InitializeComponent();
 	}
 }

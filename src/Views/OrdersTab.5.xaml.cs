@@ -4,9 +4,8 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class OrdersTab : ContentPage
 {
-	public OrdersTab(OrdersTabViewModel vm)
+	private void Attach(OrdersViewModel vm)
 	{
-		InitializeComponent();
 		BindingContext = vm;
 		// Constructors can't await, so loading runs without blocking page creation.
 		vm.LoadOrdersAsync().SafeFireAndForget();

@@ -10,6 +10,10 @@ public partial class OrdersTab : ContentPage
 
         // Builds the layout from XAML; must run before named elements exist.
         InitializeComponent();
+        Attach(viewModel);
+        OrdersList.ItemTemplate = new DataTemplate(() => new fp().LoadDataTemplate());
+        DealsList.ItemTemplate = CreateOrderItemTemplate();
+        OpsList.ItemTemplate = CreateBalanceOpTemplate();
 
     }
 

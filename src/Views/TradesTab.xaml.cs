@@ -23,5 +23,5 @@ public partial class TradesTab : ContentPage
     /// Parameterless form for XAML or Shell creation; resolves the view model from the app's
     /// service provider, so the handler must already exist.
     /// </summary>
-    public TradesTab() : this(App.Current!.Handler.MauiContext!.Services.GetRequiredService<DashboardViewModel>()) { }
+    public TradesTab() : this(Application.Current!.Handler.MauiContext!.Services.GetRequiredService<DashboardViewModel>()) { }
 }
