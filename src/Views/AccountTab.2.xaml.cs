@@ -1,14 +1,17 @@
 using DorlaZo.Mobile.Models;
 using DorlaZo.Mobile.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DorlaZo.Mobile.Views;
 
 public partial class AccountTab : ContentPage
 {
-	public AccountTab()
+	public AccountTab() : this(Application.Current!.Handler.MauiContext!.Services.GetRequiredService<DashboardViewModel>())
 	{
-		InitializeComponent();
 	}
+
+	/// <summary>One linked-account card (the linked-accounts list's item template).</summary>
+	private object LoadDataTemplate() => CreateAccountItemTemplate().CreateContent();
 
 	/// <summary>
 	/// Page resources win over application resources with the same key; a missing key yields null,

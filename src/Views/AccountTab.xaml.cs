@@ -1,11 +1,18 @@
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Controls.Xaml;
 using DorlaZo.Mobile.Services;
+using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
 
 public partial class AccountTab : ContentPage
 {
+    public AccountTab(DashboardViewModel vm)
+    {
+        InitializeComponent();
+        BindingContext = vm;
+    }
+
     /// <summary>
     /// Builds the page in code: a scroll view of cards with a full-screen overlay added last so it
     /// draws on top while switching accounts.
@@ -196,7 +203,7 @@ public partial class AccountTab : ContentPage
         };
         // Dynamic resources let cards follow theme changes at runtime without rebuilding the view.
         frame.SetDynamicResource(BackgroundColorProperty, "Surface");
-        frame.SetDynamicResource(Frame.BorderColorProperty, "Line2");
+        frame.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "Line2");
         return frame;
     }
 

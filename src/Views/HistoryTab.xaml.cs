@@ -1,8 +1,25 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using DorlaZo.Mobile.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 namespace DorlaZo.Mobile.Views;
 public partial class HistoryTab : ContentPage {
+    private readonly HistoryViewModel _vm;
+
+    public HistoryTab(HistoryViewModel vm) {
+        InitializeComponent();
+        BindingContext = _vm = vm;
+        DealsList.ItemTemplate = new DataTemplate(() => new fb().LoadDataTemplate());
+        OpsList.ItemTemplate = new DataTemplate(() => new fc().LoadDataTemplate());
+    }
+
+    public HistoryTab() : this(Application.Current!.Handler.MauiContext!.Services.GetRequiredService<HistoryViewModel>()) { }
+
+    protected override void OnAppearing() {
+        base.OnAppearing();
+        _vm.LoadCommand.Execute(null);
+    }
+
     private sealed partial class fc {
         /// <summary>
         /// Builds one card per BalanceOpRow; every binding resolves against the row set as the
