@@ -181,6 +181,12 @@ public class CopyMasterRow : ObservableObject
             return r * cov * (1 - dd / 100);
         }
     }
+
+    // ── Social trader-strip card ──
+    public string RiskStr => RiskWordLabel;
+    public bool HasRisk => RiskBand != null;
+    public bool Copied => Following;
+    public bool NotCopied => !Following;
 }
 
 /// <summary>One follower→master link. Enabled is optimistic and is written to the server in the background. When the

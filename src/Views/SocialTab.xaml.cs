@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using DorlaZo.Mobile.Services;
 using DorlaZo.Mobile.ViewModels;
 
@@ -13,19 +14,20 @@ public partial class SocialTab : ContentPage
     public SocialTab()
     {
         InitializeComponent();
-        Title = Strings.Tr("nav.social");
+        BindableLayout.SetItemTemplate(StripList, new DataTemplate(() => new gv().LoadDataTemplate()));
+        Title = Loc.T("nav.social");
         Shell.SetNavBarIsVisible(this, false);
     }
 
     protected override void OnAppearing()
     {
         base.OnAppearing();
-        BindingContext ??= MarketsVM.Shared;
-        var vm = (MarketsViewModel)BindingContext;
+        BindingContext ??= Di.GetRequiredService<SocialViewModel>();
+        var vm = (SocialViewModel)BindingContext;
         vm.SocialTabActive = true;
         // The handler is added on every appear and removed on disappear, so it is attached only
         // once while the tab is visible.
-        AppServices.Backend.PropertyChanged += SocialBackendChanged;
+        Backend.PropertyChanged += SocialBackendChanged;
         // The feed is reset-loaded only on the first appearance. Later visits keep the items that
         // are already loaded.
         if (!_loadedOnce)
@@ -33,32 +35,38 @@ public partial class SocialTab : ContentPage
             _loadedOnce = true;
             _ = vm.LoadSocialAsync(reset: true);
         }
-        _ = vm.ReportSocialUnavailableAsync(Strings.Tr("social.unavailable.appear"));
+        _ = vm.ReportSocialUnavailableAsync(Loc.T("social.unavailable.appear"));
     }
 
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
-        AppServices.Backend.PropertyChanged -= SocialBackendChanged;
-        if (BindingContext is MarketsViewModel vm)
+        Backend.PropertyChanged -= SocialBackendChanged;
+        if (BindingContext is SocialViewModel vm)
             vm.SocialTabActive = false; // tear down countdown watchers + challenge timers
     }
 
     protected override void OnSizeAllocated(double width, double height)
     {
         base.OnSizeAllocated(width, height);
-        if (BindingContext is MarketsViewModel vm)
+        if (BindingContext is SocialViewModel vm)
             vm.SocialCardWidth = vm.SocialColumnCount >= 2
-                ? (width - Font.Default.Size * 0 - 52 - 10) / 2   // 10dp column spacing
+                ? (width - Microsoft.Maui.Font.Default.Size * 0 - 52 - 10) / 2   // 10dp column spacing
                 : width - 32;
     }
 
+    private static IServiceProvider Di => Application.Current!.Handler!.MauiContext!.Services;
+    /// <summary>The connection state the tab watches (the dashboard's live link).</summary>
+    private static DashboardViewModel Backend => Di.GetRequiredService<DashboardViewModel>();
+
+    private void OnComposeTapped(object sender, EventArgs e) => Shell.Current.GoToAsync("socialcompose");
+
     private async void SocialBackendChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(BackendClient.IsOnline)) return;
+        if (e.PropertyName != nameof(DashboardViewModel.IsConnected)) return;
         // Only the transition to offline matters.
-        if (AppServices.Backend.IsOnline || _offlineAlerting) return;
-        if (BindingContext is not MarketsViewModel vm) return;
+        if (Backend.IsConnected || _offlineAlerting) return;
+        if (BindingContext is not SocialViewModel vm) return;
 
         // This flag blocks re-entry while the report runs. It stays set if the report returns
         // true, so later offline transitions stay silent.
@@ -66,7 +74,7 @@ public partial class SocialTab : ContentPage
         // The 400 ms wait lets the offline redirect toast appear before this report, so the two
         // don't overlap.
         await Task.Delay(400); // let the offline redirect toast land first
-        if (await vm.ReportSocialUnavailableAsync(Strings.Tr("social.unavailable")))
+        if (await vm.ReportSocialUnavailableAsync(Loc.T("social.unavailable")))
             return; // still the same content — nothing was shown or reloaded
         _offlineAlerting = false;
     }
