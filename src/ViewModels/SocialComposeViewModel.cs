@@ -113,6 +113,9 @@ public partial class SocialComposeViewModel : ObservableObject
     /// <summary>图表源标签:symbol · 周期。</summary>
     public string ChartSourceLabel => $"{ChartSymbol} · {ChartTf}";
 
+    partial void OnChartSymbolChanged(string value) => OnPropertyChanged(nameof(ChartSourceLabel));
+    partial void OnChartTfChanged(string value) => OnPropertyChanged(nameof(ChartSourceLabel));
+
     public bool HasChartAttachment => ChartAttachmentImageUrl != null;
 
     partial void OnChartAttachmentImageUrlChanged(string value) => OnPropertyChanged(nameof(HasChartAttachment));
