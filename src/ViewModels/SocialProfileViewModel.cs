@@ -100,7 +100,7 @@ public partial class SocialProfileViewModel : SocialFeedListViewModel, IThemeRef
     }
 
     protected override Task<FeedItem[]> FetchPageAsync(long? beforeId, int limit)
-        => Api.GetSocialFeedAsync("master", Login, beforeId, limit);
+        => Api.GetSocialFeedAsync("person", Login, beforeId, limit);
 
     /// <summary>
     /// Tapping this trader's own name on their profile does nothing rather than push a duplicate
