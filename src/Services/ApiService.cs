@@ -1093,7 +1093,7 @@ public class ApiService
         catch { return null; }
     }
 
-    /// <summary>Who may DM this user: always/followers/none. Null when DMs are off or unreachable.</summary>
+    /// <summary>Who may DM this user: everyone/followers. Null when DMs are off or unreachable.</summary>
     public async Task<string?> GetDmPolicyAsync()
     {
         try

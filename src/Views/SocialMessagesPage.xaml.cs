@@ -4,11 +4,26 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Graphics;
 using DorlaZo.Mobile.Services;
+using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
 
 public partial class SocialMessagesPage : ContentPage
 {
+    private readonly DmThreadsViewModel _vm;
+
+    public SocialMessagesPage(DmThreadsViewModel vm)
+    {
+        InitializeComponent();
+        BindingContext = _vm = vm;
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        _ = _vm.RefreshAsync();
+    }
+
     /// <summary>
     /// Builds the page in code; StaticResource falls back to application resources when missing
     /// locally.
@@ -199,11 +214,15 @@ public partial class SocialMessagesPage : ContentPage
             };
 
             var tapThread = new TapGestureRecognizer();
-            tapThread.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("SelectThreadCommand"));
+            tapThread.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.OpenThreadCommand",
+                source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(ContentPage))));
             tapThread.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
             threadCardBorder.GestureRecognizers.Add(tapThread);
 
-            var outerGrid = new Grid();
+            var outerGrid = new Grid
+            {
+                ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }
+            };
 
             var initialsLabel = new Label
             {
@@ -218,7 +237,7 @@ public partial class SocialMessagesPage : ContentPage
                 HorizontalTextAlignment = TextAlignment.Center,
                 VerticalTextAlignment = TextAlignment.Center
             };
-            initialsLabel.SetBinding(Label.TextProperty, new Binding("Initials"));
+            initialsLabel.SetBinding(Label.TextProperty, new Binding("AvatarText"));
             Grid.SetRowSpan(initialsLabel, 2);
 
             var centerStack = new VerticalStackLayout
@@ -235,7 +254,7 @@ public partial class SocialMessagesPage : ContentPage
                 FontAttributes = FontAttributes.Bold,
                 LineBreakMode = LineBreakMode.TailTruncation
             };
-            nameLabel.SetBinding(Label.TextProperty, new Binding("Name"));
+            nameLabel.SetBinding(Label.TextProperty, new Binding("PeerName"));
             nameLabel.SetDynamicResource(Label.TextColorProperty, "Txt");
             centerStack.Children.Add(nameLabel);
 
@@ -245,7 +264,7 @@ public partial class SocialMessagesPage : ContentPage
                 MaximumHeightRequest = 17,
                 LineBreakMode = LineBreakMode.TailTruncation
             };
-            previewLabel.SetBinding(Label.TextProperty, new Binding("LastMessage"));
+            previewLabel.SetBinding(Label.TextProperty, new Binding("Preview"));
             previewLabel.SetDynamicResource(Label.TextColorProperty, "Muted2");
             centerStack.Children.Add(previewLabel);
 
@@ -258,7 +277,7 @@ public partial class SocialMessagesPage : ContentPage
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalTextAlignment = TextAlignment.End
             };
-            dateLabel.SetBinding(Label.TextProperty, new Binding("LastDate"));
+            dateLabel.SetBinding(Label.TextProperty, new Binding("TimeStr"));
             dateLabel.SetDynamicResource(Label.TextColorProperty, "Muted2");
             Grid.SetRowSpan(dateLabel, 2);
             Grid.SetColumn(dateLabel, 2);
