@@ -189,7 +189,7 @@ public partial class SocialPortfolioPage : ContentPage
 
         var copyingMeList = new VerticalStackLayout { Spacing = 0d };
         copyingMeList.SetBinding(BindableLayout.ItemsSourceProperty, "CopyingMe");
-        BindableLayout.SetItemTemplate(copyingMeList, new DataTemplate(LoadDataTemplate2));
+        BindableLayout.SetItemTemplate(copyingMeList, LoadDataTemplate());
         copyMeStack.Children.Add(copyingMeList);
 
         copyMeCard.Content = copyMeStack;
@@ -220,4 +220,7 @@ public partial class SocialPortfolioPage : ContentPage
         refresh.Content = scroll;
         Content = refresh;
     }
+
+    /// <summary>The "I copy" row (SocialPortfolioPage.xaml).</summary>
+    static object LoadDataTemplate1() => new SocialPortfolioCopyRow();
 }
