@@ -15,6 +15,8 @@ public partial class SocialPortfolioPage : ContentPage
             ((IMarkupExtension<BindingBase>)new TrExtension { Key = key })
                 .ProvideValue(new Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider());
         object Resource(string key) => Application.Current!.Resources[key];
+        // Like a XAML page, the page is its own name scope (the constructor's FindByName needs one).
+        Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, new Microsoft.Maui.Controls.Internals.NameScope());
 
         SetBinding(TitleProperty, Tr("social.folioTitle"));
         SetDynamicResource(BackgroundColorProperty, "Bg");
