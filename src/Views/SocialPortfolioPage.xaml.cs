@@ -15,6 +15,8 @@ public partial class SocialPortfolioPage : ContentPage
             ((IMarkupExtension<BindingBase>)new TrExtension { Key = key })
                 .ProvideValue(new Microsoft.Maui.Controls.Xaml.Internals.XamlServiceProvider());
         object Resource(string key) => Application.Current!.Resources[key];
+        // Like a XAML page, the page is its own name scope (the constructor's FindByName needs one).
+        Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, new Microsoft.Maui.Controls.Internals.NameScope());
 
         SetBinding(TitleProperty, Tr("social.folioTitle"));
         SetDynamicResource(BackgroundColorProperty, "Bg");
@@ -189,7 +191,7 @@ public partial class SocialPortfolioPage : ContentPage
 
         var copyingMeList = new VerticalStackLayout { Spacing = 0d };
         copyingMeList.SetBinding(BindableLayout.ItemsSourceProperty, "CopyingMe");
-        BindableLayout.SetItemTemplate(copyingMeList, new DataTemplate(LoadDataTemplate2));
+        BindableLayout.SetItemTemplate(copyingMeList, LoadDataTemplate());
         copyMeStack.Children.Add(copyingMeList);
 
         copyMeCard.Content = copyMeStack;
@@ -220,4 +222,7 @@ public partial class SocialPortfolioPage : ContentPage
         refresh.Content = scroll;
         Content = refresh;
     }
+
+    /// <summary>The "I copy" row (SocialPortfolioPage.xaml).</summary>
+    static object LoadDataTemplate1() => new SocialPortfolioCopyRow();
 }
