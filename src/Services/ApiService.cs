@@ -227,9 +227,9 @@ public class ApiService
             ? (object)new { login, password, server }
             : new { login, password, server, totpCode };
         var resp = await http.PostAsJsonAsync("/api/auth/login", body);
-        // Unlike the other sign-in paths, a failure here throws HttpRequestException, which
-        // carries the status but not the server's problem text.
-        resp.EnsureSuccessStatusCode();
+        // Like the other sign-in paths, a failure throws with the server's problem text.
+        if (!resp.IsSuccessStatusCode)
+            throw new Exception(await ReadProblemAsync(resp));
         var result = await resp.Content.ReadFromJsonAsync<LoginResponse>()
             ?? throw new Exception("Invalid response");
         AccessToken = result.AccessToken;

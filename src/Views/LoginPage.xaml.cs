@@ -4,6 +4,22 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class LoginPage : ContentPage
 {
+    private readonly LoginViewModel _vm;
+
+    public LoginPage(LoginViewModel vm)
+    {
+        InitializeComponent();
+        _vm = vm;
+        BindingContext = vm;
+        vm.LoginSucceeded = NavigateToDashboardAsync;
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        _vm.CheckBiometricCommand.Execute(null);
+    }
+
     /// <summary>
     /// Runs once sign-in has succeeded. Dashboard data is prepared first, then the saved tab is
     /// opened, and navigation failures are shown on the login view model.

@@ -9,6 +9,7 @@ namespace DorlaZo.Mobile.Views
         public RegisterPage()
         {
             InitializeComponent();
+            BindableLayout.SetItemTemplate(ConsentsList, CreateConsentItemTemplate());
         }
 
         // Row layout for a single consent statement: a check box bound to the

@@ -17,6 +17,12 @@ public partial class RegisterPage : ContentPage {
     // InitializeComponent must run before the binding context is set so the XAML bindings exist
     // when the view model is attached.
     this.InitializeComponent();
+    BindableLayout.SetItemTemplate(ConsentsList, CreateConsentItemTemplate());
     base.BindingContext = viewModel;
+  }
+
+  protected override void OnAppearing() {
+    base.OnAppearing();
+    (BindingContext as RegisterViewModel)?.LoadCommand.Execute(null);
   }
 }
