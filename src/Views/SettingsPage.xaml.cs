@@ -4,14 +4,14 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class SettingsPage : ContentPage
 {
-    public SettingsPage()
+    public SettingsPage(SettingsViewModel vm)
     {
         // The layout built below replaces whatever InitializeComponent set as Content, so only the
         // code-built tree is shown.
         InitializeComponent();
         // BindingContext is set before the layout is built; every binding below uses a path
         // relative to this shared view model and is inherited by child views.
-        BindingContext = SettingsViewModel.Instance;
+        BindingContext = vm;
         Content = new ScrollView { Content = BuildLayout() };
     }
 
@@ -100,17 +100,22 @@ public partial class SettingsPage : ContentPage
         // whether they can both be visible depends on the view model.
         setupButton.SetBinding(VisualElement.IsVisibleProperty, nameof(SettingsViewModel.ShowEnable));
         root.Children.Add(setupButton);
+        var verifyButton = new Button { Text = "Verify" };
+        verifyButton.SetBinding(Button.CommandProperty, nameof(SettingsViewModel.VerifyCommand));
         var verify = new VerticalStackLayout
         {
             Spacing = 8,
             Children =
             {
                 BoundLabel(nameof(SettingsViewModel.ProvisioningUri), 12),
-                BoundLabel(nameof(SettingsViewModel.Secret), 14)
+                BoundLabel(nameof(SettingsViewModel.Secret), 14),
+                BoundEntry(nameof(SettingsViewModel.VerifyCode)),
+                verifyButton
             }
         };
         verify.SetBinding(VisualElement.IsVisibleProperty, nameof(SettingsViewModel.ShowVerify));
         root.Children.Add(verify);
+        root.Children.Add(BoundLabel(nameof(SettingsViewModel.StatusMessage), 12));
 
         return root;
     }
