@@ -6,15 +6,6 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class FundsTab : ContentPage
 {
-    public FundsTab()
-    {
-        InitializeComponent();
-        // The load runs fire-and-forget, so the page appears before the data arrives. It is
-        // skipped entirely when no shared view model exists yet.
-        if (FundsViewModel.Shared is { } vm1)
-            _ = vm1.LoadCommand.ExecuteAsync(null);
-    }
-
     /// <summary>
     /// The overview and withdraw sections share one Grid cell, so their IsVisible bindings alone
     /// decide which one shows. If both are true, they overlap.
@@ -120,15 +111,31 @@ public partial class FundsTab : ContentPage
         var error = BoundLabel(nameof(FundsViewModel.WdErrorText));
         error.TextColor = Colors.Red;
         form.Add(error);
+        form.Add(BuildWithdrawFormFooter());
 
         withdraw.Add(form);
+        withdraw.Add(BuildWithdrawConfirm());
+        withdraw.Add(BuildWithdrawDone());
+
+        // Deposit sheet over a backdrop; tapping the backdrop closes it.
+        var backdrop = BoundVisible(new BoxView { Color = Colors.Black, Opacity = 0.4 }, nameof(FundsViewModel.IsDepositSection));
+        var backdropTap = new TapGestureRecognizer();
+        backdropTap.Tapped += OnBackdropTapped;
+        backdrop.GestureRecognizers.Add(backdropTap);
 
         var root = new Grid();
         root.Add(overview);
         root.Add(new ScrollView { Content = withdraw });
+        root.Add(backdrop);
+        root.Add(new ScrollView { Content = BuildDepositForm(), VerticalOptions = LayoutOptions.End });
         Content = root;
     }
 
+    /// <summary>
+    /// Bindings use a string path resolved against the page's BindingContext at runtime, so a
+    /// renamed view-model property fails silently; nameof at call sites keeps the paths checked
+    /// at compile time.
+    /// </summary>
     static Label BoundLabel(string path)
     {
         var label = new Label();

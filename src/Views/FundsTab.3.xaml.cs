@@ -6,26 +6,8 @@ using DorlaZo.Mobile.Models;
 
 namespace DorlaZo.Mobile.Views
 {
-    [XamlFilePath("Views/FundsTab.xaml")]
     public partial class FundsTab : ContentPage
     {
-        public FundsTab()
-        {
-            InitializeComponent();
-        }
-
-        /// <summary>
-        /// Bindings use a string path resolved against the page's BindingContext at runtime, so a
-        /// renamed view-model property fails silently; nameof at call sites keeps the paths checked
-        /// at compile time.
-        /// </summary>
-        private static Label BoundLabel(string path)
-        {
-            var label = new Label();
-            label.SetBinding(Label.TextProperty, path);
-            return label;
-        }
-
         /// <summary>
         /// Returns the same view it was given, so callers can wrap a constructed element inline and
         /// still hold a reference to it.
@@ -231,6 +213,16 @@ namespace DorlaZo.Mobile.Views
                 Children = { accounts }
             }, nameof(FundsViewModel.HasMultipleAccounts));
 
+            // Tapping the IBAN or the payment reference copies it to the clipboard.
+            var iban = BoundVisible(BoundLabel(nameof(FundsViewModel.Iban)), nameof(FundsViewModel.IsDepBank));
+            var ibanTap = new TapGestureRecognizer();
+            ibanTap.Tapped += OnCopyIbanTapped;
+            iban.GestureRecognizers.Add(ibanTap);
+            var reference = BoundLabel(nameof(FundsViewModel.DepPaymentReference));
+            var referenceTap = new TapGestureRecognizer();
+            referenceTap.Tapped += OnCopyRefTapped;
+            reference.GestureRecognizers.Add(referenceTap);
+
             var form = BoundVisible(new VerticalStackLayout
             {
                 Spacing = 10,
@@ -240,7 +232,9 @@ namespace DorlaZo.Mobile.Views
                     methods,
                     BoundLabel(nameof(FundsViewModel.DepMethodTimeStr)),
                     accountChooser,
-                    BoundLabel(nameof(FundsViewModel.DepAccountSummary))
+                    BoundLabel(nameof(FundsViewModel.DepAccountSummary)),
+                    iban,
+                    reference
                 }
             }, nameof(FundsViewModel.IsDepForm));
 

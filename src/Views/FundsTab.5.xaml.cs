@@ -5,11 +5,6 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class FundsTab : ContentPage
 {
-    public FundsTab()
-    {
-        InitializeComponent();
-    }
-
     private async void OnCopyIbanTapped(object? sender, EventArgs e)
     {
         // Copying is skipped when the binding context is not a FundsViewModel or the number is
@@ -38,14 +33,5 @@ public partial class FundsTab : ContentPage
         {
             vm.DepCloseCommand.Execute(null);
         }
-    }
-
-    private void OnShowFingerprintAlert(object? sender, BiometricService.BiometricResult e)
-    {
-        // The handler may be raised off the UI thread, so the alert is marshalled to the main
-        // thread before display.
-        MainThread.BeginInvokeOnMainThread(async () =>
-            await DisplayAlert(
-                "Authentication Failed", e.ErrorMessage, "OK"));
     }
 }
