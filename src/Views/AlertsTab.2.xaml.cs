@@ -9,7 +9,6 @@ using Plugin.LocalNotification;
 
 namespace DorlaZo.Mobile.Views;
 
-[QueryProperty(nameof(Symbol), "symbol")]
 public partial class AlertsTab : ContentPage
 {
     /// <summary>
@@ -100,7 +99,7 @@ public partial class AlertsTab : ContentPage
 
         // Alerts list
         var refresh = new RefreshView();
-        refresh.SetBinding(RefreshView.CommandProperty, nameof(AlertsViewModel.RefreshCommand));
+        refresh.SetBinding(RefreshView.CommandProperty, nameof(AlertsViewModel.LoadCommand));
         refresh.SetBinding(RefreshView.IsRefreshingProperty, nameof(AlertsViewModel.IsLoading));
         refresh.SetBinding(IsVisibleProperty, nameof(AlertsViewModel.IsAlertsTab));
 
@@ -118,7 +117,7 @@ public partial class AlertsTab : ContentPage
         // Notifications list
         var notificationsList = new CollectionView
         {
-            ItemTemplate = new DataTemplate(LoadNotificationItemTemplate),
+            ItemTemplate = CreateInboxItemTemplate(),
             EmptyView = CreateEmptyView("alerts.noNotifications")
         };
         Grid.SetRowSpan(notificationsList, 1);
@@ -168,6 +167,40 @@ public partial class AlertsTab : ContentPage
         entry.SetDynamicResource(Entry.TextColorProperty, "Txt");
         entry.SetDynamicResource(Entry.PlaceholderColorProperty, "Muted2");
         return entry;
+    }
+
+    /// <summary>
+    /// One price-alert row: symbol, direction and price, note, active/triggered state and a delete
+    /// button that runs the page's DeleteCommand with the row.
+    /// </summary>
+    private static object LoadAlertItemTemplate()
+    {
+        var symbol = new Label { FontSize = 14, FontAttributes = FontAttributes.Bold };
+        symbol.SetBinding(Label.TextProperty, nameof(PriceAlertRow.Symbol));
+        symbol.SetDynamicResource(Label.TextColorProperty, "Txt");
+        var line = new Label { FontSize = 12 };
+        line.SetBinding(Label.TextProperty, nameof(PriceAlertRow.Line));
+        line.SetDynamicResource(Label.TextColorProperty, "Txt");
+        var note = new Label { FontSize = 11 };
+        note.SetBinding(Label.TextProperty, nameof(PriceAlertRow.Note));
+        note.SetDynamicResource(Label.TextColorProperty, "Muted2");
+        var status = new Label { FontSize = 11 };
+        status.SetBinding(Label.TextProperty, nameof(PriceAlertRow.StatusText));
+        status.SetDynamicResource(Label.TextColorProperty, "Muted");
+
+        var delete = new Button { Text = "✕", FontSize = 12, HeightRequest = 32, VerticalOptions = LayoutOptions.Center };
+        delete.SetBinding(Button.CommandProperty, new Binding("BindingContext.DeleteCommand",
+            source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(ContentPage))));
+        delete.SetBinding(Button.CommandParameterProperty, new Binding("."));
+
+        var grid = new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },
+            Padding = new Thickness(12, 8)
+        };
+        grid.Add(new VerticalStackLayout { Spacing = 2, Children = { symbol, line, note, status } }, 0);
+        grid.Add(delete, 1);
+        return grid;
     }
 
     private static Grid CreateEmptyView(string textKey)

@@ -12,7 +12,6 @@ namespace DorlaZo.Mobile.Views;
 ///   * Colors: theme DynamicResources (Up / Down, and base palette
 ///     Txt / Muted2 / Line2 / Surface)
 /// </summary>
-[QueryProperty("Symbol", "symbol")]
 public partial class AlertsTab : ContentPage
 {
     /// <summary>
