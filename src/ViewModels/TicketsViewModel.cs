@@ -126,13 +126,14 @@ public partial class TicketsViewModel : ObservableObject
     [RelayCommand]
     private void SelectCategory(string category)
     {
-        NewCategory = category;
+        // The chips send capitalised names ("Funding"); the flags and the server use lower case.
+        NewCategory = category.ToLowerInvariant();
     }
 
     [RelayCommand]
     private void SelectPriority(string priority)
     {
-        NewPriority = priority;
+        NewPriority = priority.ToLowerInvariant();
     }
 
     /// <summary>Refreshes the list + stats from offset=0.</summary>

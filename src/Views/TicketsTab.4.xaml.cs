@@ -1,4 +1,3 @@
-using DorlaZo.Mobile.Helpers;
 using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;

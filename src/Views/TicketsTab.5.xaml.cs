@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
@@ -9,6 +10,6 @@ public partial class TicketsTab : ContentPage
         InitializeComponent();
         // Binding after InitializeComponent means markup bindings resolve against this fresh view
         // model.
-        BindingContext = new TicketsViewModel();
+        BindingContext = Application.Current!.Handler!.MauiContext!.Services.GetRequiredService<TicketsViewModel>();
     }
 }

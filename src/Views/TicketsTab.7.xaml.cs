@@ -1,19 +1,11 @@
 using DorlaZo.Mobile.Models;
 using DorlaZo.Mobile.Services;
+using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
 
 public partial class TicketsTab : ContentPage
 {
-    #region Constructor
-
-    public TicketsTab()
-    {
-        InitializeComponent();
-    }
-
-    #endregion
-
     protected override void OnAppearing()
     {
         base.OnAppearing();
@@ -21,7 +13,7 @@ public partial class TicketsTab : ContentPage
         // The returned task is not awaited, so the page never waits for the load and an exception
         // from it is not observed here. Because OnAppearing runs on every visit, a new load starts
         // each time the tab is shown.
-        TicketService.Instance.LoadAsync();          // fire-and-forget
+        _ = (BindingContext as TicketsViewModel)?.LoadAsync();          // fire-and-forget
     }
 
     /// <summary>

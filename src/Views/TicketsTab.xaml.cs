@@ -20,7 +20,10 @@ public partial class TicketsTab : ContentPage
         BindingContext = viewModel;
     }
 
-    private static View BuildLayout()
+    /// <summary>The page is built in code; this stands in for the XAML loader.</summary>
+    private void InitializeComponent() => Content = BuildLayout();
+
+    private View BuildLayout()
     {
         var openLabel = new Label { FontSize = 18, FontAttributes = FontAttributes.Bold };
         openLabel.SetBinding(Label.TextProperty, nameof(TicketsViewModel.OpenCountStr));
@@ -46,7 +49,7 @@ public partial class TicketsTab : ContentPage
         tabRow.Add(CreateChip("FAQs", nameof(TicketsViewModel.IsFaqsTab), nameof(TicketsViewModel.SelectTabCommand), "faqs", false), 1, 0);
 
         // FAQ section
-        var faqList = new CollectionView { SelectionMode = SelectionMode.None };
+        var faqList = new CollectionView { SelectionMode = SelectionMode.None, ItemTemplate = CreateFaqRowTemplate() };
         // SelectionMode None keeps FAQ rows from staying highlighted after a tap.
         faqList.SetBinding(ItemsView.ItemsSourceProperty, nameof(TicketsViewModel.Faqs));
 
@@ -100,7 +103,9 @@ public partial class TicketsTab : ContentPage
                 new Label { Text = "Category", TextColor = InactiveText },
                 categoryGrid,
                 new Label { Text = "Priority", TextColor = InactiveText },
-                priorityGrid
+                priorityGrid,
+                BuildNewTicketForm(),
+                BuildTicketList()
             }
         };
         ticketsSection.SetBinding(VisualElement.IsVisibleProperty, nameof(TicketsViewModel.IsTicketsTab));
