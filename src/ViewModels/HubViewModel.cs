@@ -137,7 +137,7 @@ public partial class HubViewModel : ObservableObject, IThemeRefresh
     {
         try
         {
-            var list = await _api.GetNewsAsync(limit: 1);
+            var list = await _api.GetNewsAsync(take: 1);
             var latest = list.FirstOrDefault();
             MainThread.BeginInvokeOnMainThread(() =>
             {
@@ -273,7 +273,7 @@ public partial class HubViewModel : ObservableObject, IThemeRefresh
                 HasSocialBadge = total > 0;
             });
 
-            var feed = await _api.GetSocialFeedAsync(limit: 5);
+            var feed = await _api.GetSocialFeedAsync("all", limit: 5);
             // Up to five posts are fetched so that text-less posts can be skipped; if all five
             // lack text the card is hidden.
             var post = feed?.FirstOrDefault(f => !string.IsNullOrWhiteSpace(f.Text));
