@@ -14,6 +14,7 @@ public partial class AppShell : Shell
     /// <summary>Pushed routes: the name the code navigates to, and its page.</summary>
     private static readonly (string Route, Type Page)[] Routes =
     {
+        ("register", typeof(RegisterPage)),
         ("orderentry", typeof(OrderEntryPage)),
         ("closeposition", typeof(ClosePositionPage)),
         ("modifyorder", typeof(ModifyOrderPage)),

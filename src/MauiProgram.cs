@@ -88,6 +88,7 @@ public static class MauiProgram
 		builder.Services.AddTransient<ExploreViewModel>();
 		builder.Services.AddTransient<MoreViewModel>();
 		builder.Services.AddSingleton<HistoryViewModel>();
+		builder.Services.AddTransient<OrdersViewModel>();
 		builder.Services.AddSingleton<HubViewModel>();
 		builder.Services.AddTransient<AnalysisViewModel>();
 		builder.Services.AddSingleton<TicketsViewModel>();

@@ -45,7 +45,7 @@ public partial class HubViewModel : ObservableObject, IThemeRefresh
 
     [RelayCommand]
     private Task OpenExplore() =>
-        Shell.Current.GoToAsync("//dashboard/explore");
+        Shell.Current.GoToAsync("//dashboard/explore/calendar");
 
     [RelayCommand]
     private Task OpenNews() =>

@@ -16,6 +16,7 @@ public partial class LoginViewModel : ObservableObject
     private readonly BiometricService _biometric;
     private readonly NotificationInbox _inbox;
     private readonly TradeAlerts _tradeAlerts;
+    private readonly NotificationService _notifications;
 
     /// <summary>Set by LoginPage: prepares the dashboard and opens the saved tab.</summary>
     public Func<LoginResponse, Task>? LoginSucceeded { get; set; }
@@ -38,8 +39,9 @@ public partial class LoginViewModel : ObservableObject
     partial void OnErrorMessageChanged(string value) => OnPropertyChanged(nameof(HasError));
     partial void OnIsPasswordHiddenChanged(bool value) => OnPropertyChanged(nameof(PasswordToggleText));
 
-    public LoginViewModel(ApiService api, BiometricService biometric, NotificationInbox inbox, TradeAlerts tradeAlerts)
+    public LoginViewModel(ApiService api, BiometricService biometric, NotificationInbox inbox, TradeAlerts tradeAlerts, NotificationService notifications)
     {
+        _notifications = notifications;
         _api = api;
         _biometric = biometric;
         _inbox = inbox;
@@ -91,11 +93,18 @@ public partial class LoginViewModel : ObservableObject
     {
         ErrorMessage = "";
         if (!await _biometric.IsEnabledAsync() || !await _biometric.AuthenticateAsync()) return;
+        if (!await RestoreSessionAsync()) ErrorMessage = Loc.T("login.biometricFailed");
+    }
+
+    /// <summary>The session kept from the last sign-in: at start, and behind the biometric prompt.</summary>
+    public async Task<bool> RestoreSessionAsync()
+    {
         await _api.RestoreTokensAsync();
         var accounts = _api.HasToken ? await _api.GetAccountsAsync() : null;
         var account = accounts?.Accounts.FirstOrDefault(a => a.Login == accounts.Current) ?? accounts?.Accounts.FirstOrDefault();
-        if (account == null) { ErrorMessage = Loc.T("login.biometricFailed"); return; }
+        if (account == null) return false;
         await SucceedAsync(new LoginResponse { AccessToken = _api.AccessToken ?? "", RefreshToken = _api.RefreshToken, Account = account });
+        return true;
     }
 
     [RelayCommand]
@@ -106,6 +115,8 @@ public partial class LoginViewModel : ObservableObject
         // The inbox and the trade-error sink listen for the whole session.
         _inbox.Start();
         _tradeAlerts.Start();
+        if (await _notifications.RequestPermissionAsync()) await _notifications.RegisterWithServerAsync(_api);
         if (LoginSucceeded != null) await LoginSucceeded(result);
+        ScreenshotTour.StartAfterLogin();
     }
 }

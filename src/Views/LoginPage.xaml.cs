@@ -18,6 +18,7 @@ public partial class LoginPage : ContentPage
     {
         base.OnAppearing();
         _vm.CheckBiometricCommand.Execute(null);
+        _ = _vm.RestoreSessionAsync();
     }
 
     /// <summary>
