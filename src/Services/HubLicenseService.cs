@@ -160,9 +160,10 @@ namespace DorlaZo.Mobile.Services
             {
                 if (show)
                 {
-                    if (_notice == null)
+                    // A notice that navigation took off the modal stack is put back.
+                    if (_notice == null || !shell.Navigation.ModalStack.Contains(_notice))
                     {
-                        _notice = new HubLicenseNoticePage(this);
+                        _notice ??= new HubLicenseNoticePage(this);
                         shell.Navigation.PushModalAsync(_notice, animated: true);
                     }
                     else
