@@ -133,7 +133,7 @@ sealed partial class State
 		var (eq, m) = Metrics(a);
 		return new { login = a.Login, name = a.Name, group = a.Group, server = a.Server, leverage = a.Leverage, balance = R2(a.Balance), credit = a.Credit, equity = eq, margin = m, freeMargin = R2(eq - m), marginLevel = m > 0 ? R2(eq / m * 100) : 0, currency = a.Currency, email = a.Email, twoFactorEnabled = a.TwoFa };
 	}
-	public object QuoteDto(Sym s) => new { symbol = s.Name, bid = s.Bid, ask = s.Ask, digits = s.Digits, spread = (int)Math.Round((s.Ask - s.Bid) / s.Point), time = s.Time, timeMs = Ms(s.Time), high = s.High, low = s.Low, open = s.Open, change = Math.Round(s.Bid - s.Open, s.Digits), changePct = Math.Round((s.Bid - s.Open) / s.Open * 100, 3) };
+	public object QuoteDto(Sym s) => new { symbol = s.Name, description = s.Description, category = s.Category, swapLong = s.SwapLong, swapShort = s.SwapShort, bid = s.Bid, ask = s.Ask, digits = s.Digits, spread = (int)Math.Round((s.Ask - s.Bid) / s.Point), time = s.Time, timeMs = Ms(s.Time), high = s.High, low = s.Low, open = s.Open, change = Math.Round(s.Bid - s.Open, s.Digits), changePct = Math.Round((s.Bid - s.Open) / s.Open * 100, 3) };
 	public List<Ord> OpenOf(long login) => Open.Where(o => o.Login == login).OrderBy(o => o.Ticket).ToList();
 
 	// ---------- pushes to the hubs ----------
@@ -313,6 +313,7 @@ sealed partial class State
 			double px = o.IsBuy ? s.Bid : s.Ask;
 			if (o.StopLoss > 0 && (o.IsBuy ? px <= o.StopLoss : px >= o.StopLoss)) Close(a, o, null, "[sl]");
 			else if (o.TakeProfit > 0 && (o.IsBuy ? px >= o.TakeProfit : px <= o.TakeProfit)) Close(a, o, null, "[tp]");
+			else PushOrder(o, "updated"); // the position's live P/L
 		}
 		foreach (var al in Alerts.Where(x => !x.Triggered && names.Contains(x.Symbol)).ToList())
 		{
