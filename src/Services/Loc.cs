@@ -10,11 +10,17 @@ namespace DorlaZo.Mobile.Services
         public static readonly (string Code, string Name)[] Languages =
         {
             ("en", "English"),
-            ("zh-Hans", "简体中文"),
-            ("zh-Hant", "繁體中文"),
-            ("ja",  "日本語"),
-            ("ko",  "한국어"),
+            ("zh",  "中文"),
+            ("de",  "Deutsch"),
+            ("pt",  "Português"),
+            ("ru",  "Русский"),
             ("es",  "Español"),
+            ("hi",  "हिन्दी"),
+            ("ar",  "العربية"),
+            ("fa",  "فارسی"),
+            ("ur",  "اردو"),
+            ("vi",  "Tiếng Việt"),
+            ("ka",  "ქართული"),
         };
 
         private const string StorageKey = "mt4_locale";
