@@ -142,6 +142,7 @@ public class FundsSummaryDto
     public double Balance { get; set; }
     public double FreeMargin { get; set; }
     public double Available { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("pendingWithdrawals")]
     public double Pending { get; set; }
     public string Currency { get; set; } = "USD";
     public double DepositCap { get; set; }
@@ -150,7 +151,8 @@ public class FundsSummaryDto
 
 public class FundsTransactionDto
 {
-    public string Id { get; set; } = "";
+    public long Id { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("type")]
     public string Kind { get; set; } = "";
     public string Method { get; set; } = "";
     public double Amount { get; set; }
@@ -182,6 +184,8 @@ public class FundsPrefillDto
     public string? Beneficiary { get; set; }
     public string? Swift { get; set; }
     public string? Iban { get; set; }
+    /// <summary>The broker's account that deposits go to (the fields above are the client's own saved details).</summary>
+    public FundsPrefillDto? DepositBank { get; set; }
 }
 
 public class NewsItem

@@ -184,7 +184,7 @@ public partial class FundsViewModel : ObservableObject
         if (_prefill == null) return;
         if (_prefill.Method is "bank" or "crypto") WdMethod = _prefill.Method;
         if (!string.IsNullOrEmpty(_prefill.Network)) WdNetwork = _prefill.Network;
-        WdDest = _prefill.Destination ?? WdDest;
+        WdDest = _prefill.Destination ?? _prefill.Iban ?? WdDest;
         WdBankName = _prefill.BankName ?? WdBankName;
         WdBeneficiary = _prefill.Beneficiary ?? WdBeneficiary;
         WdSwift = _prefill.Swift ?? WdSwift;
@@ -269,7 +269,7 @@ public partial class FundsViewModel : ObservableObject
         DepPaymentReference = FundsMath.NewDepositRef();
         Section = "deposit";
         _prefill ??= await _api.GetFundsPrefillAsync();
-        Iban = _prefill?.Iban ?? "";
+        Iban = _prefill?.DepositBank?.Iban ?? "";
     }
 
     [RelayCommand] private void SelectDepCard() => DepMethod = "card";
