@@ -189,7 +189,6 @@ public class AccountTests(TheApp app)
         Assert.True(vm.IsWdConfirm, vm.WdErrorText);
         Assert.StartsWith("WD-", vm.WdReference);
         Assert.Equal("FR76 3000 6000 0112 3456 7890 189", vm.WdDestText);
-        var amount = vm.WdAmount;
         await TheApp.Ui(() => vm.WdConfirmSendCommand.ExecuteAsync(null));
         Assert.True(vm.IsWdDone, vm.WdErrorText);
         await TheApp.Until(() => vm.Items.Count == before + 1);
@@ -203,7 +202,6 @@ public class AccountTests(TheApp app)
         Assert.Equal("GB00EXMP00000000000000", vm.Iban);
         Assert.StartsWith("DP-", vm.DepPaymentReference);
         var labels = Tree(page).OfType<View>().Where(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()).ToList();
-        // ... copy IBAN, then reference
         await TheApp.Ui(() => Tap(labels.First(l => l is Label { Text: var t } && t == vm.Iban)));
         Assert.Equal(vm.Iban, PhonePlatform.ClipboardText);
         await TheApp.Ui(() => Tap(labels.First(l => l is Label { Text: var t } && t == vm.DepPaymentReference)));
@@ -283,7 +281,7 @@ public class AccountTests(TheApp app)
         await TheApp.Ui(() => vm.SelectCategoryCommand.Execute("Commodities"));
         var row = Assert.Single(vm.Items);
         Assert.Equal("Gold holds near record", row.Title);
-        Assert.True(vm.Categories.Single(c => c.IsActive).Key == "Commodities");
+        Assert.Equal("Commodities", vm.Categories.Single(c => c.IsActive).Key);
         await TheApp.Ui(() => vm.OpenCommand.ExecuteAsync(row));
         Assert.Equal("https://example.com/news/2", PhonePlatform.LastOpenedUri?.ToString());
         await TheApp.Ui(() => vm.SelectCategoryCommand.Execute(""));
@@ -311,5 +309,75 @@ public class AccountTests(TheApp app)
         DialogRecord[] shown;
         lock (PhonePlatform.Dialogs) shown = PhonePlatform.Dialogs.Skip(n).ToArray();
         Assert.Equal([(Loc.T("nav.copy"), Loc.T("hubLic.featureOff")), (Loc.T("nav.social"), Loc.T("hubLic.featureOff"))], shown.Select(d => (d.Title, d.Message)));
+    }
+
+    // ---------------------------------------------------------------- rules
+
+    [Fact]
+    public async Task Withdraw_limit_takes_off_pending_withdrawals_and_the_review_refuses_bad_amounts_and_details()
+    {
+        await app.SignedIn();
+        var api = app.Get<ApiService>();
+        await api.RequestFundsAsync(new FundsRequestDto { Kind = "withdraw", Method = "bank", Amount = 100, Destination = "GB00EXMP00000000000000", Login = TheApp.Login });
+        var vm = Vm<FundsViewModel>(await Open<FundsTab>("funds"));
+        await TheApp.Ui(() => vm.RefreshAsync());
+        await TheApp.Ui(() => vm.ShowWithdrawSectionCommand.ExecuteAsync(null));
+        await TheApp.Ui(() => vm.SetWdPctMaxCommand.Execute(null));
+        var max = double.Parse(vm.WdAmount, System.Globalization.CultureInfo.InvariantCulture);
+        var server = await api.GetFundsAsync();
+        Assert.InRange(max, server.Available - 1, server.Available + 1); // quotes move a little between the two reads
+        Assert.True(server.Pending >= 100);
+
+        string Review(string amount, string method, string bank, string dest)
+        {
+            vm.WdAmount = amount; vm.WdMethod = method; vm.WdBankName = bank; vm.WdBeneficiary = "Alice Moreau"; vm.WdDest = dest;
+            vm.WdReviewCommand.Execute(null);
+            var err = vm.WdErrorText;
+            vm.WdBackToFormCommand.Execute(null);
+            return err;
+        }
+        var over = (max + 0.01).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+        var r = await TheApp.Ui(() => new[]
+        {
+            Review("0", "bank", "Bank", "GB00EXMP00000000000000"), Review(over, "bank", "Bank", "GB00EXMP00000000000000"),
+            Review("10", "bank", " ", "GB00EXMP00000000000000"), Review("10", "bank", "Bank", "GB00 12"),
+            Review("10", "crypto", "", "0xabc"), Review("10", "crypto", "", "TXyz1234567890abcdefghijK"),
+        });
+        Assert.Equal(new[] { Loc.T("funds.needAmount"), Loc.T("funds.overLimit", ("max", vm.AvailableStr)), Loc.T("funds.needBank"), Loc.T("funds.badDest"), Loc.T("funds.badDest"), "" }, r);
+        await TheApp.Ui(() => vm.WdCloseCommand.Execute(null));
+    }
+
+    [Fact]
+    public async Task Alert_form_needs_a_symbol_and_a_positive_price_and_an_unknown_symbol_adds_nothing()
+    {
+        await app.SignedIn();
+        var vm = Vm<AlertsViewModel>(await Open<AlertsTab>("alerts"));
+        async Task<string> Add(string symbol, string price)
+        {
+            await TheApp.Ui(() => { vm.NewSymbol = symbol; vm.NewPrice = price; return vm.AddCommand.ExecuteAsync(null); });
+            return vm.ErrorMessage;
+        }
+        var count = vm.Items.Count;
+        Assert.Equal(Loc.T("alerts.needSymbol"), await Add("  ", "1.1"));
+        foreach (var bad in new[] { "abc", "-1", "0" }) Assert.Equal(Loc.T("alerts.needPrice"), await Add("EURUSD", bad));
+        Assert.NotEqual("", await Add("NOSUCH", "1.1"));
+        await TheApp.Ui(() => vm.LoadCommand.ExecuteAsync(null));
+        Assert.Equal(count, vm.Items.Count);
+    }
+
+    [Fact]
+    public async Task Ticket_form_needs_category_subject_and_body_and_shows_the_servers_refusal_keeping_the_form()
+    {
+        await app.SignedIn();
+        var vm = Vm<TicketsViewModel>(await Open<TicketsTab>("tickets"));
+        var required = $"{Loc.T("tickets.category")} / {Loc.T("tickets.subject")} / {Loc.T("tickets.description")}";
+        await TheApp.Ui(() => { vm.NewCategory = ""; vm.NewSubject = "Login issue"; vm.NewBody = "I cannot sign in."; return vm.SubmitCommand.ExecuteAsync(null); });
+        Assert.Equal(required, vm.ErrorMessage);
+        await TheApp.Ui(() => { vm.SelectCategoryCommand.Execute("Technical"); vm.NewBody = " "; return vm.SubmitCommand.ExecuteAsync(null); });
+        Assert.Equal(required, vm.ErrorMessage);
+        await TheApp.Ui(() => { vm.NewSubject = "Hi"; vm.NewBody = "I cannot sign in."; return vm.SubmitCommand.ExecuteAsync(null); });
+        Assert.Equal("Enter a subject", vm.ErrorMessage);
+        Assert.Equal(("Hi", "technical", true), (vm.NewSubject, vm.NewCategory, vm.IsCatTechnical));
+        await TheApp.Ui(() => { vm.NewSubject = ""; vm.NewCategory = ""; vm.NewBody = ""; vm.ErrorMessage = ""; });
     }
 }
