@@ -148,6 +148,8 @@ public class SignalRService
         // Messages over 16 KB arrive in several chunks and are joined in sb until EndOfMessage.
         var buffer = new byte[16 * 1024];
         var sb = new StringBuilder();
+        // The source of this connection: cancelled when a new connect replaces these sockets or on DisconnectAsync.
+        var cts = _cts;
         try
         {
             // A null _cts counts as cancelled, so the loop stops.
@@ -173,8 +175,8 @@ public class SignalRService
         {
             // Only the trade hub drives reconnection: it is the one whose
             // silence means orders cannot be sent. Reconnecting restores
-            // both sockets.
-            if (!isQuote && !_intentionalStop)
+            // both sockets. A loop ended by its own cancellation was replaced, not dropped.
+            if (!isQuote && !_intentionalStop && cts?.IsCancellationRequested != true)
             {
                 ConnectionChanged?.Invoke(false);
                 _ = ReconnectAsync();

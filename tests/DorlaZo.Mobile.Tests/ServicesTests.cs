@@ -1,0 +1,232 @@
+using System.Collections.Concurrent;
+using DorlaZo.Mobile.Models;
+using DorlaZo.Mobile.Services;
+using DorlaZo.Mobile.ViewModels;
+using DorlaZo.Mobile.Views;
+using DorlaZo.StandIn.Platform;
+
+namespace DorlaZo.Mobile.Tests;
+
+/// <summary>The app's services as the program joins them (from its DI), against the backend stand-in.</summary>
+[Collection("app")]
+public class ServicesTests(TheApp app)
+{
+    private static string Tag() => "svc-" + Guid.NewGuid().ToString("N")[..8];
+
+    private static TaskCompletionSource<T> Waiter<T>() => new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    private static Task<T> Within<T>(TaskCompletionSource<T> w) => w.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+    [Fact]
+    public async Task Sign_in_refuses_a_wrong_password_with_the_servers_reason_and_the_right_one_opens_a_session_for_its_login()
+    {
+        await app.SignedIn();
+        var api = app.Get<ApiService>();
+        var held = api.AccessToken;
+
+        var wrong = await Assert.ThrowsAnyAsync<Exception>(() => api.LoginAsync(TheApp.Login, "Wrong#0000", ""));
+        Assert.Equal("Invalid account number or password", wrong.Message);
+        var wrongMail = await Assert.ThrowsAnyAsync<Exception>(() => api.LoginWithEmailAsync("alice@example.com", "Wrong#0000"));
+        Assert.Equal("Wrong email or password", wrongMail.Message);
+        Assert.Equal(held, api.AccessToken);
+
+        var session = await api.LoginAsync(TheApp.Login, TheApp.Password, "");
+        Assert.Equal(TheApp.Login, session.Account?.Login);
+        Assert.NotEqual(held, api.AccessToken);
+        Assert.Equal(TheApp.Login, api.CurrentLogin);
+        Assert.Equal(TheApp.Login, (await api.GetAccountsAsync())?.Current);
+    }
+
+    [Fact]
+    public async Task A_call_made_after_the_access_token_expired_succeeds_through_the_refresh()
+    {
+        await app.SignedIn();
+        var api = app.Get<ApiService>();
+        var life = app.Backend.AccessTokenLifetime;
+        string? stale;
+        try
+        {
+            app.Backend.AccessTokenLifetime = TimeSpan.FromSeconds(1);
+            await api.LoginAsync(TheApp.Login, TheApp.Password, "");
+            stale = api.AccessToken;
+            await Task.Delay(2100); // the token's exp (whole seconds) has passed
+        }
+        finally { app.Backend.AccessTokenLifetime = life; }
+
+        var accounts = await api.GetAccountsAsync();
+
+        Assert.Equal(TheApp.Login, accounts?.Current);
+        Assert.NotEqual(stale, api.AccessToken);
+        Assert.Equal(TheApp.Login, api.CurrentLogin);
+    }
+
+    [Fact]
+    public async Task Quotes_arrive_over_the_hub_after_subscribing_and_again_after_the_hubs_reconnect()
+    {
+        await app.SignedIn();
+        var hub = app.Get<SignalRService>();
+        var start = (await app.Get<ApiService>().GetQuoteAsync("USDJPY"))!.Bid;
+        var seen = new ConcurrentQueue<Quote>();
+        Action<Quote> on = seen.Enqueue;
+        hub.QuoteReceived += on;
+        try
+        {
+            await hub.SubscribeAsync("USDJPY");
+            var bid = Math.Round(start + 0.5, 3);
+            app.Backend.SetPrice("USDJPY", bid);
+            await TheApp.Until(() => seen.Any(q => q.Symbol == "USDJPY" && Math.Abs(q.Bid - bid) < 0.0005));
+
+            // Reconnecting opens new sockets; the server forgets subscriptions per socket.
+            await hub.DisconnectAsync();
+            seen.Clear();
+            await hub.ConnectAsync();
+            Assert.True(hub.IsConnected);
+            await TheApp.Until(() => seen.Any(q => q.Symbol == "USDJPY"));
+        }
+        finally
+        {
+            hub.QuoteReceived -= on;
+            app.Backend.SetPrice("USDJPY", start);
+        }
+    }
+
+    [Fact]
+    public async Task Coming_back_to_the_app_reconnects_the_hubs_once_without_reporting_a_drop()
+    {
+        await app.SignedIn();
+        var hub = app.Get<SignalRService>();
+        var events = new ConcurrentQueue<string>();
+        Action<bool> onLink = up => events.Enqueue(up ? "up" : "down");
+        Action<Account> onSnapshot = _ => events.Enqueue("snapshot");
+        hub.ConnectionChanged += onLink;
+        hub.AccountSnapshot += onSnapshot;
+        try
+        {
+            await PhonePlatform.Sleep();
+            await PhonePlatform.Resume();
+            await TheApp.Until(() => events.Contains("up"));
+            await Task.Delay(1500); // a needless reconnect would follow after its 1 s back-off
+
+            Assert.DoesNotContain("down", events);
+            Assert.Single(events, "snapshot");
+            Assert.True(hub.IsConnected);
+        }
+        finally
+        {
+            hub.ConnectionChanged -= onLink;
+            hub.AccountSnapshot -= onSnapshot;
+        }
+    }
+
+    [Fact]
+    public async Task An_order_placed_and_closed_over_the_trading_hub_books_its_result_into_the_account_and_history()
+    {
+        await app.SignedIn();
+        var hub = app.Get<SignalRService>();
+        var dash = app.Get<DashboardViewModel>();
+        var tag = Tag();
+        var opened = Waiter<Order>();
+        var closed = Waiter<Order>();
+        Action<Order> onOpen = o => { if (o.Comment == tag) opened.TrySetResult(o); };
+        Action<Order> onClose = o => { if (o.Comment == tag) closed.TrySetResult(o); };
+        hub.OrderOpened += onOpen;
+        hub.OrderClosed += onClose;
+        try
+        {
+            await hub.PlaceOrderAsync(new { symbol = "EURUSD", type = "Buy", lots = 0.01, price = 0.0, stopLoss = 0.0, takeProfit = 0.0, comment = tag });
+            var order = await Within(opened);
+            await TheApp.Until(() => dash.OpenOrders.Any(o => o.Ticket == order.Ticket));
+            var balance = await PhonePlatform.OnUi(() => dash.Account!.Balance);
+
+            await hub.CloseOrderAsync(order.Ticket, 0);
+            var done = await Within(closed);
+
+            var expected = Math.Round(balance + done.Profit + done.Commission + done.Swap, 2);
+            await TheApp.Until(() => Math.Abs(dash.Account!.Balance - expected) < 0.005 && dash.OpenOrders.All(o => o.Ticket != order.Ticket));
+            var history = await app.Get<ApiService>().GetHistoryAsync(DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddMinutes(1));
+            Assert.Contains(history, h => h.Ticket == order.Ticket && h.Profit == done.Profit);
+        }
+        finally
+        {
+            hub.OrderOpened -= onOpen;
+            hub.OrderClosed -= onClose;
+        }
+    }
+
+    [Fact]
+    public async Task A_trade_the_server_refuses_reaches_the_trade_alerts_and_the_inbox_with_its_reason()
+    {
+        await app.SignedIn();
+        var alerts = app.Get<TradeAlerts>();
+        var inbox = app.Get<NotificationInbox>();
+        var raised = Waiter<string>();
+        Action<string> on = m => raised.TrySetResult(m);
+        alerts.Raised += on;
+        try
+        {
+            await app.Get<SignalRService>().PlaceOrderAsync(new { symbol = "EURUSD", type = "Buy", lots = 0.0, comment = Tag() });
+
+            Assert.Equal("Volume is missing", await Within(raised));
+            Assert.Equal("Volume is missing", alerts.LastError);
+            await TheApp.Until(() => inbox.Items.Any(i => i.Kind == "trade_error" && i.Message == "Volume is missing"));
+            await TheApp.Until(() => { lock (PhonePlatform.Dialogs) return PhonePlatform.Dialogs.Any(d => d.Title == "Trade rejected" && d.Message == "Volume is missing"); });
+        }
+        finally { alerts.Raised -= on; }
+    }
+
+    [Fact]
+    public async Task A_price_alert_is_created_and_listed_and_its_push_lands_in_the_inbox_when_the_price_crosses_it()
+    {
+        await app.SignedIn();
+        var api = app.Get<ApiService>();
+        var inbox = app.Get<NotificationInbox>();
+        var note = Tag();
+        var start = (await api.GetQuoteAsync("GBPUSD"))!.Bid;
+        var level = Math.Round(start * 1.01, 5);
+
+        await api.CreateAlertAsync(new PriceAlertCreate { Symbol = "GBPUSD", Direction = "Above", Price = level, Note = note });
+        var mine = Assert.Single(await api.GetAlertsAsync(), a => a.Note == note);
+        try
+        {
+            Assert.Equal(("GBPUSD", "Above", level, false), (mine.Symbol, mine.Direction, mine.Price, mine.Triggered));
+
+            app.Backend.SetPrice("GBPUSD", level + 0.001);
+
+            await TheApp.Until(() => inbox.Items.Any(i => i.Kind == "price_alert" && i.Message.StartsWith("⬆") && i.Message.EndsWith(note)));
+            Assert.True(Assert.Single(await api.GetAlertsAsync(), a => a.Id == mine.Id).Triggered);
+        }
+        finally
+        {
+            app.Backend.SetPrice("GBPUSD", start);
+            await api.DeleteAlertAsync(mine.Id);
+        }
+    }
+
+    [Fact]
+    public async Task The_refused_licence_denies_features_and_its_notice_stays_on_top_once_over_navigation_and_leaves_the_login_uncovered()
+    {
+        await app.SignedIn();
+        var lic = app.Get<HubLicenseService>();
+        static int Notices() => Shell.Current.Navigation.ModalStack.Count(p => p is HubLicenseNoticePage);
+
+        await TheApp.Until(() => lic.Loaded && PhonePlatform.CurrentPage is HubLicenseNoticePage);
+        Assert.Equal(("licensed", "expired", false), (lic.Mode, lic.State, lic.Serving));
+        Assert.False(lic.Has("copy-trading"));
+
+        await TheApp.Go("//dashboard/orders");
+        await TheApp.Until(() => PhonePlatform.CurrentPage is HubLicenseNoticePage);
+        TheApp.Page<OrdersTab>();
+        await TheApp.Go("//dashboard/markets");
+        await TheApp.Until(() => PhonePlatform.CurrentPage is HubLicenseNoticePage);
+        Assert.Equal(1, await PhonePlatform.OnUi(Notices));
+
+        var dash = app.Get<DashboardViewModel>();
+        await TheApp.Ui(() => dash.LogoutCommand.ExecuteAsync(null));
+        await TheApp.Until(() => PhonePlatform.CurrentPage is LoginPage);
+        Assert.Equal(0, await PhonePlatform.OnUi(Notices));
+
+        await app.SignedIn();
+        await TheApp.Until(() => PhonePlatform.CurrentPage is HubLicenseNoticePage);
+        Assert.Equal(1, await PhonePlatform.OnUi(Notices));
+    }
+}
