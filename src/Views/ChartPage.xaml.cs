@@ -166,11 +166,12 @@ public partial class ChartPage : ContentPage
 
     // WebView.EvaluateJavaScriptAsync returns the JS result JSON-encoded; strings
     // come back wrapped in quotes (and maybe escaped). This unwraps exactly that.
+    // MAUI trims the wrapping quotes but leaves the escapes, so they are put back first.
     private static string? UnwrapJsString(string? raw)
     {
         if (string.IsNullOrEmpty(raw)) return raw;
         // A result that is not a JSON string, or fails to parse, is returned as it was.
-        try { return System.Text.Json.JsonSerializer.Deserialize<string>(raw); }
+        try { return System.Text.Json.JsonSerializer.Deserialize<string>(raw.StartsWith('"') ? raw : "\"" + raw + "\""); }
         catch { return raw; }
     }
 
