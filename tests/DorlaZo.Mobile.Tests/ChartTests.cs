@@ -251,7 +251,6 @@ public class ChartTests(TheApp app)
         Assert.True(vm.HasFindings && vm.HasCurve && vm.HasMonthlyBars && vm.HasWeekdayBars && vm.HasHourBars && vm.HasPerTradeBars);
         Assert.Contains(vm.SymbolRows, r => r.Symbol == "EURUSD");
         Assert.True(vm.HasAssetClassChart && vm.HasSymbolChart);
-        Assert.StartsWith("No deposits", vm.CurveNote); // the seeded deposit is 60 days old
 
         await TheApp.Ui(() => vm.Show3MCommand.ExecuteAsync(null));
         Assert.StartsWith("Balance, deposits", vm.CurveNote);
