@@ -376,7 +376,7 @@ public static class CopyAvatar
         if (string.IsNullOrEmpty(logoUrl)) return null;
         // Any value starting with "http", https included, is treated as already absolute.
         if (logoUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return logoUrl;
-        const string Base = "https://trading-server.example";
+        var Base = ApiService.FixedBaseUrl.TrimEnd('/');
         // A missing leading slash is added, so "img/a.png" and "/img/a.png" produce the same URL.
         return Base + (logoUrl.StartsWith('/') ? logoUrl : "/" + logoUrl);
     }

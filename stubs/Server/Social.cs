@@ -365,7 +365,7 @@ static class Social
 		{
 			var me = L(c); if (!S.Accts.ContainsKey(login)) return Err(404, "No such trader");
 			return Ok(S.Dms.Where(d => (d.From == me && d.To == login || d.From == login && d.To == me) && d.Id < (beforeId ?? long.MaxValue))
-				.OrderByDescending(d => d.Id).Take(Lim(limit, 30, 200)).Reverse().Select(d => State.DmDto(d, me)));
+				.OrderByDescending(d => d.Id).Take(Lim(limit, 30, 200)).Select(d => State.DmDto(d, me)));
 		});
 		api.MapPost("/social/dm/with/{login:long}", async (HttpContext c, long login) =>
 		{
