@@ -208,6 +208,7 @@ public class ServicesTests(TheApp app)
         await app.SignedIn();
         var lic = app.Get<HubLicenseService>();
         static int Notices() => Shell.Current.Navigation.ModalStack.Count(p => p is HubLicenseNoticePage);
+        await TheApp.Go("//dashboard/markets"); // pages other tests pushed by route lie above the notice
 
         await TheApp.Until(() => lic.Loaded && PhonePlatform.CurrentPage is HubLicenseNoticePage);
         Assert.Equal(("licensed", "expired", false), (lic.Mode, lic.State, lic.Serving));
