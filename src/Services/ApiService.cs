@@ -157,8 +157,13 @@ public class ApiService
     private async Task<bool> RefreshNowAsync()
     {
         if (string.IsNullOrEmpty(RefreshToken)) return false;
+        // One refresh at a time: the server spends a refresh token on use, so a second caller
+        // holding the same one would be refused. A caller that waited takes the new pair.
+        var used = RefreshToken;
+        await _refreshGate.WaitAsync();
         try
         {
+            if (RefreshToken != used) return !string.IsNullOrEmpty(AccessToken);
             using var http = new HttpClient { BaseAddress = new Uri(_baseUrl) };
             var resp = await http.PostAsJsonAsync("/api/auth/refresh", new { refreshToken = RefreshToken });
             if (!resp.IsSuccessStatusCode) return false;
@@ -174,7 +179,10 @@ public class ApiService
             return true;
         }
         catch { return false; }
+        finally { _refreshGate.Release(); }
     }
+
+    private readonly SemaphoreSlim _refreshGate = new(1, 1);
 
     /// <summary>Send the (built) request; on 401, refresh once and retry with the new token.</summary>
     private async Task<HttpResponseMessage> SendWithRefreshAsync(Func<HttpClient, Task<HttpResponseMessage>> send)
@@ -188,20 +196,9 @@ public class ApiService
         // The first response is disposed before the retry, so callers only ever see the second
         // response.
         resp.Dispose();
-        using (var refreshHttp = new HttpClient { BaseAddress = new Uri(_baseUrl) })
-        {
-            var r = await refreshHttp.PostAsJsonAsync("/api/auth/refresh", new { refreshToken = RefreshToken });
-            // When the refresh fails, the request is still sent once more with the old token. The
-            // caller then gets that second response, usually another 401, rather than an
-            // exception.
-            if (!r.IsSuccessStatusCode) return await SendNoRefresh(send);
-            var body = await r.Content.ReadFromJsonAsync<TokenResponse>();
-            if (body == null || string.IsNullOrEmpty(body.AccessToken)) return await SendNoRefresh(send);
-            AccessToken = body.AccessToken;
-            if (!string.IsNullOrEmpty(body.RefreshToken)) RefreshToken = body.RefreshToken;
-            await StoreAsync("access_token", AccessToken);
-            await StoreAsync("refresh_token", RefreshToken ?? "");
-        }
+        // When the refresh fails, the request is still sent once more with the old token. The
+        // caller then gets that second response, usually another 401, rather than an exception.
+        await RefreshNowAsync();
         // The retry goes through SendNoRefresh, so a second 401 does not start another refresh.
         // This caps the loop at one refresh per call.
         return await SendNoRefresh(send);

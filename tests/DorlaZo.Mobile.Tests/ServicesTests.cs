@@ -49,9 +49,9 @@ public class ServicesTests(TheApp app)
             app.Backend.AccessTokenLifetime = TimeSpan.FromSeconds(1);
             await api.LoginAsync(TheApp.Login, TheApp.Password, "");
             stale = api.AccessToken;
-            await Task.Delay(2100); // the token's exp (whole seconds) has passed
         }
-        finally { app.Backend.AccessTokenLifetime = life; }
+        finally { app.Backend.AccessTokenLifetime = life; } // tokens issued from now on (refreshes) last as usual
+        await Task.Delay(2100); // the token's exp (whole seconds) has passed
 
         var accounts = await api.GetAccountsAsync();
 
