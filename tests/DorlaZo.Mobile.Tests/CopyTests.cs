@@ -55,12 +55,11 @@ public class CopyTests(TheApp app)
     }
 
     /// <summary>A pushed route's page (pushed above the licence notice while it shows).</summary>
-    static T Top<T>() where T : Page => Assert.IsType<T>(Shell.Current.CurrentPage);
 
     static async Task<CopyViewModel> OpenCopy()
     {
         await TheApp.Go("copy");
-        var vm = (CopyViewModel)Top<CopyTab>().BindingContext;
+        var vm = (CopyViewModel)TheApp.Top<CopyTab>().BindingContext;
         await TheApp.Until(() => !vm.IsLoading && vm.Masters.Count >= 2);
         return vm;
     }
@@ -130,7 +129,7 @@ public class CopyTests(TheApp app)
         var board = await OpenCopy();
         var row = await TheApp.Ui(() => board.Masters.Single(m => m.Login == Nguyen));
         await TheApp.Ui(() => board.OpenMasterCommand.ExecuteAsync(row));
-        var page = Top<CopyMasterPage>();
+        var page = TheApp.Top<CopyMasterPage>();
         var vm = (CopyMasterViewModel)page.BindingContext;
         await TheApp.Until(() => vm.Loaded);
 
@@ -161,7 +160,7 @@ public class CopyTests(TheApp app)
         await app.SignedIn();
         await Follow(Nguyen, new { sizing = "fixed", value = 0.05, maxLotPerTrade = 1, copySlTp = false, equityFloor = 1000 });
         await TheApp.Go($"copymaster?login={Nguyen}");
-        var vm = (CopyMasterViewModel)Top<CopyMasterPage>().BindingContext;
+        var vm = (CopyMasterViewModel)TheApp.Top<CopyMasterPage>().BindingContext;
         await TheApp.Until(() => vm.Loaded);
         Assert.Equal((true, 1, "0.05", "1", false, "1000"), (vm.Following, vm.SizingIndex, vm.ValueText, vm.MaxLotText, vm.CopySlTp, vm.EquityFloorText));
 
@@ -285,7 +284,7 @@ public class CopyTests(TheApp app)
         {
             var leg = (int)(await OpenOrders(me)).Single(o => (int?)o!["copyOf"] == mt)!["ticket"]!;
             await TheApp.Go($"copyorigin?ticket={leg}");
-            var vm = (CopyOriginViewModel)Top<CopyOriginPage>().BindingContext;
+            var vm = (CopyOriginViewModel)TheApp.Top<CopyOriginPage>().BindingContext;
             await TheApp.Until(() => vm.Loaded);
             Assert.Equal((true, "Keller Macro", $"#{Keller}", $"#{mt}", $"#{leg}", "0.02", "0.10", true),
                 (vm.HasOrigin, vm.MasterName, vm.MasterLoginStr, vm.OrderTicketStr, vm.CopyTicketStr, vm.CopyLotsStr, vm.OrderLotsStr, vm.IsOpen));
@@ -356,7 +355,7 @@ public class CopyTests(TheApp app)
             await Close(me, t); // Dave's copy closes in profit: 10 % accrues to me
 
             await TheApp.Go($"copymaster?login={TheApp.Login}");
-            var vm = (CopyMasterViewModel)Top<CopyMasterPage>().BindingContext;
+            var vm = (CopyMasterViewModel)TheApp.Top<CopyMasterPage>().BindingContext;
             await TheApp.Until(() => vm.Loaded && vm.MyFollowers.Count > 0);
             Assert.True(vm.IsSelf && vm.ShowMyFollowers && !vm.MyFollowersEmpty);
             var f = Assert.Single(vm.MyFollowers);

@@ -27,9 +27,6 @@ public class MarketsTests(TheApp app)
 
     private static T Vm<T>(Page page) => Assert.IsType<T>(page.BindingContext);
 
-    /// <summary>A pushed page: Shell pushes it over the licence notice, so it is the current page.</summary>
-    private static T Top<T>() where T : Page => Assert.IsType<T>(Shell.Current.CurrentPage);
-
     private static double Num(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
     private static string[] Shown(DashboardViewModel vm) => vm.VisibleQuotes.OfType<QuoteItem>().Select(q => q.Symbol).ToArray();
@@ -98,7 +95,7 @@ public class MarketsTests(TheApp app)
     {
         await app.SignedIn();
         await TheApp.Go("profile");
-        var vm = Vm<DashboardViewModel>(Top<AccountTab>());
+        var vm = Vm<DashboardViewModel>(TheApp.Top<AccountTab>());
         await TheApp.Until(() => vm.IsConnected && vm.LinkedAccounts.Count == 2);
         var (a, pnl) = await TheApp.Ui(() => (vm.Account!, vm.TotalPnlStr));
         Assert.Equal(("Alice Moreau", TheApp.Login), (a.Name, a.Login));
@@ -152,7 +149,7 @@ public class MarketsTests(TheApp app)
             await TheApp.Ui(() => vm.SetTabCommand.Execute("positions"));
             PhonePlatform.Answers.Enqueue(Loc.T("common.close"));
             await TheApp.Ui(() => vm.OpenOrderSheetCommand.ExecuteAsync(vm.Orders.First(o => o.Ticket == pos.Ticket)));
-            var close = Vm<ClosePositionViewModel>(Top<ClosePositionPage>());
+            var close = Vm<ClosePositionViewModel>(TheApp.Top<ClosePositionPage>());
             Assert.Equal(("EURUSD", "0.10"), (close.Symbol, close.Volume));
             Assert.Contains($"#{pos.Ticket}", close.Title);
             await TheApp.Ui(() => close.CancelCommand.ExecuteAsync(null));
@@ -173,7 +170,7 @@ public class MarketsTests(TheApp app)
         var balance = Dash.Account!.Balance;
 
         await TheApp.Go($"closeposition?ticket={pos.Ticket}");
-        var vm = Vm<ClosePositionViewModel>(Top<ClosePositionPage>());
+        var vm = Vm<ClosePositionViewModel>(TheApp.Top<ClosePositionPage>());
         await TheApp.Ui(() => vm.SetPercentCommand.Execute("50"));
         Assert.Equal("0.15 / 0.30", vm.ClosingVolumeStr);
         await TheApp.Ui(() => vm.SubmitCommand.ExecuteAsync(null));
@@ -182,7 +179,7 @@ public class MarketsTests(TheApp app)
 
         balance = Dash.Account!.Balance;
         await TheApp.Go($"closeposition?ticket={pos.Ticket}");
-        vm = Vm<ClosePositionViewModel>(Top<ClosePositionPage>());
+        vm = Vm<ClosePositionViewModel>(TheApp.Top<ClosePositionPage>());
         Assert.Equal("0.15", vm.Volume);
         await TheApp.Ui(() => vm.SubmitCommand.ExecuteAsync(null));
         await TheApp.Until(() => Dash.OpenOrders.All(o => o.Ticket != pos.Ticket) && Dash.Account!.Balance != balance);
@@ -194,7 +191,7 @@ public class MarketsTests(TheApp app)
         await app.SignedIn();
         var buy = await Place("EURUSD", "Buy", 0.1);
         await TheApp.Go($"modifyorder?ticket={buy.Ticket}");
-        var vm = Vm<ModifyOrderViewModel>(Top<ModifyOrderPage>());
+        var vm = Vm<ModifyOrderViewModel>(TheApp.Top<ModifyOrderPage>());
         Assert.Equal("1 : 1.5", vm.RiskRewardStr);
         var (sl, tp) = (Num(vm.StopLoss), Num(vm.TakeProfit));
         await TheApp.Ui(() => vm.SaveCommand.ExecuteAsync(null));
@@ -204,7 +201,7 @@ public class MarketsTests(TheApp app)
         var ask = await TheApp.Ui(() => Dash.AllQuotes.First(q => q.Symbol == "GBPUSD").AskRaw);
         var pending = await Place("GBPUSD", "Buy Limit", 0.1, Math.Round(ask - 0.02, 5));
         await TheApp.Go($"modifyorder?ticket={pending.Ticket}");
-        vm = Vm<ModifyOrderViewModel>(Top<ModifyOrderPage>());
+        vm = Vm<ModifyOrderViewModel>(TheApp.Top<ModifyOrderPage>());
         Assert.True(vm.IsPending);
         var price = Math.Round(ask - 0.03, 5);
         await TheApp.Ui(() => { vm.TriggerPrice = price.ToString(CultureInfo.InvariantCulture); vm.StopLoss = vm.TakeProfit = "0"; });
@@ -377,7 +374,7 @@ public class MarketsTests(TheApp app)
         try
         {
             await TheApp.Go($"modifyorder?ticket={sell.Ticket}");
-            var vm = Vm<ModifyOrderViewModel>(Top<ModifyOrderPage>());
+            var vm = Vm<ModifyOrderViewModel>(TheApp.Top<ModifyOrderPage>());
             string At(double pts) => Math.Round(sell.OpenPrice + pts * 0.00001, 5).ToString("F5", CultureInfo.InvariantCulture);
             await TheApp.Ui(() =>
             {
@@ -397,7 +394,7 @@ public class MarketsTests(TheApp app)
             // A sell's stop below the price is refused by the server: the error shows, the page stays.
             await TheApp.Ui(() => { vm.StopLoss = At(-500); return vm.SaveCommand.ExecuteAsync(null); });
             Assert.True(vm.HasError);
-            Top<ModifyOrderPage>();
+            TheApp.Top<ModifyOrderPage>();
             Assert.Equal(0, (await Find(sell.Ticket))!.StopLoss);
             await TheApp.Go("..");
         }

@@ -94,6 +94,9 @@ public sealed class TheApp : IAsyncLifetime
         return Assert.IsType<T>(section.Stack.LastOrDefault(p => p != null) ?? ((IShellContentController)section.CurrentItem).Page);
     }
 
+    /// <summary>The page on top: a page pushed by route while the notice shows lies above it.</summary>
+    public static T Top<T>() where T : Page => Assert.IsType<T>(Shell.Current.CurrentPage);
+
     /// <summary>Waits until the probe holds: hub pushes, timers and loads arrive in their own time.</summary>
     public static async Task Until(Func<bool> probe, int seconds = 10)
     {
