@@ -309,10 +309,10 @@ public partial class CopyViewModel(ApiService api) : ObservableObject
     private CopyHistRow[] _allHistory = [];
     private long? _histMaster;
     private string _histSymbol = "", _histSide = "";
-    public List<string> HistMasterNames { get; } = [];
+    public List<string> HistMasterNames { get; private set; } = [];
     private List<long?> _histMasterLogins = [];
-    public List<string> HistSymbolNames { get; } = [];
-    public List<string> HistSideNames { get; } = [];
+    public List<string> HistSymbolNames { get; private set; } = [];
+    public List<string> HistSideNames { get; private set; } = [];
 
     [ObservableProperty] private bool histSheetOpen;
     [ObservableProperty] private int sheetMasterIndex, sheetSymbolIndex, sheetSideIndex;
@@ -433,18 +433,19 @@ public partial class CopyViewModel(ApiService api) : ObservableObject
                     // Mark the newest attempt as seen for this login.
                     long newestMs = hist.Where(a => a.TimeMs.HasValue).Select(a => a.TimeMs!.Value).DefaultIfEmpty(0).Max();
                     if (newestMs > 0) CopyNotifyPrefs.MarkSeen(myLogin, newestMs);
-                    HistMasterNames.Clear(); _histMasterLogins.Clear();
+                    HistMasterNames = []; _histMasterLogins.Clear();
                     // HistMasterNames and _histMasterLogins are parallel lists. Index 0 is "all
                     // masters" with a null login.
                     HistMasterNames.Add(Loc.T("copy.hist.allMasters")); _histMasterLogins.Add(null);
                     foreach (var login in _allHistory.Select(r => r.MasterLogin).Distinct())
                     { HistMasterNames.Add(NameOf(login)); _histMasterLogins.Add(login); }
-                    HistSymbolNames.Clear();
+                    HistSymbolNames = [];
                     HistSymbolNames.Add(Loc.T("copy.hist.allSymbols"));
                     foreach (var s in _allHistory.Select(r => r.Symbol).Where(s => !string.IsNullOrEmpty(s)).Distinct().OrderBy(s => s, StringComparer.Ordinal))
                         HistSymbolNames.Add(s);
-                    HistSideNames.Clear();
+                    HistSideNames = [];
                     HistSideNames.Add(Loc.T("copy.hist.bothSides")); HistSideNames.Add(Loc.T("order.buy")); HistSideNames.Add(Loc.T("order.sell"));
+                    // New lists: a Picker re-reads its items only when handed another list.
                     OnPropertyChanged(nameof(HistMasterNames)); OnPropertyChanged(nameof(HistSymbolNames)); OnPropertyChanged(nameof(HistSideNames));
                     ApplyHistFilter();
                     FeeStatementsMissing = feeSt == null;

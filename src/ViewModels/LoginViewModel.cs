@@ -102,7 +102,12 @@ public partial class LoginViewModel : ObservableObject
         await _api.RestoreTokensAsync();
         var accounts = _api.HasToken ? await _api.GetAccountsAsync() : null;
         var account = accounts?.Accounts.FirstOrDefault(a => a.Login == accounts.Current) ?? accounts?.Accounts.FirstOrDefault();
-        if (account == null) return false;
+        // A kept session the server no longer honours is dropped, as signing out does.
+        if (account == null)
+        {
+            if (_api.HasToken) { await _api.LogoutAsync(); await Shell.Current.GoToAsync("//login"); }
+            return false;
+        }
         await SucceedAsync(new LoginResponse { AccessToken = _api.AccessToken ?? "", RefreshToken = _api.RefreshToken, Account = account });
         return true;
     }

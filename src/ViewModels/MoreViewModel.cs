@@ -53,6 +53,11 @@ public partial class MoreViewModel : ObservableObject
         _dash = dash;
         _inbox = inbox;
         _inbox.Changed += () => MainThread.BeginInvokeOnMainThread(RefreshAlertsBadge);
+        // The header follows the account a switch (started here or on the dashboard) lands on.
+        _dash.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(DashboardViewModel.IsSwitchingAccount) && !_dash.IsSwitchingAccount) _ = LoadAccountAsync();
+        };
         RefreshSettingsPreview();
         TradingPrefs.Changed += () => MainThread.BeginInvokeOnMainThread(RefreshSettingsPreview);
         Loc.Instance.PropertyChanged += (_, __) => MainThread.BeginInvokeOnMainThread(() =>

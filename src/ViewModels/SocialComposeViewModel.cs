@@ -31,7 +31,7 @@ public partial class SocialComposeViewModel : ObservableObject
     [ObservableProperty] private string _chartSymbol;
     [ObservableProperty] private string _chartTf = "H1";
     [ObservableProperty] private bool _isAttachingChart;
-    [ObservableProperty] private string _chartAttachmentImageUrl;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(AbsChartAttachmentImageUrl))] private string _chartAttachmentImageUrl;
     [ObservableProperty] private string _chartAttachmentSymbol;
     [ObservableProperty] private string _chartAttachmentTf;
     [ObservableProperty] private IReadOnlyList<double> _chartAttachmentPreview;
@@ -117,6 +117,8 @@ public partial class SocialComposeViewModel : ObservableObject
     partial void OnChartTfChanged(string value) => OnPropertyChanged(nameof(ChartSourceLabel));
 
     public bool HasChartAttachment => ChartAttachmentImageUrl != null;
+    /// <summary>The uploaded chart's address against the server, for the preview.</summary>
+    public string AbsChartAttachmentImageUrl => CopyAvatar.Absolute(ChartAttachmentImageUrl);
 
     partial void OnChartAttachmentImageUrlChanged(string value) => OnPropertyChanged(nameof(HasChartAttachment));
 

@@ -48,7 +48,7 @@ public sealed class AddSymbolPage : ContentPage
     private void ApplyFilter()
     {
         var s = _search.Text?.Trim() ?? "";
-        var shown = _vm.AllQuotes.Select(q => q.Symbol).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var shown = DashboardViewModel.Favourites.ToHashSet(StringComparer.OrdinalIgnoreCase);
         _list.ItemsSource = _all.Where(x => !shown.Contains(x.Name) &&
             (s.Length == 0 || x.Name.Contains(s, StringComparison.OrdinalIgnoreCase)
                            || x.Description.Contains(s, StringComparison.OrdinalIgnoreCase))).ToList();

@@ -15,7 +15,7 @@ sealed class StandInContext(IServiceProvider services) : IMauiContext
 /// <summary>
 /// A handler with no native view behind it. It is what makes an element count as "on screen" for MAUI:
 /// it gives the element a MauiContext (so Shell builds pages through DI) and IsPlatformEnabled (so dialogs
-/// and modal navigation proceed). Stack navigation requests complete at once.
+/// and modal navigation proceed). Stack navigation requests complete at once; scripts run to no result.
 /// </summary>
 public sealed class StandInHandler : IViewHandler
 {
@@ -36,6 +36,9 @@ public sealed class StandInHandler : IViewHandler
     {
         if (command == "RequestNavigation" && VirtualView is IStackNavigation nav && args is NavigationRequest req)
             nav.NavigationFinished(req.NavigationStack);
+        // A web view with no script engine behind it: a script runs to no result.
+        else if (args is EvaluateJavaScriptAsyncRequest script)
+            script.SetResult(null);
     }
 
     public void DisconnectHandler() => VirtualView = null;

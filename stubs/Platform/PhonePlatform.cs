@@ -141,8 +141,8 @@ public static class PhonePlatform
         App = app;
         app.Handler = new StandInHandler(new StandInContext(appServices));
         // A page that joins the shown window gets its handler at once (as a renderer would give it a view),
-        // so that dialogs it opens right away are not left pending.
-        app.DescendantAdded += (_, e) => { if (e.Element is Page p && Window?.Handler != null) Attach(p); };
+        // so that dialogs it opens right away are not left pending; so does a web view, so that its scripts end.
+        app.DescendantAdded += (_, e) => { if (e.Element is Page or WebView && Window?.Handler != null) Attach(e.Element); };
 
         var scope = services.CreateScope();
         _windowContext = new StandInContext(new PlatformServices(scope.ServiceProvider));

@@ -255,11 +255,13 @@ public class CopyTests(TheApp app)
         Assert.Contains(vm.History, r => r.Symbol == "EURUSD" && r.LotsStr == "0.10 → 0.10");
         await TheApp.Ui(() => vm.SetHistStatusCommand.Execute("all"));
 
+        Picker Picking(List<string> names) => TheApp.Top<CopyTab>().GetVisualTreeDescendants().OfType<Picker>().Single(p => p.ItemsSource == names);
         await TheApp.Ui(() =>
         {
             vm.OpenHistSheetCommand.Execute(null);
-            vm.SheetSymbolIndex = vm.HistSymbolNames.IndexOf("EURUSD");
-            vm.SheetSideIndex = 2; // sell: Keller only bought
+            var symbols = Picking(vm.HistSymbolNames);
+            symbols.SelectedIndex = symbols.Items.IndexOf("EURUSD");
+            Picking(vm.HistSideNames).SelectedIndex = 2; // sell: Keller only bought
             vm.HistSheetApplyCommand.Execute(null);
         });
         Assert.True(vm.HistFilterActive && vm.HistoryEmptyFiltered && vm.History.Count == 0);

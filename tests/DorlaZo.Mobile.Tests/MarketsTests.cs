@@ -61,6 +61,18 @@ public class MarketsTests(TheApp app)
         await TheApp.Ui(() => vm.ToggleSearchCommand.Execute(null));
         Assert.Equal("", vm.SearchText);
         Assert.Contains("EURUSD", Shown(vm));
+
+        // "+" offers the symbols not yet in the favourites (this group has no watchlist, so all are listed); a pick adds one.
+        await TheApp.Go("addsymbol");
+        var list = TheApp.Top<AddSymbolPage>().GetVisualTreeDescendants().OfType<CollectionView>().Single();
+        await TheApp.Until(() => list.ItemsSource is IList<Symbol> { Count: > 0 });
+        var pick = ((IList<Symbol>)list.ItemsSource)[0];
+        Assert.DoesNotContain(pick.Name, DashboardViewModel.Favourites);
+        await TheApp.Ui(() => list.SelectedItem = pick);
+        await TheApp.Until(() => Shell.Current.CurrentPage is not AddSymbolPage);
+        await TheApp.Ui(() => vm.SelectRailCommand.Execute("fav"));
+        Assert.Contains(pick.Name, Shown(vm));
+        await TheApp.Ui(() => vm.SelectRailCommand.Execute("fav"));
     }
 
     [Fact]
@@ -266,6 +278,14 @@ public class MarketsTests(TheApp app)
         Assert.StartsWith($"{TheApp.Login} · ", vm.AccountSubtitle);
         Assert.EndsWith(" USD", vm.BalanceStr);
         Assert.Equal(app.Get<NotificationInbox>().UnreadCount.ToString(), vm.AlertsValueStr);
+
+        // "Switch account": the header follows the account picked.
+        foreach (var login in new[] { 100002L, TheApp.Login })
+        {
+            PhonePlatform.Answers.Enqueue($"#{login}");
+            await TheApp.Ui(() => vm.SwitchAccountCommand.Execute(null));
+            await TheApp.Until(() => vm.AccountSubtitle.StartsWith($"{login} · ") && vm.ProfileValueStr == $"{login}");
+        }
 
         var (lang, light) = (vm.LanguageIndex, vm.IsLightTheme);
         var other = Array.FindIndex(Loc.Languages, l => l.Code == (Loc.Code == "es" ? "en" : "es"));

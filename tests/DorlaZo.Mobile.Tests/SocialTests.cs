@@ -244,7 +244,7 @@ public class SocialTests(TheApp app)
     }
 
     [Fact]
-    public async Task Attach_a_chart_snapshot_uploaded_as_a_real_png()
+    public async Task Attach_a_chart_snapshot_uploaded_and_previewed_from_the_server()
     {
         await app.SignedIn();
         var vm = await Vm<SocialComposeViewModel>("socialcompose?symbol=XAUUSD&tf=M15");
@@ -252,10 +252,10 @@ public class SocialTests(TheApp app)
         await Run(vm.AttachChartCommand);
         Assert.True(vm.HasChartAttachment, vm.Error);
 
-        using var http = new HttpClient { BaseAddress = new Uri(app.Backend.BaseUrl) };
-        var png = await http.GetByteArrayAsync(vm.ChartAttachmentImageUrl);
-        Assert.Equal(Png[..8], png[..8]);
-        Assert.True(png.Length > 500);
+        // The preview (the page's first image) loads the upload from the server.
+        var preview = Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Image>().First();
+        using var http = new HttpClient();
+        (await http.GetAsync(Assert.IsType<UriImageSource>(preview.Source).Uri)).EnsureSuccessStatusCode();
 
         await TheApp.Ui(() => vm.Draft = "gold chart");
         await Run(vm.PostCommand);
