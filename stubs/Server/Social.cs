@@ -186,7 +186,7 @@ sealed partial class State
 		var o = Open.Concat(Hist).FirstOrDefault(x => x.Ticket == p.Ticket);
 		return new
 		{
-			id = p.Id, kind = o != null ? "trade" : "post", author = AuthorDto(p.Author), timeMs = p.TimeMs, text = p.Text, image = p.Image, attachment = p.Attachment,
+			id = p.Id, kind = "post", author = AuthorDto(p.Author), timeMs = p.TimeMs, text = p.Text, image = p.Image, attachment = p.Attachment,
 			mention = p.Mention is { } m ? AuthorDto(m) : null, link = p.Link is { } l ? new { url = l, host = new Uri(l).Host } : null,
 			trade = o == null ? null : new { ticket = o.Ticket, symbol = o.Symbol, side = o.IsBuy ? "buy" : "sell", lots = o.Lots, openPrice = o.OpenPrice, closePrice = o.CloseTime == null ? (double?)null : o.ClosePrice, profit = o.Profit, open = o.CloseTime == null },
 			liked = p.Likes.Contains(me), likes = p.Likes.Count, comments = Comments.Count(c => c.PostId == p.Id)

@@ -93,6 +93,7 @@ public class SocialTests(TheApp app)
         var vm = await Vm<SocialViewModel>("social");
         await Run(vm.RefreshCommand);
         var row = vm.Items.First(r => r.AuthorLogin == Nguyen && !r.Liked);
+        Assert.True(row.IsPost && row.HasTrade && !row.ShowTradeVerb); // "Bought the dip.": a written post that carries a trade
         var before = row.Likes;
 
         await Run(vm.LikeCommand, row);
@@ -293,6 +294,7 @@ public class SocialTests(TheApp app)
         var post = (await Feed("person", TheApp.Login)).First();
         await Api.DeleteSocialPostAsync(post.Id);
         Assert.Equal(trade.Ticket, post.Trade?.Ticket);
+        Assert.True(new SocialFeedRow(post, TheApp.Login).CanDelete); // still a post: like, comment and delete
         Assert.Equal(("instrument", "GBPUSD"), (post.Attachment?.Kind, post.Attachment?.Symbol));
         Assert.Equal(Keller, post.Mention?.Login);
         Assert.Equal("https://example.com/news", post.Link?.Url);
