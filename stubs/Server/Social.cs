@@ -92,7 +92,8 @@ sealed partial class State
 			login = m.Login, name = NameOf(m.Login), logoUrl = m.LogoUrl, verified = m.Verified, styleFlags = m.StyleFlags, open = m.Open, bio = m.Bio,
 			lifetimeReturn = Ret(100000), maxDrawdownPct = Math.Round(dd, 2), followers = FollowersOf(m), historyDays = m.HistoryDays, feePercent = m.FeePercent, feePeriod = m.FeePeriod,
 			equity = curves ? pts.Select(p => new { time = p.Key, equity = p.Value }) : null, returnPct = new Dictionary<string, double> { ["1m"] = Ret(30), ["3m"] = Ret(91), ["6m"] = Ret(182) },
-			recentTrades = Open.Where(o => o.Login == m.Login && o.IsPosition).Concat(Hist.Where(o => o.Login == m.Login && o.IsPosition).OrderByDescending(o => o.CloseTime).Take(5))
+			recentTrades = Hist.Where(o => o.Login == m.Login && o.IsPosition).OrderByDescending(o => o.CloseTime).Take(5)
+				.Select(o => new { symbol = o.Symbol, side = o.IsBuy ? "buy" : "sell", lots = o.Lots, profit = o.Profit, timeMs = Ms(o.CloseTime!.Value) })
 		};
 	}
 	public Sub SubDto(Sub s)

@@ -452,7 +452,11 @@ public class SocialTests(TheApp app)
         Assert.True(vm.IsMaster);
         Assert.False(vm.IsSelf);
         Assert.NotEmpty(vm.CurvePoints);
-        Assert.Equal((await Api.GetCopyMasterAsync(Keller))!.RecentTrades?.Length.ToString() ?? "—", vm.TradesCountStr);
+        var trades = (await Api.GetCopyMasterAsync(Keller))!.RecentTrades!;
+        Assert.Equal(trades.Length.ToString(), vm.TradesCountStr);
+        // closed trades only (Keller's XAUUSD short is still open), each with its side and close time; his closed longs show as Buy
+        Assert.DoesNotContain(trades, t => t.Symbol == "XAUUSD" && t.Side == "sell" || t.TimeMs <= 0 || t.TimeMs > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        Assert.Contains(vm.BySymbol, r => r.SideStr == Loc.T("order.buy"));
 
         var me = await Vm<SocialStatsViewModel>($"socialstats?login={TheApp.Login}");
         await TheApp.Until(() => me.Loaded);
