@@ -373,7 +373,7 @@ static class Social
 			var me = L(c); var text = (Str(await Body(c), "text") ?? "").Trim();
 			if (!S.Accts.TryGetValue(login, out var to)) return Err(404, "No such trader");
 			if (login == me || text.Length is 0 or > 2000) return Err(400, login == me ? "You cannot message yourself" : "Messages are 1 to 2000 characters");
-			if (to.DmPolicy == "followers" && !S.Follows.Contains((me, login))) return Err(403, "This trader only accepts messages from followers");
+			if (to.DmPolicy == "followers" && !S.Follows.Contains((me, login)) && !S.Dms.Any(d => d.From == me && d.To == login || d.From == login && d.To == me)) return Err(403, "This trader only accepts messages from followers");
 			var d = new Dm { Id = S.NextId(), From = me, To = login, Text = text, TimeMs = State.NowMs };
 			S.Dms.Add(d); return Ok(State.DmDto(d, me), 201);
 		});

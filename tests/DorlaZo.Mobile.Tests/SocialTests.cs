@@ -406,6 +406,11 @@ public class SocialTests(TheApp app)
         {
             await Run(vm.SetPolicyCommand, "followers");
             Assert.Equal(("followers", "followers"), (vm.Policy, await Api.GetDmPolicyAsync()));
+            // neither follows me: Keller, in our conversation, may still reply; Nguyen may not start one
+            using var keller = await As(Keller);
+            using var nguyen = await As(Nguyen);
+            Assert.Equal(201, (int)(await keller.PostAsJsonAsync($"/api/social/dm/with/{TheApp.Login}", new { text = "still open" })).StatusCode);
+            Assert.Equal(403, (int)(await nguyen.PostAsJsonAsync($"/api/social/dm/with/{TheApp.Login}", new { text = "hi" })).StatusCode);
         }
         finally { await Run(vm.SetPolicyCommand, "everyone"); }
         Assert.Equal("everyone", await Api.GetDmPolicyAsync());
