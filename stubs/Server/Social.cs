@@ -10,7 +10,7 @@ using static J;
 
 sealed class Master
 {
-	public long Login; public string? Name, Bio, LogoUrl; public bool Verified, Open = true, IsMaster = true; public string[] StyleFlags = Array.Empty<string>();
+	public long Login; public string? Name, Bio, LogoUrl; public bool Verified, Open = true, IsMaster = true, Public = true; public string[] StyleFlags = Array.Empty<string>(); public long[] AllowedLogins = Array.Empty<long>();
 	public double FeePercent, Drift = 0.0005, Vol = 0.01; public string FeePeriod = "monthly"; public int HistoryDays = 90, FollowersBase;
 	[JsonIgnore] public List<KeyValuePair<DateTime, double>> Curve = new();
 }
@@ -71,7 +71,7 @@ sealed partial class State
 	{
 		if (Masters.TryGetValue(a.Login, out var m)) return m;
 		var first = Hist.Where(o => o.Login == a.Login).Min(o => o.OpenTime) ?? DateTime.UtcNow;
-		Masters[a.Login] = m = new Master { Login = a.Login, IsMaster = false, HistoryDays = Math.Max(1, (int)(DateTime.UtcNow - first).TotalDays) };
+		Masters[a.Login] = m = new Master { Login = a.Login, IsMaster = false, Public = false, HistoryDays = Math.Max(1, (int)(DateTime.UtcNow - first).TotalDays) };
 		m.Curve.Add(new(DateTime.UtcNow.Date.AddDays(-1), Metrics(a).Equity));
 		return m;
 	}
@@ -195,10 +195,11 @@ sealed partial class State
 	}
 	public object CommentDto(Comment c, long me) => new { id = c.Id, postId = c.PostId, author = AuthorDto(c.Author), text = c.Text, timeMs = c.TimeMs, mine = c.Author == me };
 	public static object DmDto(Dm d, long me) => new { id = d.Id, from = d.From, to = d.To, text = d.Text, timeMs = d.TimeMs, fromMe = d.From == me, read = d.Read };
-	public object CopyProfile(Acct a)
+	public object CopyProfile(HttpContext c)
 	{
-		Masters.TryGetValue(a.Login, out var m);
-		return new { isMaster = m?.IsMaster ?? false, login = a.Login, name = NameOf(a.Login), bio = m?.Bio, logoUrl = m?.LogoUrl, open = m?.Open ?? true, feePercent = m?.FeePercent ?? 0, feePeriod = m?.FeePeriod ?? "monthly", verified = m?.Verified ?? false, followers = m == null ? 0 : FollowersOf(m) };
+		var a = Auth.Me(c); Masters.TryGetValue(a.Login, out var m);
+		return new { isMaster = m?.IsMaster ?? false, login = a.Login, name = NameOf(a.Login), bio = m?.Bio, logoUrl = m?.LogoUrl, open = m?.Open ?? true, feePercent = m?.FeePercent ?? 0, feePeriod = m?.FeePeriod ?? "monthly", verified = m?.Verified ?? false, followers = m == null ? 0 : FollowersOf(m),
+			@public = m?.Public ?? false, allowedLogins = m?.AllowedLogins ?? Array.Empty<long>(), link = m?.IsMaster == true ? $"{c.Request.Scheme}://{c.Request.Host}/api/copy/masters/{a.Login}" : null };
 	}
 }
 
@@ -212,7 +213,7 @@ static class Social
 		app.MapGet("/media/{id}", (string id) => S.Media.TryGetValue(id, out var m) ? Results.Bytes(m.Data, m.Ct) : Results.NotFound());
 
 		// ----- copy trading -----
-		api.MapGet("/copy/masters", (string? curves) => Ok(S.Masters.Values.Where(m => m.IsMaster).Select(m => S.MasterDto(m, curves is "1" or "true"))));
+		api.MapGet("/copy/masters", (HttpContext c, string? curves) => Ok(S.Masters.Values.Where(m => m.IsMaster && (m.Public || m.AllowedLogins.Contains(L(c)))).Select(m => S.MasterDto(m, curves is "1" or "true"))));
 		api.MapGet("/copy/masters/{login:long}", (long login) => S.IsMaster(login) ? Ok(S.MasterDto(S.Masters[login], true)) : Err(404, "No such master"));
 		api.MapGet("/copy/subscriptions", (HttpContext c) => Ok(S.Subs.Where(s => s.Follower == L(c)).Select(S.SubDto)));
 		api.MapPost("/copy/subscriptions", async (HttpContext c) =>
@@ -260,14 +261,16 @@ static class Social
 				feeIncome = new { accruedTotal = R2(fees.Sum(f => f.AccruedFee)), settledLifetime = R2(S.FeeStmts.Where(f => f.Master == me).Sum(f => f.MasterReceived)), settledLifetimeMissing = false }
 			});
 		});
-		api.MapGet("/copy/profile", (HttpContext c) => Ok(S.CopyProfile(Auth.Me(c))));
+		api.MapGet("/copy/profile", (HttpContext c) => Ok(S.CopyProfile(c)));
 		api.MapPut("/copy/profile", async (HttpContext c) =>
-		{   // saving the profile makes the account a listed master
+		{   // saving the profile makes the account a master, listed on the board if public or to the logins it names
 			var me = Auth.Me(c); var b = await Body(c); var fee = Num(b, "feePercent"); var period = Str(b, "feePeriod"); var name = Str(b, "name")?.Trim(); var bio = Str(b, "bio")?.Trim();
 			if (fee is < 0 or > 50 || period is not (null or "weekly" or "monthly") || name?.Length > 40 || bio?.Length > 500) return Err(400, "Fee 0-50 %, period weekly/monthly, name up to 40 and bio up to 500 characters");
 			var m = S.EnsureMaster(me); m.IsMaster = true;
 			if (name is { Length: > 0 }) m.Name = name; m.Bio = bio ?? m.Bio; m.FeePercent = fee ?? m.FeePercent; m.FeePeriod = period ?? m.FeePeriod; m.Open = Bool(b, "open") ?? m.Open;
-			return Ok(S.CopyProfile(me));
+			m.Public = Bool(b, "public") ?? m.Public; if (P(b, "logoUrl") != null) m.LogoUrl = Str(b, "logoUrl"); // null removes the logo
+			if (P(b, "allowedLogins") is { ValueKind: JsonValueKind.Array } al) m.AllowedLogins = al.EnumerateArray().Select(x => x.GetInt64()).ToArray();
+			return Ok(S.CopyProfile(c));
 		});
 		api.MapPost("/copy/profile/logo", async (HttpContext c) =>
 		{
@@ -279,7 +282,7 @@ static class Social
 			var me = L(c); if (!S.IsMaster(me)) return Err(400, "You are not a master");
 			S.Masters[me].IsMaster = false;
 			foreach (var s in S.Subs.Where(s => s.Master == me)) S.Halt(s, "The master stopped offering copying");
-			return Ok(S.CopyProfile(Auth.Me(c)));
+			return Ok(S.CopyProfile(c));
 		});
 
 		// ----- social feed -----

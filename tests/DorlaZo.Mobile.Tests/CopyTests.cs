@@ -324,6 +324,19 @@ public class CopyTests(TheApp app)
         var saved = await Api.GetCopyProfileAsync();
         Assert.Equal((true, 10.0, "weekly", "Majors, patiently."), (saved!.IsMaster, saved.FeePercent, saved.FeePeriod, saved.Bio));
 
+        // Unlisted, I am on the boards of the logins I name only; public, on everyone's. A removed logo stays removed.
+        using var nguyen = await As(Nguyen);
+        async Task<bool> Listed(HttpClient h) => (await h.GetFromJsonAsync<JsonArray>("/api/copy/masters"))!.Any(m => (long)m!["login"]! == TheApp.Login);
+        await me.PostAsync("/api/copy/profile/logo", new MultipartFormDataContent { { new ByteArrayContent([1]) { Headers = { ContentType = new("image/png") } }, "logo", "logo.png" } });
+        await TheApp.Ui(() => p.RefreshAsync());
+        Assert.True(p.HasLogo && p.HasLink && !p.IsPublic);
+        await TheApp.Ui(() => { p.AllowedDraft = $"{Dave}"; p.AddAllowedCommand.Execute(null); p.ClearLogoCommand.Execute(null); return p.SaveCommand.ExecuteAsync(null); });
+        Assert.Equal((true, false), (await Listed(dave), await Listed(nguyen)));
+        await TheApp.Ui(() => { p.IsPublic = true; return p.SaveCommand.ExecuteAsync(null); });
+        saved = await Api.GetCopyProfileAsync();
+        Assert.Equal((true, false, true, Dave), (p.IsPublic, p.HasLogo, saved!.Public && saved.LogoUrl == null, Assert.Single(saved.AllowedLogins)));
+        Assert.True(await Listed(nguyen));
+
         await dave.PostAsJsonAsync("/api/copy/subscriptions", new { master = TheApp.Login, sizing = "fixed", value = 0.01 });
         var mine = await Open(me, lots: 0.01);
         try
