@@ -223,5 +223,6 @@ public class Expiration
 {
     public string Symbol { get; set; } = "";
     public string Date { get; set; } = "";
+    [System.Text.Json.Serialization.JsonPropertyName("type")]
     public string Kind { get; set; } = "";
 }

@@ -283,7 +283,7 @@ public class ChartTests(TheApp app)
         await Do(() => vm.ShowHolidaysTabCommand.Execute(null));
         Assert.Contains(vm.Holidays, h => h.Name == "Bank Holiday");
         await Do(() => vm.ShowExpiryTabCommand.Execute(null));
-        Assert.Contains(vm.Expirations, x => x.Symbol == "US30");
+        Assert.Contains(vm.Expirations, x => x.Symbol == "US30" && x.Kind == "rollover");
         await Do(() => vm.ShowEconTabCommand.Execute(null));
 
         await TheApp.Ui(() => vm.ShowSentimentSectionCommand.Execute(null));
