@@ -93,6 +93,7 @@ public class SocialTests(TheApp app)
         var vm = await Vm<SocialViewModel>("social");
         await Run(vm.RefreshCommand);
         var row = vm.Items.First(r => r.AuthorLogin == Nguyen && !r.Liked);
+        Assert.True(row.IsPost && row.HasTrade && !row.ShowTradeVerb); // "Bought the dip.": a written post that carries a trade
         var before = row.Likes;
 
         await Run(vm.LikeCommand, row);
@@ -293,6 +294,7 @@ public class SocialTests(TheApp app)
         var post = (await Feed("person", TheApp.Login)).First();
         await Api.DeleteSocialPostAsync(post.Id);
         Assert.Equal(trade.Ticket, post.Trade?.Ticket);
+        Assert.True(new SocialFeedRow(post, TheApp.Login).CanDelete); // still a post: like, comment and delete
         Assert.Equal(("instrument", "GBPUSD"), (post.Attachment?.Kind, post.Attachment?.Symbol));
         Assert.Equal(Keller, post.Mention?.Login);
         Assert.Equal("https://example.com/news", post.Link?.Url);
@@ -404,6 +406,11 @@ public class SocialTests(TheApp app)
         {
             await Run(vm.SetPolicyCommand, "followers");
             Assert.Equal(("followers", "followers"), (vm.Policy, await Api.GetDmPolicyAsync()));
+            // neither follows me: Keller, in our conversation, may still reply; Nguyen may not start one
+            using var keller = await As(Keller);
+            using var nguyen = await As(Nguyen);
+            Assert.Equal(201, (int)(await keller.PostAsJsonAsync($"/api/social/dm/with/{TheApp.Login}", new { text = "still open" })).StatusCode);
+            Assert.Equal(403, (int)(await nguyen.PostAsJsonAsync($"/api/social/dm/with/{TheApp.Login}", new { text = "hi" })).StatusCode);
         }
         finally { await Run(vm.SetPolicyCommand, "everyone"); }
         Assert.Equal("everyone", await Api.GetDmPolicyAsync());
@@ -450,7 +457,11 @@ public class SocialTests(TheApp app)
         Assert.True(vm.IsMaster);
         Assert.False(vm.IsSelf);
         Assert.NotEmpty(vm.CurvePoints);
-        Assert.Equal((await Api.GetCopyMasterAsync(Keller))!.RecentTrades?.Length.ToString() ?? "—", vm.TradesCountStr);
+        var trades = (await Api.GetCopyMasterAsync(Keller))!.RecentTrades!;
+        Assert.Equal(trades.Length.ToString(), vm.TradesCountStr);
+        // closed trades only (Keller's XAUUSD short is still open), each with its side and close time; his closed longs show as Buy
+        Assert.DoesNotContain(trades, t => t.Symbol == "XAUUSD" && t.Side == "sell" || t.TimeMs <= 0 || t.TimeMs > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        Assert.Contains(vm.BySymbol, r => r.SideStr == Loc.T("order.buy"));
 
         var me = await Vm<SocialStatsViewModel>($"socialstats?login={TheApp.Login}");
         await TheApp.Until(() => me.Loaded);
