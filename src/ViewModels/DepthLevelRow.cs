@@ -14,11 +14,6 @@ public sealed class DepthLevelRow
     /// <summary>Cumulative volume against the deepest cumulative volume of both sides, 0–100.</summary>
     public double BidVolPct { get; init; }
     public double AskVolPct { get; init; }
-    /// <summary>Cumulative bid and ask volume at this depth (the plain table's columns).</summary>
-    public string TotalBidStr => BidVolStr;
-    public string TotalAskStr => AskVolStr;
-    /// <summary>Bid share of the cumulative volume at this depth, 0–100.</summary>
-    public double BidSharePct { get; init; }
     /// <summary>What a tap on the price hands to PickPriceCommand; null where the side has no level.</summary>
     public DepthPick? BidPick { get; init; }
     public DepthPick? AskPick { get; init; }

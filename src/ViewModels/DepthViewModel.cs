@@ -7,10 +7,9 @@ using DorlaZo.Mobile.Services;
 namespace DorlaZo.Mobile.ViewModels;
 
 /// <summary>
-/// Market depth for one symbol: a book snapshot from the server, best bid/ask, spread, the
-/// levels with cumulative volume and the bid share of the resting size. When the server
-/// publishes no book the header falls back to the live quote. Tapping a price starts an order
-/// ticket at that price.
+/// Market depth for one symbol: a book snapshot from the server, best bid/ask, mid and spread,
+/// and the ladder of levels with cumulative volume. When the server publishes no book the header
+/// falls back to the live quote. Tapping a price starts an order ticket at that price.
 /// </summary>
 public partial class DepthViewModel : ObservableObject
 {
@@ -18,6 +17,7 @@ public partial class DepthViewModel : ObservableObject
     private readonly DashboardViewModel _dashboard;
     private int _digits = 5;
     private double _bestBid, _bestAsk;
+    private bool _isLoading;
 
     public DepthViewModel(ApiService api, DashboardViewModel dashboard)
     {
@@ -27,25 +27,12 @@ public partial class DepthViewModel : ObservableObject
     }
 
     [ObservableProperty] private string _symbol = "";
-    [ObservableProperty] private string _bestBidStr = "—";
-    [ObservableProperty] private string _bestAskStr = "—";
-    [ObservableProperty] private string _spreadStr = "—";
-    [ObservableProperty] private string _levelsStr = "0";
-    [ObservableProperty] private bool _hasBook;
-    [ObservableProperty] private string _totalBidStr = "";
-    [ObservableProperty] private string _totalAskStr = "";
-    [ObservableProperty] private double _bidSharePct = 50;
-    [ObservableProperty] private string _footNote = "";
+    [ObservableProperty] private string _spreadText = "—";
     [ObservableProperty] private string _priceText = "";
     [ObservableProperty] private string _midPriceText = "";
     [ObservableProperty] private string _baselineLabel = "";
-    [ObservableProperty] private bool _isLoading;
 
-    public ObservableCollection<DepthLevelRow> Rows { get; } = new();
-    /// <summary>The ladder page shows the same rows.</summary>
-    public ObservableCollection<DepthLevelRow> DisplayRows => Rows;
-    public bool IsEmpty => !HasBook;
-    public string SpreadText => SpreadStr;
+    public ObservableCollection<DepthLevelRow> DisplayRows { get; } = new();
 
     public DepthHeader DualHeader { get; } = new()
     {
@@ -55,9 +42,6 @@ public partial class DepthViewModel : ObservableObject
         AskVolCaption = Loc.T("depth.volume"),
     };
 
-    partial void OnHasBookChanged(bool value) => OnPropertyChanged(nameof(IsEmpty));
-    partial void OnSpreadStrChanged(string value) => OnPropertyChanged(nameof(SpreadText));
-
     /// <summary>Loads a fresh snapshot (the page calls this each time it appears).</summary>
     public void Start() => _ = LoadAsync();
 
@@ -66,8 +50,8 @@ public partial class DepthViewModel : ObservableObject
 
     public async Task LoadAsync()
     {
-        if (string.IsNullOrEmpty(Symbol) || IsLoading) return;
-        IsLoading = true;
+        if (string.IsNullOrEmpty(Symbol) || _isLoading) return;
+        _isLoading = true;
         try
         {
             var quote = _dashboard.AllQuotes.FirstOrDefault(q => q.Symbol == Symbol);
@@ -75,7 +59,7 @@ public partial class DepthViewModel : ObservableObject
             var book = await _api.GetBookAsync(Symbol);
             MainThread.BeginInvokeOnMainThread(() => Apply(book, quote));
         }
-        finally { IsLoading = false; }
+        finally { _isLoading = false; }
     }
 
     /// <summary>
@@ -86,19 +70,15 @@ public partial class DepthViewModel : ObservableObject
     {
         var bids = book.Bids;
         var asks = book.Asks;
-        HasBook = bids.Count > 0 || asks.Count > 0;
         _bestBid = bids.Count > 0 ? bids[0].Price : quote?.BidRaw ?? 0;
         _bestAsk = asks.Count > 0 ? asks[0].Price : quote?.AskRaw ?? 0;
 
-        BestBidStr = _bestBid > 0 ? Price(_bestBid) : "—";
-        BestAskStr = _bestAsk > 0 ? Price(_bestAsk) : "—";
-        SpreadStr = _bestBid > 0 && _bestAsk > 0
+        SpreadText = _bestBid > 0 && _bestAsk > 0
             ? Math.Round((_bestAsk - _bestBid) * Math.Pow(10, _digits)).ToString(CultureInfo.InvariantCulture)
             : "—";
-        PriceText = _bestBid > 0 && _bestAsk > 0 ? $"{BestBidStr} / {BestAskStr}" : "";
+        PriceText = _bestBid > 0 && _bestAsk > 0 ? $"{Price(_bestBid)} / {Price(_bestAsk)}" : "";
         MidPriceText = _bestBid > 0 && _bestAsk > 0 ? Price((_bestBid + _bestAsk) / 2) : "";
         BaselineLabel = DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
-        LevelsStr = Math.Max(bids.Count, asks.Count).ToString(CultureInfo.InvariantCulture);
 
         var n = Math.Max(bids.Count, asks.Count);
         var cumBid = new double[n];
@@ -110,11 +90,10 @@ public partial class DepthViewModel : ObservableObject
         }
         var deepest = n > 0 ? Math.Max(cumBid[n - 1], cumAsk[n - 1]) : 0;
 
-        Rows.Clear();
+        DisplayRows.Clear();
         for (int i = 0; i < n; i++)
         {
-            var both = cumBid[i] + cumAsk[i];
-            Rows.Add(new DepthLevelRow
+            DisplayRows.Add(new DepthLevelRow
             {
                 BidPriceStr = i < bids.Count ? Price(bids[i].Price) : "",
                 AskPriceStr = i < asks.Count ? Price(asks[i].Price) : "",
@@ -122,19 +101,10 @@ public partial class DepthViewModel : ObservableObject
                 AskVolStr = i < asks.Count ? Vol(cumAsk[i]) : "",
                 BidVolPct = deepest > 0 ? cumBid[i] / deepest * 100 : 0,
                 AskVolPct = deepest > 0 ? cumAsk[i] / deepest * 100 : 0,
-                BidSharePct = both > 0 ? cumBid[i] / both * 100 : 50,
                 BidPick = i < bids.Count ? new DepthPick("buy", bids[i].Price) : null,
                 AskPick = i < asks.Count ? new DepthPick("sell", asks[i].Price) : null,
             });
         }
-
-        var totalBid = n > 0 ? cumBid[n - 1] : 0;
-        var totalAsk = n > 0 ? cumAsk[n - 1] : 0;
-        TotalBidStr = Vol(totalBid);
-        TotalAskStr = Vol(totalAsk);
-        BidSharePct = totalBid + totalAsk > 0 ? totalBid / (totalBid + totalAsk) * 100 : 50;
-        FootNote = !HasBook ? "" : BidSharePct >= 55 ? Loc.T("depth.buyersHeavier")
-                 : BidSharePct <= 45 ? Loc.T("depth.sellersHeavier") : Loc.T("depth.balanced");
     }
 
     /// <summary>

@@ -216,20 +216,33 @@ public class ChartTests(TheApp app)
     }
 
     [Fact]
-    public async Task Depth_shows_the_book_and_a_picked_price_starts_a_pending_order_there()
+    public async Task Depth_shows_the_ladder_and_a_tapped_price_starts_a_pending_order_there()
     {
         await app.SignedIn();
         await TheApp.Go("//dashboard/markets");
-        var vm = (DepthViewModel)(await Pushed<DepthPage>("depth?symbol=EURUSD")).BindingContext;
-        await TheApp.Until(() => vm.HasBook && vm.Rows.Count == 5);
-        Assert.True(double.Parse(vm.BestAskStr, CultureInfo.InvariantCulture) > double.Parse(vm.BestBidStr, CultureInfo.InvariantCulture));
-        Assert.NotEqual("—", vm.SpreadStr);
+        var page = await Pushed<DepthPage>("depth?symbol=EURUSD");
+        var vm = (DepthViewModel)page.BindingContext;
+        await TheApp.Until(() => vm.DisplayRows.Count == 5);
+        var bid = await TheApp.Ui(() => app.Get<DashboardViewModel>().AllQuotes.First(q => q.Symbol == "EURUSD").BidRaw);
+        var (bestBid, bestAsk) = (double.Parse(vm.DisplayRows[0].BidPriceStr, CultureInfo.InvariantCulture), double.Parse(vm.DisplayRows[0].AskPriceStr, CultureInfo.InvariantCulture));
+        Assert.True(bestBid < bestAsk && Math.Abs(bestBid - bid) < 0.01);
+        Assert.Equal($"{vm.DisplayRows[0].BidPriceStr} / {vm.DisplayRows[0].AskPriceStr}", vm.PriceText);
+        Assert.NotEqual("—", vm.SpreadText);
 
-        var pick = vm.Rows[2].BidPick!;
-        await TheApp.Ui(() => vm.PickPriceCommand.ExecuteAsync(pick));
+        // The third level's ask, as the list shows its row and a finger taps the price.
+        var row = vm.DisplayRows[2];
+        await TheApp.Ui(() =>
+        {
+            var list = page.GetVisualTreeDescendants().OfType<CollectionView>().Single();
+            var cell = (View)list.ItemTemplate.CreateContent();
+            cell.BindingContext = row;
+            cell.Parent = list;
+            var tap = cell.GetVisualTreeDescendants().OfType<Label>().Single(l => l.Text == row.AskPriceStr).GestureRecognizers.OfType<TapGestureRecognizer>().Single();
+            tap.Command.Execute(tap.CommandParameter);
+        });
         await TheApp.Until(() => Top() is OrderEntryPage);
         var ticket = (OrderEntryViewModel)Top().BindingContext;
-        Assert.Equal(("EURUSD", false, "Limit", pick.Price), (ticket.Symbol, ticket.IsSell, ticket.OrderType, double.Parse(ticket.PendingPrice, CultureInfo.InvariantCulture)));
+        Assert.Equal(("EURUSD", true, "Limit", row.AskPriceStr), (ticket.Symbol, ticket.IsSell, ticket.OrderType, ticket.PendingPrice));
         await TheApp.Go("..");
         await TheApp.Go("..");
     }
@@ -368,12 +381,12 @@ public class ChartTests(TheApp app)
         };
         await TheApp.Ui(() => vm.Apply(book, null));
 
-        Assert.Equal(new[] { "1", "3", "6" }, vm.Rows.Select(r => r.BidVolStr));
-        Assert.Equal(new[] { "4", "", "" }, vm.Rows.Select(r => r.AskVolStr));
-        Assert.Null(vm.Rows[1].AskPick);
-        Assert.Equal(new[] { 1 / 6.0 * 100, 100 }, new[] { vm.Rows[0].BidVolPct, vm.Rows[2].BidVolPct });
-        Assert.Equal(4 / 6.0 * 100, vm.Rows[0].AskVolPct, 6);
-        Assert.Equal(("6", "4", 60.0, "20"), (vm.TotalBidStr, vm.TotalAskStr, vm.BidSharePct, vm.SpreadStr));
+        Assert.Equal(new[] { "1", "3", "6" }, vm.DisplayRows.Select(r => r.BidVolStr));
+        Assert.Equal(new[] { "4", "", "" }, vm.DisplayRows.Select(r => r.AskVolStr));
+        Assert.Null(vm.DisplayRows[1].AskPick);
+        Assert.Equal(new[] { 1 / 6.0 * 100, 100 }, new[] { vm.DisplayRows[0].BidVolPct, vm.DisplayRows[2].BidVolPct });
+        Assert.Equal(4 / 6.0 * 100, vm.DisplayRows[0].AskVolPct, 6);
+        Assert.Equal(("20", "1.10010"), (vm.SpreadText, vm.MidPriceText));
         Assert.Equal(new[] { "limit", "stop", "limit", "stop" }, new[]
         {
             vm.PendingTypeFor(new("buy", 1.1001)), vm.PendingTypeFor(new("buy", 1.1003)),
