@@ -195,13 +195,17 @@ public class ChartTests(TheApp app)
     }
 
     [Fact]
-    public async Task Ticket_sizes_by_risk_with_margin_and_risk_read_outs()
+    public async Task Ticket_sizes_by_risk_once_a_stop_and_a_risk_are_set_with_margin_and_risk_read_outs()
     {
         var vm = await Ticket("symbol=EURUSD&side=buy&type=limit&price=1.00000");
         var dash = app.Get<DashboardViewModel>();
+        await TheApp.Ui(() => vm.SizeByRiskCommand.Execute(null));
+        Assert.Equal("Set a stop loss first.", vm.ErrorMessage);
+        await TheApp.Ui(() => { vm.StopLoss = "0.99500"; vm.RiskPercent = "0"; vm.SizeByRiskCommand.Execute(null); });
+        Assert.Equal("Risk % and account equity are needed.", vm.ErrorMessage);
+
         var equity = await TheApp.Ui(() =>
         {
-            vm.StopLoss = "0.99500";
             vm.TakeProfit = "1.01000";
             vm.RiskPercent = "2";
             vm.SizeByRiskCommand.Execute(null);
@@ -212,6 +216,9 @@ public class ChartTests(TheApp app)
         Assert.Equal($"Margin {TradingPrefs.FormatAmount(lots * 100000 * 1.0 / dash.Account!.Leverage)} USD", vm.MarginStr);
         Assert.Equal($"Max risk {TradingPrefs.FormatAmount(0.005 * lots * 100000)} USD", vm.MaxRiskStr);
         Assert.Equal("1 : 2.0", vm.RiskRewardStr);
+        Assert.Equal("", vm.ErrorMessage);
+        await TheApp.Ui(() => { vm.RiskPercent = "0.0001"; vm.SizeByRiskCommand.Execute(null); });
+        Assert.Equal(0.01, vm.LotsValue); // below the minimum: the smallest volume
         await TheApp.Go("..");
     }
 
@@ -320,27 +327,6 @@ public class ChartTests(TheApp app)
 
         await TheApp.Ui(() => { vm.Symbol = "EURUSD"; return vm.RefreshQuoteAsync(); });
         Assert.Equal(new[] { 0.01, 0.12, 50 }, new[] { 0.001, 0.123, 80 }.Select(vm.ClampLots));
-    }
-
-    [Fact]
-    public async Task Risk_sizing_needs_a_stop_and_equity_and_rounds_down_to_the_step()
-    {
-        await app.SignedIn();
-        var vm = app.Get<OrderEntryViewModel>();
-        var dash = app.Get<DashboardViewModel>();
-        await TheApp.Ui(() => { vm.Symbol = "EURUSD"; vm.OrderType = "Limit"; vm.PendingPrice = "1.00000"; return vm.RefreshQuoteAsync(); });
-
-        await TheApp.Ui(() => vm.SizeByRiskCommand.Execute(null));
-        Assert.Equal("Set a stop loss first.", vm.ErrorMessage);
-        await TheApp.Ui(() => { vm.StopLoss = "0.99000"; vm.RiskPercent = "0"; vm.SizeByRiskCommand.Execute(null); });
-        Assert.Equal("Risk % and account equity are needed.", vm.ErrorMessage);
-
-        // 1% of the equity over a 1000-point stop on 100 000 units: equity / 100 000 lots, floored
-        var equity = await TheApp.Ui(() => { vm.RiskPercent = "1"; vm.SizeByRiskCommand.Execute(null); return dash.Account!.Equity; });
-        Assert.Equal(Math.Floor(equity / 1000 + 1e-9) / 100, vm.LotsValue, 6);
-        Assert.Equal("", vm.ErrorMessage);
-        await TheApp.Ui(() => { vm.RiskPercent = "0.0001"; vm.SizeByRiskCommand.Execute(null); });
-        Assert.Equal(0.01, vm.LotsValue); // below the minimum: the smallest volume
     }
 
     [Fact]

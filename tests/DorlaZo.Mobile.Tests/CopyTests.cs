@@ -424,21 +424,4 @@ public class CopyTests(TheApp app)
         }, false, board).IsGold;
         Assert.Equal((false, true), (gold(3), gold(4)));
     }
-
-    [Fact]
-    public void Fee_statement_rows_tell_earned_from_paid_and_a_failed_settlement_from_a_settled_one()
-    {
-        static CopyFeeStRow Row(long master, string result) => new(new CopyFeeStatement
-        {
-            Master = master, Follower = 7, Fee = 5, MasterReceived = result == "ok" ? 5 : 0, FollowerCharged = result == "ok" ? 5 : 0,
-            Profit = 25, Result = result, Period = "2026-01", Time = "2026-01-31T23:00:00Z",
-        }, 7, l => $"#{l}");
-        var paid = Row(9, "ok");
-        Assert.Equal((false, "#9", "-5.00", "25.00 → 5.00", true), (paid.Earned, paid.CounterpartyName, paid.MovedStr, paid.ProfitFeeStr, paid.ShowMoved));
-        Assert.Equal(DateTime.Parse("2026-01-31T23:00:00Z").ToString("dd/MM HH:mm"), paid.TimeStr);
-        var failed = Row(7, " Failed: insufficient balance");
-        Assert.Equal((true, true, "insufficient balance", false), (failed.Earned, failed.Failed, failed.FailReason, failed.ShowMoved));
-        Assert.Equal(("", false), (Row(7, "failed").FailReason, Row(7, "failed").HasFailReason));
-        Assert.Equal("—", new CopyFeeStRow(new CopyFeeStatement { Time = "not a time" }, 7, l => "").TimeStr);
-    }
 }

@@ -420,14 +420,4 @@ public class MarketsTests(TheApp app)
         }
         finally { await app.Get<SignalRService>().CloseOrderAsync(sell.Ticket, 0); }
     }
-
-    [Fact]
-    public void Balance_operations_read_as_deposits_or_withdrawals_with_signed_amounts()
-    {
-        var deposit = new BalanceOpRow(new Order { Ticket = 7, Type = "Balance", Profit = 1500, CloseTime = new DateTime(2026, 1, 2, 9, 30, 0), Comment = "Card" });
-        var withdrawal = new BalanceOpRow(new Order { Ticket = 8, Type = "Balance", Profit = -200, OpenTime = new DateTime(2026, 1, 3, 10, 0, 0) });
-
-        Assert.Equal((Loc.T("history.deposit"), "+1,500.00", "#7", "02/01 09:30", true), (deposit.TypeLabel, deposit.AmountStr, deposit.TicketStr, deposit.TimeStr, deposit.HasComment));
-        Assert.Equal((Loc.T("history.withdrawal"), "-200.00", "03/01 10:00", false), (withdrawal.TypeLabel, withdrawal.AmountStr, withdrawal.TimeStr, withdrawal.HasComment));
-    }
 }

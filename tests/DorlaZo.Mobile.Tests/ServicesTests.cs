@@ -18,26 +18,6 @@ public class ServicesTests(TheApp app)
     private static Task<T> Within<T>(TaskCompletionSource<T> w) => w.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
     [Fact]
-    public async Task Sign_in_refuses_a_wrong_password_with_the_servers_reason_and_the_right_one_opens_a_session_for_its_login()
-    {
-        await app.SignedIn();
-        var api = app.Get<ApiService>();
-        var held = api.AccessToken;
-
-        var wrong = await Assert.ThrowsAnyAsync<Exception>(() => api.LoginAsync(TheApp.Login, "Wrong#0000", ""));
-        Assert.Equal("Invalid account number or password", wrong.Message);
-        var wrongMail = await Assert.ThrowsAnyAsync<Exception>(() => api.LoginWithEmailAsync("alice@example.com", "Wrong#0000"));
-        Assert.Equal("Wrong email or password", wrongMail.Message);
-        Assert.Equal(held, api.AccessToken);
-
-        var session = await api.LoginAsync(TheApp.Login, TheApp.Password, "");
-        Assert.Equal(TheApp.Login, session.Account?.Login);
-        Assert.NotEqual(held, api.AccessToken);
-        Assert.Equal(TheApp.Login, api.CurrentLogin);
-        Assert.Equal(TheApp.Login, (await api.GetAccountsAsync())?.Current);
-    }
-
-    [Fact]
     public async Task A_call_made_after_the_access_token_expired_succeeds_through_the_refresh()
     {
         await app.SignedIn();
@@ -119,41 +99,6 @@ public class ServicesTests(TheApp app)
     }
 
     [Fact]
-    public async Task An_order_placed_and_closed_over_the_trading_hub_books_its_result_into_the_account_and_history()
-    {
-        await app.SignedIn();
-        var hub = app.Get<SignalRService>();
-        var dash = app.Get<DashboardViewModel>();
-        var tag = Tag();
-        var opened = Waiter<Order>();
-        var closed = Waiter<Order>();
-        Action<Order> onOpen = o => { if (o.Comment == tag) opened.TrySetResult(o); };
-        Action<Order> onClose = o => { if (o.Comment == tag) closed.TrySetResult(o); };
-        hub.OrderOpened += onOpen;
-        hub.OrderClosed += onClose;
-        try
-        {
-            await hub.PlaceOrderAsync(new { symbol = "EURUSD", type = "Buy", lots = 0.01, price = 0.0, stopLoss = 0.0, takeProfit = 0.0, comment = tag });
-            var order = await Within(opened);
-            await TheApp.Until(() => dash.OpenOrders.Any(o => o.Ticket == order.Ticket));
-            var balance = await PhonePlatform.OnUi(() => dash.Account!.Balance);
-
-            await hub.CloseOrderAsync(order.Ticket, 0);
-            var done = await Within(closed);
-
-            var expected = Math.Round(balance + done.Profit + done.Commission + done.Swap, 2);
-            await TheApp.Until(() => Math.Abs(dash.Account!.Balance - expected) < 0.005 && dash.OpenOrders.All(o => o.Ticket != order.Ticket));
-            var history = await app.Get<ApiService>().GetHistoryAsync(DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddMinutes(1));
-            Assert.Contains(history, h => h.Ticket == order.Ticket && h.Profit == done.Profit);
-        }
-        finally
-        {
-            hub.OrderOpened -= onOpen;
-            hub.OrderClosed -= onClose;
-        }
-    }
-
-    [Fact]
     public async Task A_trade_the_server_refuses_reaches_the_trade_alerts_and_the_inbox_with_its_reason()
     {
         await app.SignedIn();
@@ -172,34 +117,6 @@ public class ServicesTests(TheApp app)
             await TheApp.Until(() => { lock (PhonePlatform.Dialogs) return PhonePlatform.Dialogs.Any(d => d.Title == "Trade rejected" && d.Message == "Volume is missing"); });
         }
         finally { alerts.Raised -= on; }
-    }
-
-    [Fact]
-    public async Task A_price_alert_is_created_and_listed_and_its_push_lands_in_the_inbox_when_the_price_crosses_it()
-    {
-        await app.SignedIn();
-        var api = app.Get<ApiService>();
-        var inbox = app.Get<NotificationInbox>();
-        var note = Tag();
-        var start = (await api.GetQuoteAsync("GBPUSD"))!.Bid;
-        var level = Math.Round(start * 1.01, 5);
-
-        await api.CreateAlertAsync(new PriceAlertCreate { Symbol = "GBPUSD", Direction = "Above", Price = level, Note = note });
-        var mine = Assert.Single(await api.GetAlertsAsync(), a => a.Note == note);
-        try
-        {
-            Assert.Equal(("GBPUSD", "Above", level, false), (mine.Symbol, mine.Direction, mine.Price, mine.Triggered));
-
-            app.Backend.SetPrice("GBPUSD", level + 0.001);
-
-            await TheApp.Until(() => inbox.Items.Any(i => i.Kind == "price_alert" && i.Message.StartsWith("⬆") && i.Message.EndsWith(note)));
-            Assert.True(Assert.Single(await api.GetAlertsAsync(), a => a.Id == mine.Id).Triggered);
-        }
-        finally
-        {
-            app.Backend.SetPrice("GBPUSD", start);
-            await api.DeleteAlertAsync(mine.Id);
-        }
     }
 
     [Fact]

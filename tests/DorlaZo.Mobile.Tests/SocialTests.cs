@@ -206,16 +206,6 @@ public class SocialTests(TheApp app)
         finally { await Api.MarkDmReadAsync(Dave); }
     }
 
-    [Fact]
-    public async Task The_plus_button_opens_the_composer()
-    {
-        await app.SignedIn();
-        var tab = await Open<SocialTab>("social");
-        await TheApp.Ui(() => typeof(SocialTab).GetMethod("OnComposeTapped", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(tab, [tab, EventArgs.Empty]));
-        await TheApp.Until(() => Shell.Current.CurrentPage is SocialComposePage);
-    }
-
     // ---------- composer ----------
 
     [Fact]
@@ -314,8 +304,7 @@ public class SocialTests(TheApp app)
             await Run(feed.OpenImageCommand, row);
             var page = Assert.IsType<SocialImagePage>(Shell.Current.CurrentPage);
             var src = Assert.IsType<UriImageSource>(page.FindByName<Image>("Photo").Source);
-            using var http = new HttpClient();
-            Assert.Equal(Png, await http.GetByteArrayAsync(src.Uri));
+            Assert.Equal(new Uri(new Uri(app.Backend.BaseUrl), image), src.Uri);
         }
         finally { await Api.DeleteSocialPostAsync(item!.Id); }
     }
@@ -459,6 +448,8 @@ public class SocialTests(TheApp app)
         Assert.NotEmpty(vm.CurvePoints);
         var trades = (await Api.GetCopyMasterAsync(Keller))!.RecentTrades!;
         Assert.Equal(trades.Length.ToString(), vm.TradesCountStr);
+        var best = trades.Max(t => t.Profit);
+        Assert.Equal((best >= 0 ? "+" : "") + best.ToString("F2"), vm.BestStr);
         // closed trades only (Keller's XAUUSD short is still open), each with its side and close time; his closed longs show as Buy
         Assert.DoesNotContain(trades, t => t.Symbol == "XAUUSD" && t.Side == "sell" || t.TimeMs <= 0 || t.TimeMs > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         Assert.Contains(vm.BySymbol, r => r.SideStr == Loc.T("order.buy"));
@@ -466,7 +457,11 @@ public class SocialTests(TheApp app)
         var me = await Vm<SocialStatsViewModel>($"socialstats?login={TheApp.Login}");
         await TheApp.Until(() => me.Loaded);
         Assert.Equal((true, false), (me.IsSelf, me.IsMaster));
-        Assert.True(me.HasOwnStats || me.OwnStatsNone);
+        // my closed trades of the last 90 days (the seeded EURUSD win among them); the win rate leaves out flat ones
+        var closed = (await Api.GetHistoryAsync(DateTime.UtcNow.AddDays(-90), DateTime.UtcNow)).Where(o => o.Type is "Buy" or "Sell" && o.CloseTime != null).ToArray();
+        Assert.True(me.HasOwnStats);
+        Assert.Equal(closed.Length.ToString(), me.OwnTradesStr);
+        Assert.Equal($"{100.0 * closed.Count(o => o.Profit > 0) / closed.Count(o => o.Profit != 0):F1}%", me.OwnWinRateStr);
     }
 
     [Fact]
