@@ -4,7 +4,7 @@ using DorlaZo.Mobile.ViewModels;
 
 namespace DorlaZo.Mobile.Views;
 
-/// <summary>Adds a symbol to the quote list: the server's symbols, filtered by the typed text; a tap adds it.</summary>
+/// <summary>Adds a symbol to the favourites: the server's symbols not yet among them, filtered by the typed text; a tap adds it.</summary>
 public sealed class AddSymbolPage : ContentPage
 {
     private readonly DashboardViewModel _vm;
@@ -48,8 +48,8 @@ public sealed class AddSymbolPage : ContentPage
     private void ApplyFilter()
     {
         var s = _search.Text?.Trim() ?? "";
-        var shown = DashboardViewModel.Favourites.ToHashSet(StringComparer.OrdinalIgnoreCase);
-        _list.ItemsSource = _all.Where(x => !shown.Contains(x.Name) &&
+        var favourites = DashboardViewModel.Favourites.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        _list.ItemsSource = _all.Where(x => !favourites.Contains(x.Name) &&
             (s.Length == 0 || x.Name.Contains(s, StringComparison.OrdinalIgnoreCase)
                            || x.Description.Contains(s, StringComparison.OrdinalIgnoreCase))).ToList();
     }
