@@ -22,6 +22,9 @@ public partial class Account
     public string EquityStr => Money(Equity);
     public string FreeMarginStr => Money(FreeMargin);
 
+    /// <summary>What a picker over accounts shows for one: the dashboard's account label.</summary>
+    public override string ToString() => $"#{Login} · {Currency}";
+
     private string Money(double v) => $"{v.ToString("N2", CultureInfo.InvariantCulture)} {Currency}";
 }
 

@@ -70,7 +70,7 @@ public partial class SocialComposeViewModel : ObservableObject
 
     // 图片附件
     [ObservableProperty] private bool _isUploadingImage;
-    [ObservableProperty] private string _imageUrl;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(AbsImageUrl))] private string _imageUrl;
 
     public SocialComposeViewModel(ApiService api, DashboardViewModel dashboard, IChartSnapshotService snapshot)
     {
@@ -441,6 +441,8 @@ public partial class SocialComposeViewModel : ObservableObject
     // ===== 图片附件 =====
 
     public bool HasImage => ImageUrl != null;
+    /// <summary>The uploaded photo's address against the server, for the preview.</summary>
+    public string AbsImageUrl => CopyAvatar.Absolute(ImageUrl);
     partial void OnImageUrlChanged(string value) => OnPropertyChanged(nameof(HasImage));
 
     [RelayCommand]

@@ -201,6 +201,8 @@ public class AccountTests(TheApp app)
         Assert.True(vm.IsDepositSection);
         Assert.Equal("GB00EXMP00000000000000", vm.Iban);
         Assert.StartsWith("DP-", vm.DepPaymentReference);
+        var chooser = Tree(page).OfType<Picker>().Single(p => p.ItemsSource == vm.Accounts);
+        Assert.Equal(new[] { "#100001 · USD", "#100002 · USD" }, chooser.Items);
         var labels = Tree(page).OfType<View>().Where(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any()).ToList();
         await TheApp.Ui(() => Tap(labels.First(l => l is Label { Text: var t } && t == vm.Iban)));
         Assert.Equal(vm.Iban, PhonePlatform.ClipboardText);
