@@ -375,7 +375,7 @@ public class ApiService
     {
         // Both dates are sent in round-trip "O" format. The server receives whatever Kind the
         // caller's DateTime carries: Utc ends in Z, Local adds an offset.
-        var resp = await SendWithRefreshAsync(h => h.GetAsync($"/api/orders/history?from={from:O}&to={to:O}"));
+        var resp = await SendWithRefreshAsync(h => h.GetAsync($"/api/orders/history?from={Uri.EscapeDataString(from.ToString("O"))}&to={Uri.EscapeDataString(to.ToString("O"))}"));
         if (!resp.IsSuccessStatusCode) return Array.Empty<Order>();
         return await resp.Content.ReadFromJsonAsync<Order[]>() ?? Array.Empty<Order>();
     }
