@@ -30,7 +30,9 @@ public static class SoundService
     private static void PlayPlatformCue()
     {
         // Volume 90 on ToneGenerator's 0–100 scale, and the beep lasts 150 ms.
-        using var tone = new ToneGenerator(Android.Media.Stream.Notification, 90);
+        var tone = new ToneGenerator(Android.Media.Stream.Notification, 90);
         tone.StartTone(Tone.PropBeep, 150);
+        // Released once the beep has had time to finish, so playback is not cut short.
+        Task.Delay(300).ContinueWith(_ => { tone.Release(); tone.Dispose(); });
     }
 }

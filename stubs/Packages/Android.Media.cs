@@ -11,6 +11,8 @@ namespace Android.Media
 
         public bool StartTone(Tone toneType, int durationMs) => true;
 
+        public void Release() { }
+
         public void Dispose() { }
     }
 }
