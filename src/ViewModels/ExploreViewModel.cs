@@ -173,12 +173,14 @@ public partial class ExploreViewModel : ObservableObject
         OnPropertyChanged(nameof(ExpiryEmpty));
     }
 
+    private bool _reloadPending;
+
     [RelayCommand]
     public async Task LoadAsync()
     {
-        // A load requested while one is already running is dropped, not queued, so a filter or tab
-        // change during a load does not fetch again.
-        if (IsBusy) return;
+        // A load requested while one is already running is queued and runs once the current load
+        // ends, so a filter or tab change during a load still fetches.
+        if (IsBusy) { _reloadPending = true; return; }
         IsBusy = true; Status = "";
         try
         {
@@ -225,7 +227,11 @@ public partial class ExploreViewModel : ObservableObject
             }
         }
         catch (System.Exception ex) { Status = ex.Message; }
-        finally { IsBusy = false; RaiseEmpties(); }
+        finally
+        {
+            IsBusy = false; RaiseEmpties();
+            if (_reloadPending) { _reloadPending = false; _ = LoadAsync(); }
+        }
     }
 
     /// <summary>

@@ -300,7 +300,7 @@ public class ChartTests(TheApp app)
         Assert.True(vm.EconEmpty);
         await Do(() => { vm.ShowTodayCommand.Execute(null); vm.ShowImpAnyCommand.Execute(null); });
 
-        await Do(() => vm.ShowHolidaysTabCommand.Execute(null));
+        await Do(() => { vm.RefreshCommand.Execute(null); vm.ShowHolidaysTabCommand.Execute(null); }); // switched while the calendar still loads
         Assert.Contains(vm.Holidays, h => h.Name == "Bank Holiday");
         await Do(() => vm.ShowExpiryTabCommand.Execute(null));
         Assert.Contains(vm.Expirations, x => x.Symbol == "US30" && x.Kind == "rollover");
