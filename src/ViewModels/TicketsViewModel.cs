@@ -221,7 +221,11 @@ public partial class TicketsViewModel : ObservableObject
         NewBody = "";
         if (ticket != null)
         {
-            MainThread.BeginInvokeOnMainThread(() => Tickets.Insert(0, ticket));
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                Tickets.Insert(0, ticket);
+                OnPropertyChanged(nameof(IsEmpty));
+            });
         }
         // Refresh stats since we changed an open / pending count.
         _ = LoadStatsAsync();
