@@ -55,6 +55,11 @@ public partial class AccountTab : ContentPage
         {
             ColumnSpacing = 8,
             RowSpacing = 8,
+            RowDefinitions =
+            {
+                new RowDefinition(GridLength.Auto),
+                new RowDefinition(GridLength.Auto),
+            },
             ColumnDefinitions =
             {
                 new ColumnDefinition(GridLength.Star),
