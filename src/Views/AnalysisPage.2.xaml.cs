@@ -12,6 +12,7 @@ public partial class AnalysisPage : ContentPage
     private View CreateBreakdownSections()
     {
         var swaps = new Label();
+        swaps.SetBinding(Label.TextProperty, nameof(AnalysisViewModel.SwapsStr));
         swaps.SetBinding(Label.TextColorProperty, nameof(AnalysisViewModel.SwapsColor));
 
         var curveNote = BoundLabel(nameof(AnalysisViewModel.CurveNote));
