@@ -30,7 +30,7 @@ public partial class ChartPage : ContentPage
             float ch  = dr.Height - RSI_H - RSI_GAP; // candle area height
 
             // Background
-            canvas.FillColor = Color.FromArgb("#6cc070");
+            canvas.FillColor = Color.FromArgb("#d9dadd");
             canvas.FillRectangle(dr.X, dr.Y, cw, ch);
             canvas.FillColor = Color.FromArgb("#e8e8e8");
             canvas.FillRectangle(dr.X + cw, dr.Y, PriceW, ch);
