@@ -34,12 +34,28 @@ public partial class QuotesTab : ContentPage
         ApplyTabDark();
         // This keeps the palette in step when the system theme flips while the page is already on
         // screen.
-        Microsoft.Maui.Controls.Application.Current!.RequestedThemeChanged += (_, _) => ApplyTabDark();
+        Microsoft.Maui.Controls.Application.Current!.RequestedThemeChanged += OnRequestedThemeChanged;
         // The tab switcher creates a new QuotesTab every time the user navigates, which means InitializeComponent
         // re-renders the XAML with $primary (always light-mode). We must re-apply the theme on every Page.Appearing
         // so that tapping Quotes while dark mode is active immediately shows the dark palette.
-        Appearing += (_, _) => { ApplyTabDark(); BuildRailChips(); };
+        Appearing += (_, _) =>
+        {
+            var app = Microsoft.Maui.Controls.Application.Current;
+            if (app is not null)
+            {
+                app.RequestedThemeChanged -= OnRequestedThemeChanged;
+                app.RequestedThemeChanged += OnRequestedThemeChanged;
+            }
+            ApplyTabDark(); BuildRailChips();
+        };
+        Disappearing += (_, _) =>
+        {
+            var app = Microsoft.Maui.Controls.Application.Current;
+            if (app is not null) app.RequestedThemeChanged -= OnRequestedThemeChanged;
+        };
     }
+
+    private void OnRequestedThemeChanged(object? sender, AppThemeChangedEventArgs e) => ApplyTabDark();
 
     private void OnMoverCellTapped(object? sender, TappedEventArgs e)
     {
