@@ -8,7 +8,7 @@ using DorlaZo.StandIn.Platform;
 
 namespace DorlaZo.Mobile.Tests;
 
-/// <summary>Sign-in, registration, settings, funds, alerts, tickets, news and the hub (issue 6).</summary>
+/// <summary>Sign-in, registration, settings, funds, alerts, tickets, news and the hub.</summary>
 [Collection("app")]
 public class AccountTests(TheApp app)
 {

@@ -8,7 +8,7 @@ using DorlaZo.StandIn.Platform;
 
 namespace DorlaZo.Mobile.Tests;
 
-/// <summary>Copy trading: the copy centre, a master's page, copy origin and my master profile (issue 7).
+/// <summary>Copy trading: the copy centre, a master's page, copy origin and my master profile.
 /// The other side of a copy (the master trading, a follower copying me) acts through the backend
 /// from its own device, as those people would.</summary>
 [Collection("app")]

@@ -7,7 +7,7 @@ using DorlaZo.StandIn.Platform;
 
 namespace DorlaZo.Mobile.Tests;
 
-/// <summary>Issue 4: quotes, the symbol sheet, the account, positions and orders, history and the More tab.</summary>
+/// <summary>Quotes, the symbol sheet, the account, positions and orders, history and the More tab.</summary>
 [Collection("app")]
 public class MarketsTests(TheApp app)
 {
