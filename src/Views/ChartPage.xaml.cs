@@ -21,7 +21,7 @@ public partial class ChartPage : ContentPage
          _vm.SetJsEvaluator(async js => await ChartWebView.EvaluateJavaScriptAsync(js));
 
         ChartWebView.Navigating += OnChartNavigating;
-        TemplatesList.ItemTemplate = new DataTemplate(() => new dy().LoadDataTemplate());
+        TemplatesList.ItemTemplate = new DataTemplate(() => new ChartTemplateRow().LoadDataTemplate());
     }
 
      private string? _symbolParam;

@@ -12,7 +12,7 @@ public partial class HubTab : ContentPage
     {
         InitializeComponent();
         // Each explore row is the event template of HubTab.2.
-        BindableLayout.SetItemTemplate(ExploreList, new DataTemplate(() => new fg().LoadDataTemplate()));
+        BindableLayout.SetItemTemplate(ExploreList, new DataTemplate(() => new ExplorePreviewTemplate().LoadDataTemplate()));
     }
 
     public HubTab(HubViewModel vm) : this() { BindingContext = vm; }

@@ -9,7 +9,7 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class OrdersTab : ContentPage
 {
-    private sealed partial class fp
+    private sealed partial class PositionRowTemplate
     {
         /// <summary>
         /// Builds one row: a swipe wrapper whose right-side item closes a position, around a

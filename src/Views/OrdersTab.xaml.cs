@@ -11,7 +11,7 @@ public partial class OrdersTab : ContentPage
         // Builds the layout from XAML; must run before named elements exist.
         InitializeComponent();
         Attach(viewModel);
-        OrdersList.ItemTemplate = new DataTemplate(() => new fp().LoadDataTemplate());
+        OrdersList.ItemTemplate = new DataTemplate(() => new PositionRowTemplate().LoadDataTemplate());
         DealsList.ItemTemplate = CreateOrderItemTemplate();
         OpsList.ItemTemplate = CreateBalanceOpTemplate();
 

@@ -14,7 +14,7 @@ public partial class SocialTab : ContentPage
     public SocialTab()
     {
         InitializeComponent();
-        BindableLayout.SetItemTemplate(StripList, new DataTemplate(() => new gv().LoadDataTemplate()));
+        BindableLayout.SetItemTemplate(StripList, new DataTemplate(() => new StripTraderTemplate().LoadDataTemplate()));
         Title = Loc.T("nav.social");
         Shell.SetNavBarIsVisible(this, false);
     }

@@ -60,7 +60,7 @@ public partial class TicketsTab : ContentPage
 
     private View BuildTicketList()
     {
-        var tickets = new CollectionView { ItemTemplate = new DataTemplate(() => new gz().LoadDataTemplate()) };
+        var tickets = new CollectionView { ItemTemplate = new DataTemplate(() => new TicketCardTemplate().LoadDataTemplate()) };
         tickets.SetBinding(ItemsView.ItemsSourceProperty, nameof(TicketsViewModel.Tickets));
         tickets.SetBinding(VisualElement.IsVisibleProperty, nameof(TicketsViewModel.IsTicketsTab));
 

@@ -6,7 +6,7 @@ using DorlaZo.Mobile.Services;
 
 namespace DorlaZo.Mobile.Views {
     public partial class TicketsTab : ContentPage {
-        private sealed partial class gz {
+        private sealed partial class TicketCardTemplate {
             /// <summary>
             /// Builds one ticket card per item. Every binding without a source resolves against
             /// that card's ticket, and each call returns a fresh tree, so no views are shared

@@ -6,7 +6,7 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class ChartPage : ContentPage
 {
-    private sealed partial class dy
+    private sealed partial class ChartTemplateRow
     {
         /// <summary>
         /// Builds one row for a ChartTemplateItem. The row's BindingContext is the item, so

@@ -9,7 +9,7 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class SocialTab : ContentPage
 {
-    private sealed partial class gv
+    private sealed partial class StripTraderTemplate
     {
         /// <summary>
         /// Builds one provider card for the social tab's item template; each call returns a fresh

@@ -5,7 +5,7 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class HubTab : ContentPage
 {
-	private partial class fg
+	private partial class ExplorePreviewTemplate
 	{
 		internal object LoadDataTemplate()
 		{
