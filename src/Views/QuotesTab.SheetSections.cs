@@ -6,7 +6,7 @@ namespace DorlaZo.Mobile.Views;
 
 public partial class QuotesTab : ContentPage
 {
-    #region === [CONTROL_FLOW_REF #2:CORE-INITIALIZERS] ==================
+    #region Initialisers
     // To initialize a QuotesTab component:
     private DashboardViewModel? _viewModel;
     private static QuotesTab? _globalRef;
@@ -21,7 +21,7 @@ public partial class QuotesTab : ContentPage
     }
     #endregion
 
-    #region === [CONTROL_FLOW_REF #3] ===================================
+    #region Unload
     // To unload the QuotesTab component:
     protected override void OnDisappearing()
     {
@@ -34,7 +34,7 @@ public partial class QuotesTab : ContentPage
     }
     #endregion
 
-    #region === [SHEET_LAYOUT] ===========================================
+    #region Sheet layout
     // Bid remainder, buy action, ask price parts and the spec / depth buttons of the quote sheet.
     private View BuildSheetPriceSection()
     {
