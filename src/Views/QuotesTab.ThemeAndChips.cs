@@ -15,7 +15,7 @@ public partial class QuotesTab : ContentPage
         if (chip is null) return;
         // The theme is read on every call, so chips always match the current palette. A missing
         // Application falls back to the light palette.
-        var t = Application.Current?.RequestedTheme == AppTheme.Dark ? ZT5Theme.Dark : ZT5Theme.Light;
+        var t = Application.Current?.RequestedTheme == AppTheme.Dark ? RailChipTheme.Dark : RailChipTheme.Light;
         // Unselected chips get a fully transparent fill, so only the stroke outlines them.
         chip.BackgroundColor = isSelected ? Color.FromArgb(t.AmberSoft) : Color.FromArgb("#00000000");
         chip.Stroke = Color.FromArgb(isSelected ? t.Amber : t.Line);
@@ -31,7 +31,7 @@ public partial class QuotesTab : ContentPage
 
     private void InitThemeAndChips()
     {
-        ApplyTabDark();
+        ApplyTabTheme();
         // This keeps the palette in step when the system theme flips while the page is already on
         // screen.
         Microsoft.Maui.Controls.Application.Current!.RequestedThemeChanged += OnRequestedThemeChanged;
@@ -46,7 +46,7 @@ public partial class QuotesTab : ContentPage
                 app.RequestedThemeChanged -= OnRequestedThemeChanged;
                 app.RequestedThemeChanged += OnRequestedThemeChanged;
             }
-            ApplyTabDark(); BuildRailChips();
+            ApplyTabTheme(); BuildRailChips();
         };
         Disappearing += (_, _) =>
         {
@@ -55,7 +55,7 @@ public partial class QuotesTab : ContentPage
         };
     }
 
-    private void OnRequestedThemeChanged(object? sender, AppThemeChangedEventArgs e) => ApplyTabDark();
+    private void OnRequestedThemeChanged(object? sender, AppThemeChangedEventArgs e) => ApplyTabTheme();
 
     private void OnMoverCellTapped(object? sender, TappedEventArgs e)
     {

@@ -30,7 +30,7 @@ public partial class QuotesTab : ContentPage
         // O.01: keep the selected filter chip in view when the rail mode changes
         if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == nameof(DashboardViewModel.RailMode))
         {
-            ApplyTabDark();
+            ApplyTabTheme();
             ScrollStripToActiveChip(animate: true);
         }
     }
@@ -80,7 +80,7 @@ public partial class QuotesTab : ContentPage
     }
 
     /// <summary>Page background and the chips' selected look for the current theme.</summary>
-    void ApplyTabDark()
+    void ApplyTabTheme()
     {
         SetDynamicResource(BackgroundColorProperty, "Bg");
         foreach (var chip in RailChipRow.Children.OfType<Border>())
