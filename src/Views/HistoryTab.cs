@@ -6,7 +6,7 @@ using DorlaZo.Mobile.Models;
 namespace DorlaZo.Mobile.Views {
 	public partial class HistoryTab : global::Microsoft.Maui.Controls.ContentPage {
 		
-		private sealed partial class fb {
+		private sealed partial class DealCardTemplate {
 			
 			/// <summary>
 			/// Builds one closed-order card; every binding path is relative, so the card shows

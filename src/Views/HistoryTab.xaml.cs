@@ -9,8 +9,8 @@ public partial class HistoryTab : ContentPage {
     public HistoryTab(HistoryViewModel vm) {
         InitializeComponent();
         BindingContext = _vm = vm;
-        DealsList.ItemTemplate = new DataTemplate(() => new fb().LoadDataTemplate());
-        OpsList.ItemTemplate = new DataTemplate(() => new fc().LoadDataTemplate());
+        DealsList.ItemTemplate = new DataTemplate(() => new DealCardTemplate().LoadDataTemplate());
+        OpsList.ItemTemplate = new DataTemplate(() => new BalanceOpCardTemplate().LoadDataTemplate());
     }
 
     public HistoryTab() : this(Application.Current!.Handler.MauiContext!.Services.GetRequiredService<HistoryViewModel>()) { }
@@ -20,7 +20,7 @@ public partial class HistoryTab : ContentPage {
         _vm.LoadCommand.Execute(null);
     }
 
-    private sealed partial class fc {
+    private sealed partial class BalanceOpCardTemplate {
         /// <summary>
         /// Builds one card per BalanceOpRow; every binding resolves against the row set as the
         /// card's BindingContext.
