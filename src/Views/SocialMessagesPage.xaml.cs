@@ -67,15 +67,15 @@ public partial class SocialMessagesPage : ContentPage
         topAppBar.Children.Add(titleLabel);
         mainGrid.Children.Add(topAppBar);
 
-        var createThreadBtn = new VerticalStackLayout
+        var privacySection = new VerticalStackLayout
         {
             Padding = new Thickness(16, 8, 16, 4),
             Spacing = 6
         };
-        Grid.SetRow(createThreadBtn, 1);
-        createThreadBtn.SetBinding(VisualElement.IsVisibleProperty,
+        Grid.SetRow(privacySection, 1);
+        privacySection.SetBinding(VisualElement.IsVisibleProperty,
             new Binding("Unavailable", converter: (IValueConverter)StaticResource("InverseBool")));
-        createThreadBtn.SetDynamicResource(VisualElement.BackgroundColorProperty, "Surface");
+        privacySection.SetDynamicResource(VisualElement.BackgroundColorProperty, "Surface");
 
         var privacyLabel = new Label
         {
@@ -84,7 +84,7 @@ public partial class SocialMessagesPage : ContentPage
         };
         privacyLabel.SetBinding(Label.TextProperty, Tr("dm.privacy.label"));
         privacyLabel.SetDynamicResource(Label.TextColorProperty, "Txt");
-        createThreadBtn.Children.Add(privacyLabel);
+        privacySection.Children.Add(privacyLabel);
 
         var hintLabel = new Label
         {
@@ -93,7 +93,7 @@ public partial class SocialMessagesPage : ContentPage
         };
         hintLabel.SetBinding(Label.TextProperty, Tr("dm.privacy.hint"));
         hintLabel.SetDynamicResource(Label.TextColorProperty, "Muted2");
-        createThreadBtn.Children.Add(hintLabel);
+        privacySection.Children.Add(hintLabel);
 
         var segmentBorder = new Border
         {
@@ -115,67 +115,67 @@ public partial class SocialMessagesPage : ContentPage
             ColumnSpacing = 3
         };
 
-        var adsTabBorder = new Border
+        var everyoneTabBorder = new Border
         {
             StrokeThickness = 0,
             StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(9) },
             Padding = new Thickness(16, 0)
         };
-        Grid.SetColumn(adsTabBorder, 0);
-        adsTabBorder.SetBinding(VisualElement.BackgroundColorProperty,
+        Grid.SetColumn(everyoneTabBorder, 0);
+        everyoneTabBorder.SetBinding(VisualElement.BackgroundColorProperty,
             new Binding("IsEveryone", converter: (IValueConverter)StaticResource("BoolToActiveBg")));
-        var adsTab = new TapGestureRecognizer { CommandParameter = "everyone" };
-        adsTab.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("SetPolicyCommand"));
-        adsTabBorder.GestureRecognizers.Add(adsTab);
+        var everyoneTap = new TapGestureRecognizer { CommandParameter = "everyone" };
+        everyoneTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("SetPolicyCommand"));
+        everyoneTabBorder.GestureRecognizers.Add(everyoneTap);
 
-        var adsTabLabel = new Label
+        var everyoneTabLabel = new Label
         {
             FontSize = 12,
             FontAttributes = FontAttributes.Bold,
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center
         };
-        adsTabLabel.SetBinding(Label.TextProperty, Tr("dm.privacy.everyone"));
-        adsTabLabel.SetBinding(Label.TextColorProperty,
+        everyoneTabLabel.SetBinding(Label.TextProperty, Tr("dm.privacy.everyone"));
+        everyoneTabLabel.SetBinding(Label.TextColorProperty,
             new Binding("IsEveryone", converter: (IValueConverter)StaticResource("BoolToActiveFg")));
-        adsTabBorder.Content = adsTabLabel;
-        segmentGrid.Children.Add(adsTabBorder);
+        everyoneTabBorder.Content = everyoneTabLabel;
+        segmentGrid.Children.Add(everyoneTabBorder);
 
-        var dmTabBorder = new Border
+        var followersTabBorder = new Border
         {
             StrokeThickness = 0,
             StrokeShape = new RoundRectangle { CornerRadius = new CornerRadius(9) },
             Padding = new Thickness(16, 0)
         };
-        Grid.SetColumn(dmTabBorder, 1);
-        dmTabBorder.SetBinding(VisualElement.BackgroundColorProperty,
+        Grid.SetColumn(followersTabBorder, 1);
+        followersTabBorder.SetBinding(VisualElement.BackgroundColorProperty,
             new Binding("IsFollowers", converter: (IValueConverter)StaticResource("BoolToActiveBg")));
-        var dmTab = new TapGestureRecognizer { CommandParameter = "followers" };
-        dmTab.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("SetPolicyCommand"));
-        dmTabBorder.GestureRecognizers.Add(dmTab);
+        var followersTap = new TapGestureRecognizer { CommandParameter = "followers" };
+        followersTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("SetPolicyCommand"));
+        followersTabBorder.GestureRecognizers.Add(followersTap);
 
-        var dmTabLabel = new Label
+        var followersTabLabel = new Label
         {
             FontSize = 12,
             FontAttributes = FontAttributes.Bold,
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center
         };
-        dmTabLabel.SetBinding(Label.TextProperty, Tr("dm.privacy.followers"));
-        dmTabLabel.SetBinding(Label.TextColorProperty,
+        followersTabLabel.SetBinding(Label.TextProperty, Tr("dm.privacy.followers"));
+        followersTabLabel.SetBinding(Label.TextColorProperty,
             new Binding("IsFollowers", converter: (IValueConverter)StaticResource("BoolToActiveFg")));
-        dmTabBorder.Content = dmTabLabel;
-        segmentGrid.Children.Add(dmTabBorder);
+        followersTabBorder.Content = followersTabLabel;
+        segmentGrid.Children.Add(followersTabBorder);
 
         segmentBorder.Content = segmentGrid;
-        createThreadBtn.Children.Add(segmentBorder);
+        privacySection.Children.Add(segmentBorder);
 
         var privacyStatusLabel = new Label { FontSize = 11 };
         privacyStatusLabel.SetBinding(Label.TextProperty, new Binding("PolicyStatus"));
         privacyStatusLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasPolicyStatus"));
         privacyStatusLabel.SetDynamicResource(Label.TextColorProperty, "Up");
-        createThreadBtn.Children.Add(privacyStatusLabel);
-        mainGrid.Children.Add(createThreadBtn);
+        privacySection.Children.Add(privacyStatusLabel);
+        mainGrid.Children.Add(privacySection);
 
         var searchSection = new Grid { Padding = new Thickness(12, 8, 12, 4) };
         Grid.SetRow(searchSection, 2);
