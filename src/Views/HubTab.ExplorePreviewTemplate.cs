@@ -9,12 +9,12 @@ public partial class HubTab : ContentPage
 	{
 		internal object LoadDataTemplate()
 		{
-			HorizontalStackLayout horizontalStackLayout = new HorizontalStackLayout
+			HorizontalStackLayout row = new HorizontalStackLayout
 			{
 				Spacing = 7.0
 			};
 
-			Label label = new Label
+			Label importanceDot = new Label
 			{
 				Text = "●",
 				FontSize = 9.0,
@@ -24,34 +24,34 @@ public partial class HubTab : ContentPage
 			// Looked up in application resources each time a row is built; if "ImpColor" is
 			// missing or not an IValueConverter, Importance binds to the colour unconverted.
 			Application.Current?.Resources.TryGetValue("ImpColor", out converter);
-			label.SetBinding(Label.TextColorProperty, new Binding("Importance", converter: converter as IValueConverter));
-			horizontalStackLayout.Children.Add(label);
+			importanceDot.SetBinding(Label.TextColorProperty, new Binding("Importance", converter: converter as IValueConverter));
+			row.Children.Add(importanceDot);
 
 			// Forced left-to-right so the time keeps its order on right-to-left pages.
-			Label label2 = new Label
+			Label timeLabel = new Label
 			{
 				FontSize = 12.0,
 				FontFamily = "Courier",
 				VerticalOptions = LayoutOptions.Center,
 				FlowDirection = FlowDirection.LeftToRight
 			};
-			label2.SetBinding(Label.TextProperty, new Binding("TimeStr"));
+			timeLabel.SetBinding(Label.TextProperty, new Binding("TimeStr"));
 			// Dynamic, so the colour follows later changes to "Muted2".
-			label2.SetDynamicResource(Label.TextColorProperty, "Muted2");
-			horizontalStackLayout.Children.Add(label2);
+			timeLabel.SetDynamicResource(Label.TextColorProperty, "Muted2");
+			row.Children.Add(timeLabel);
 
-			Label label3 = new Label
+			Label titleLabel = new Label
 			{
 				FontSize = 12.0,
 				LineBreakMode = LineBreakMode.TailTruncation,
 				VerticalOptions = LayoutOptions.Center,
 				HorizontalOptions = LayoutOptions.FillAndExpand
 			};
-			label3.SetBinding(Label.TextProperty, new Binding("Title"));
-			label3.SetDynamicResource(Label.TextColorProperty, "Txt");
-			horizontalStackLayout.Children.Add(label3);
+			titleLabel.SetBinding(Label.TextProperty, new Binding("Title"));
+			titleLabel.SetDynamicResource(Label.TextColorProperty, "Txt");
+			row.Children.Add(titleLabel);
 
-			return horizontalStackLayout;
+			return row;
 		}
 	}
 }

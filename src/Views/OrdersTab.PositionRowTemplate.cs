@@ -40,23 +40,23 @@ public partial class OrdersTab : ContentPage
             // can tell which position to close.
             swipeItemView.SetBinding(SwipeItemView.CommandParameterProperty, new Binding("."));
 
-            var grid = new Grid();
-            grid.SetDynamicResource(VisualElement.BackgroundColorProperty, "Down");
+            var closeItemGrid = new Grid();
+            closeItemGrid.SetDynamicResource(VisualElement.BackgroundColorProperty, "Down");
             // Fixed width for the revealed close item; the swipe distance needed to reach it
             // follows from this value.
-            grid.SetValue(VisualElement.WidthRequestProperty, 86d);
+            closeItemGrid.SetValue(VisualElement.WidthRequestProperty, 86d);
 
-            var verticalStackLayout = new VerticalStackLayout();
-            verticalStackLayout.SetValue(StackBase.SpacingProperty, 2d);
-            verticalStackLayout.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
-            verticalStackLayout.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
+            var closeItemStack = new VerticalStackLayout();
+            closeItemStack.SetValue(StackBase.SpacingProperty, 2d);
+            closeItemStack.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
+            closeItemStack.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
 
-            var label = new Label();
-            label.SetValue(Label.TextProperty, "✖");
-            label.SetValue(Label.TextColorProperty, new Color(1f, 1f, 1f, 1f));
-            label.SetValue(Label.FontSizeProperty, 15d);
-            label.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
-            verticalStackLayout.Children.Add(label);
+            var closeGlyph = new Label();
+            closeGlyph.SetValue(Label.TextProperty, "✖");
+            closeGlyph.SetValue(Label.TextColorProperty, new Color(1f, 1f, 1f, 1f));
+            closeGlyph.SetValue(Label.FontSizeProperty, 15d);
+            closeGlyph.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
+            closeItemStack.Children.Add(closeGlyph);
 
             var closeLabel = new Label();
             closeLabel.SetBinding(Label.TextProperty, Tr("common.close"));
@@ -64,70 +64,70 @@ public partial class OrdersTab : ContentPage
             closeLabel.SetValue(Label.FontSizeProperty, 11d);
             closeLabel.SetValue(Label.FontAttributesProperty, FontAttributes.Bold);
             closeLabel.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Center);
-            verticalStackLayout.Children.Add(closeLabel);
+            closeItemStack.Children.Add(closeLabel);
 
-            grid.Children.Add(verticalStackLayout);
-            swipeItemView.SetValue(ContentView.ContentProperty, grid);
+            closeItemGrid.Children.Add(closeItemStack);
+            swipeItemView.SetValue(ContentView.ContentProperty, closeItemGrid);
             swipeItems.Add(swipeItemView);
             swipeView.SetValue(SwipeView.RightItemsProperty, swipeItems);
 
-            var grid2 = new Grid();
-            grid2.SetValue(Microsoft.Maui.Controls.Layout.PaddingProperty, new Thickness(14d, 10d));
-            grid2.SetValue(Grid.RowSpacingProperty, 3d);
-            grid2.SetDynamicResource(VisualElement.BackgroundColorProperty, "Bg");
+            var rowGrid = new Grid();
+            rowGrid.SetValue(Microsoft.Maui.Controls.Layout.PaddingProperty, new Thickness(14d, 10d));
+            rowGrid.SetValue(Grid.RowSpacingProperty, 3d);
+            rowGrid.SetDynamicResource(VisualElement.BackgroundColorProperty, "Bg");
             var rowDefinition = new RowDefinition();
             rowDefinition.SetValue(RowDefinition.HeightProperty, GridLength.Auto);
-            grid2.RowDefinitions.Add(rowDefinition);
+            rowGrid.RowDefinitions.Add(rowDefinition);
             var rowDefinition2 = new RowDefinition();
             rowDefinition2.SetValue(RowDefinition.HeightProperty, GridLength.Auto);
-            grid2.RowDefinitions.Add(rowDefinition2);
+            rowGrid.RowDefinitions.Add(rowDefinition2);
             var rowDefinition3 = new RowDefinition();
             rowDefinition3.SetValue(RowDefinition.HeightProperty, GridLength.Auto);
-            grid2.RowDefinitions.Add(rowDefinition3);
+            rowGrid.RowDefinitions.Add(rowDefinition3);
             var rowDefinition4 = new RowDefinition();
             rowDefinition4.SetValue(RowDefinition.HeightProperty, GridLength.Auto);
-            grid2.RowDefinitions.Add(rowDefinition4);
+            rowGrid.RowDefinitions.Add(rowDefinition4);
 
-            var tapGestureRecognizer = new TapGestureRecognizer();
+            var openSheetTap = new TapGestureRecognizer();
             // The tap sits on the content grid, not the swipe wrapper, so it opens the order sheet
             // for both positions and pending orders.
-            tapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.OpenOrderSheetCommand", source: pageSource));
-            tapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
-            grid2.GestureRecognizers.Add(tapGestureRecognizer);
+            openSheetTap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.OpenOrderSheetCommand", source: pageSource));
+            openSheetTap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+            rowGrid.GestureRecognizers.Add(openSheetTap);
 
-            var grid3 = new Grid();
-            grid3.SetValue(Grid.RowProperty, 0);
+            var headerGrid = new Grid();
+            headerGrid.SetValue(Grid.RowProperty, 0);
             // The star column takes the remaining width, leaving the auto column just wide enough
             // for the profit or pending text at the right edge.
-            grid3.SetValue(Grid.ColumnDefinitionsProperty, new ColumnDefinitionCollection(new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto)));
+            headerGrid.SetValue(Grid.ColumnDefinitionsProperty, new ColumnDefinitionCollection(new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto)));
 
-            var stackLayout = new HorizontalStackLayout();
-            stackLayout.SetValue(Grid.ColumnProperty, 0);
-            stackLayout.SetValue(StackBase.SpacingProperty, 6d);
+            var symbolStack = new HorizontalStackLayout();
+            symbolStack.SetValue(Grid.ColumnProperty, 0);
+            symbolStack.SetValue(StackBase.SpacingProperty, 6d);
 
-            var label2 = new Label();
-            label2.SetBinding(Label.TextProperty, new Binding("Symbol"));
-            label2.SetValue(Label.FontSizeProperty, 13.5);
-            label2.SetValue(Label.FontAttributesProperty, FontAttributes.Bold);
-            label2.SetDynamicResource(Label.TextColorProperty, "Txt");
-            stackLayout.Children.Add(label2);
+            var symbolLabel = new Label();
+            symbolLabel.SetBinding(Label.TextProperty, new Binding("Symbol"));
+            symbolLabel.SetValue(Label.FontSizeProperty, 13.5);
+            symbolLabel.SetValue(Label.FontAttributesProperty, FontAttributes.Bold);
+            symbolLabel.SetDynamicResource(Label.TextColorProperty, "Txt");
+            symbolStack.Children.Add(symbolLabel);
 
-            var label3 = new Label();
-            label3.SetBinding(Label.TextProperty, new Binding("BadgeText"));
-            label3.SetValue(Label.FontSizeProperty, 10d);
-            label3.SetValue(Label.FontAttributesProperty, FontAttributes.Bold);
-            label3.SetBinding(Label.TextColorProperty, new Binding("BadgeColor"));
-            label3.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
-            stackLayout.Children.Add(label3);
+            var badgeLabel = new Label();
+            badgeLabel.SetBinding(Label.TextProperty, new Binding("BadgeText"));
+            badgeLabel.SetValue(Label.FontSizeProperty, 10d);
+            badgeLabel.SetValue(Label.FontAttributesProperty, FontAttributes.Bold);
+            badgeLabel.SetBinding(Label.TextColorProperty, new Binding("BadgeColor"));
+            badgeLabel.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
+            symbolStack.Children.Add(badgeLabel);
 
-            var label4 = new Label();
+            var lotsLabel = new Label();
             // Two decimal places, so a volume of 0.1 shows as "0.10 lots".
-            label4.SetBinding(Label.TextProperty, new Binding("Lots", stringFormat: "{0:F2} lots"));
-            label4.SetValue(Label.FontSizeProperty, 11.5);
-            label4.SetDynamicResource(Label.TextColorProperty, "Muted");
-            label4.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
-            stackLayout.Children.Add(label4);
-            grid3.Children.Add(stackLayout);
+            lotsLabel.SetBinding(Label.TextProperty, new Binding("Lots", stringFormat: "{0:F2} lots"));
+            lotsLabel.SetValue(Label.FontSizeProperty, 11.5);
+            lotsLabel.SetDynamicResource(Label.TextColorProperty, "Muted");
+            lotsLabel.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
+            symbolStack.Children.Add(lotsLabel);
+            headerGrid.Children.Add(symbolStack);
 
             var profitLabel = new Label();
             profitLabel.SetValue(Grid.ColumnProperty, 1);
@@ -143,48 +143,48 @@ public partial class OrdersTab : ContentPage
             // Forced left to right so a signed number keeps its sign and digits in order under a
             // right-to-left language.
             profitLabel.SetValue(VisualElement.FlowDirectionProperty, FlowDirection.LeftToRight);
-            grid3.Children.Add(profitLabel);
+            headerGrid.Children.Add(profitLabel);
 
-            var label5 = new Label();
-            label5.SetValue(Grid.ColumnProperty, 1);
-            label5.SetBinding(Label.TextProperty, Tr("trades.pending"));
-            label5.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsPending"));
-            label5.SetValue(Label.FontSizeProperty, 12d);
-            label5.SetDynamicResource(Label.TextColorProperty, "Muted");
-            label5.SetValue(View.HorizontalOptionsProperty, LayoutOptions.End);
-            grid3.Children.Add(label5);
-            grid2.Children.Add(grid3);
+            var pendingLabel = new Label();
+            pendingLabel.SetValue(Grid.ColumnProperty, 1);
+            pendingLabel.SetBinding(Label.TextProperty, Tr("trades.pending"));
+            pendingLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsPending"));
+            pendingLabel.SetValue(Label.FontSizeProperty, 12d);
+            pendingLabel.SetDynamicResource(Label.TextColorProperty, "Muted");
+            pendingLabel.SetValue(View.HorizontalOptionsProperty, LayoutOptions.End);
+            headerGrid.Children.Add(pendingLabel);
+            rowGrid.Children.Add(headerGrid);
 
-            var label6 = new Label();
-            label6.SetValue(Grid.RowProperty, 1);
-            label6.SetBinding(Label.TextProperty, new Binding("DetailLine"));
-            label6.SetValue(Label.FontSizeProperty, 10.5);
-            label6.SetValue(Label.FontFamilyProperty, "Courier");
-            label6.SetDynamicResource(Label.TextColorProperty, "Muted");
+            var detailLabel = new Label();
+            detailLabel.SetValue(Grid.RowProperty, 1);
+            detailLabel.SetBinding(Label.TextProperty, new Binding("DetailLine"));
+            detailLabel.SetValue(Label.FontSizeProperty, 10.5);
+            detailLabel.SetValue(Label.FontFamilyProperty, "Courier");
+            detailLabel.SetDynamicResource(Label.TextColorProperty, "Muted");
             // Same reason as the profit label: the monospaced detail text must read left to right
             // whatever the page direction.
-            label6.SetValue(VisualElement.FlowDirectionProperty, FlowDirection.LeftToRight);
-            label6.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Start);
-            grid2.Children.Add(label6);
+            detailLabel.SetValue(VisualElement.FlowDirectionProperty, FlowDirection.LeftToRight);
+            detailLabel.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.Start);
+            rowGrid.Children.Add(detailLabel);
 
             var copyOriginChip = new CopyOriginChip();
             copyOriginChip.SetValue(Grid.RowProperty, 2);
             // The chip receives only the ticket number and works out the copy origin itself.
             copyOriginChip.SetBinding(CopyOriginChip.TicketProperty, new Binding("Ticket"));
             copyOriginChip.SetValue(View.MarginProperty, new Thickness(0d, 3d, 0d, 0d));
-            grid2.Children.Add(copyOriginChip);
+            rowGrid.Children.Add(copyOriginChip);
 
             // One-pixel separator in the last row; its top margin adds space below the chip before
             // the line.
-            var boxView = new BoxView();
-            boxView.SetValue(Grid.RowProperty, 3);
-            boxView.SetValue(VisualElement.HeightRequestProperty, 1d);
-            boxView.SetValue(View.MarginProperty, new Thickness(0d, 10d, 0d, 0d));
-            boxView.SetDynamicResource(BoxView.ColorProperty, "Line");
-            boxView.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Fill);
-            grid2.Children.Add(boxView);
+            var separator = new BoxView();
+            separator.SetValue(Grid.RowProperty, 3);
+            separator.SetValue(VisualElement.HeightRequestProperty, 1d);
+            separator.SetValue(View.MarginProperty, new Thickness(0d, 10d, 0d, 0d));
+            separator.SetDynamicResource(BoxView.ColorProperty, "Line");
+            separator.SetValue(View.HorizontalOptionsProperty, LayoutOptions.Fill);
+            rowGrid.Children.Add(separator);
 
-            swipeView.SetValue(ContentView.ContentProperty, grid2);
+            swipeView.SetValue(ContentView.ContentProperty, rowGrid);
             return swipeView;
         }
 
