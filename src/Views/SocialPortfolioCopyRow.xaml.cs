@@ -1,6 +1,6 @@
 namespace DorlaZo.Mobile.Views;
 
-/// <summary>One "I copy" row of <see cref="SocialPortfolioPage"/>; its XAML is SocialPortfolioPage.xaml.</summary>
+/// <summary>One "I copy" row of <see cref="SocialPortfolioPage"/>.</summary>
 public partial class SocialPortfolioCopyRow : ContentView
 {
     public SocialPortfolioCopyRow() => InitializeComponent();

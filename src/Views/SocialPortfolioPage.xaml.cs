@@ -123,7 +123,7 @@ public partial class SocialPortfolioPage : ContentPage
 
         var iCopyList = new VerticalStackLayout { Spacing = 0d };
         iCopyList.SetBinding(BindableLayout.ItemsSourceProperty, "ICopy");
-        BindableLayout.SetItemTemplate(iCopyList, new DataTemplate(LoadDataTemplate1));
+        BindableLayout.SetItemTemplate(iCopyList, new DataTemplate(CreateCopyRow));
         iCopyStack.Children.Add(iCopyList);
 
         iCopyCard.Content = iCopyStack;
@@ -223,6 +223,6 @@ public partial class SocialPortfolioPage : ContentPage
         Content = refresh;
     }
 
-    /// <summary>The "I copy" row (SocialPortfolioPage.xaml).</summary>
-    static object LoadDataTemplate1() => new SocialPortfolioCopyRow();
+    /// <summary>The "I copy" row (SocialPortfolioCopyRow.xaml).</summary>
+    static object CreateCopyRow() => new SocialPortfolioCopyRow();
 }
