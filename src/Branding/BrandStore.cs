@@ -57,9 +57,9 @@ public sealed class BrandStore
         try
         {
             BrandingDocument? branding = null;
-            var branding_path = Path.Combine(dir, "branding.json");
-            if (File.Exists(branding_path))
-                branding = BrandingDocument.Parse(File.ReadAllText(branding_path));
+            var brandingPath = Path.Combine(dir, "branding.json");
+            if (File.Exists(brandingPath))
+                branding = BrandingDocument.Parse(File.ReadAllText(brandingPath));
 
             var config = TerminalConfigDocument.Stock;
             var cfgPath = Path.Combine(dir, "terminal-config.json");

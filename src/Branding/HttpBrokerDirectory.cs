@@ -12,7 +12,7 @@ public sealed class HttpBrokerDirectory : IBrokerDirectory
 {
     /// <summary>The refusal for a malformed code, and for a directory 404
     /// that carries no detail of its own.</summary>
-    public const string UnknownCode = "No broker answers to that code.";
+    public const string UnknownCodeMessage = "No broker answers to that code.";
 
     private readonly HttpClient _http;
     public string DirectoryBase { get; }
@@ -32,12 +32,12 @@ public sealed class HttpBrokerDirectory : IBrokerDirectory
         // A code that fails normalisation becomes empty and is refused here without a network
         // call.
         code = NormalizeCode(code);
-        if (code.Length == 0) return BrokerResolution.Refused(UnknownCode);
+        if (code.Length == 0) return BrokerResolution.Refused(UnknownCodeMessage);
         using var resp = await _http.GetAsync($"{DirectoryBase}/api/public/brokers/{Uri.EscapeDataString(code)}", ct);
         // The body is read before the status checks because a 404 may carry its own detail text.
         var body = await resp.Content.ReadAsStringAsync(ct);
         if (resp.StatusCode == HttpStatusCode.NotFound)
-            return BrokerResolution.Refused(Detail(body) ?? UnknownCode);
+            return BrokerResolution.Refused(Detail(body) ?? UnknownCodeMessage);
         if (resp.StatusCode == HttpStatusCode.TooManyRequests)
         {
             // Retry-After as a delta is used as given; as a date it is converted to seconds from
@@ -83,7 +83,7 @@ public sealed class HttpBrokerDirectory : IBrokerDirectory
     }
 
     /// <summary>Trim, lower-case, up to 64 letters/digits/dash/underscore; bad
-    /// codes normalise to "" so the caller can answer UnknownCode without
+    /// codes normalise to "" so the caller can answer UnknownCodeMessage without
     /// a round-trip.</summary>
     public static string NormalizeCode(string? raw)
     {

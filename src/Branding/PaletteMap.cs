@@ -103,7 +103,7 @@ public static class PaletteMap
         if (C("text") is { } text) set["Txt"] = text.Hex;
         // This reads the Bg already resolved above, brand or stock, so bg must be processed before
         // muted.
-        if (C("muted") is { } muted) { set["Muted"] = muted.Hex; TryParse(set["Bg"], out var bgRead); var stockBg = new Rgba(bgRead.G, bgRead.B, bgRead.A, bgRead.R); set["Muted2"] = muted.Lerp(stockBg, 0.30).Hex; }
+        if (C("muted") is { } muted) { set["Muted"] = muted.Hex; TryParse(set["Bg"], out var bgRead); var resolvedBg = new Rgba(bgRead.G, bgRead.B, bgRead.A, bgRead.R); set["Muted2"] = muted.Lerp(resolvedBg, 0.30).Hex; }
         if (C("accent") is { } accent) { set["Accent"] = accent.Hex; set["AccentDim"] = accent.WithAlpha(.12).Hex; set["OnAccent"] = OnColor(accent, "#FF04121A"); }
         if (C("accent2") is { } accent2) set["Accent2"] = accent2.Hex;
         if (C("up") is { } up) { set["Up"] = up.Hex; set["UpDim"] = up.WithAlpha(.13).Hex; set["OnUp"] = OnColor(up, "#FF04241A"); }

@@ -391,7 +391,7 @@ public static class CopyProvenance
             var subsTask = api.GetCopySubscriptionsAsync();
             // A null result from either call is treated as empty, so a missing history just
             // produces an empty map.
-            var Attempts = await attemptsTask ?? Array.Empty<CopyAttempt>();
+            var attempts = await attemptsTask ?? Array.Empty<CopyAttempt>();
             // Only subscriptions that carry a name are kept. When a master has several, the first
             // one wins, and GroupBy keeps duplicates from making ToDictionary throw.
             var memberNames = (await subsTask ?? Array.Empty<CopySubscription>())
@@ -400,7 +400,7 @@ public static class CopyProvenance
                 .ToDictionary(g => g.Key, g => g.First().MasterName);
 
             var map = new Dictionary<long, CopyOrigin>();
-            foreach (var a in Attempts)
+            foreach (var a in attempts)
             {
                 // Attempts that were not copied have no follower leg to link, so they are skipped.
                 if (!a.Copied) continue;

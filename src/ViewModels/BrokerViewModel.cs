@@ -38,7 +38,7 @@ public partial class BrokerViewModel : ObservableObject
         try
         {
             var found = await _directory.ResolveAsync(Code);
-            if (!found.Found) { ErrorMessage = found.Refusal ?? HttpBrokerDirectory.UnknownCode; return; }
+            if (!found.Found) { ErrorMessage = found.Refusal ?? HttpBrokerDirectory.UnknownCodeMessage; return; }
             var key = BrandStore.KeyFor(found.Entry.Code);
             // Nothing reachable keeps what the cache holds for this broker.
             var set = await _client.FetchAsync(found.Entry.GatewayUrl);

@@ -376,8 +376,8 @@ public static class CopyAvatar
         if (string.IsNullOrEmpty(logoUrl)) return null;
         // Any value starting with "http", https included, is treated as already absolute.
         if (logoUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return logoUrl;
-        var Base = ApiService.FixedBaseUrl.TrimEnd('/');
+        var baseUrl = ApiService.FixedBaseUrl.TrimEnd('/');
         // A missing leading slash is added, so "img/a.png" and "/img/a.png" produce the same URL.
-        return Base + (logoUrl.StartsWith('/') ? logoUrl : "/" + logoUrl);
+        return baseUrl + (logoUrl.StartsWith('/') ? logoUrl : "/" + logoUrl);
     }
 }

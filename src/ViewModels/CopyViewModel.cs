@@ -379,10 +379,10 @@ public partial class CopyViewModel(ApiService api) : ObservableObject
                 var subsTask = _api.GetCopySubscriptionsAsync();
                 var histTask = _api.GetCopyHistoryAsync(1000);
                 var feeTask = _api.GetCopyFeeStatementsAsync(1000);   // fee statements, optional
-                var masters0 = await mastersTask;
+                var boardMasters = await mastersTask;
                 // No board means the whole screen is unavailable, so every list is cleared. The
                 // finally block still clears IsLoading.
-                if (masters0 == null) { MainThread.BeginInvokeOnMainThread(() => { Unavailable = true; Masters.Clear(); Subs.Clear(); History.Clear(); FeeStatements.Clear(); _allHistory = []; RaiseEmpties(); }); return; }
+                if (boardMasters == null) { MainThread.BeginInvokeOnMainThread(() => { Unavailable = true; Masters.Clear(); Subs.Clear(); History.Clear(); FeeStatements.Clear(); _allHistory = []; RaiseEmpties(); }); return; }
                 // Missing subscriptions are treated as none rather than as a failure.
                 var subs = await subsTask ?? [];
                 // The login is read once, so MarkSeen and the fee rows use the account that was
@@ -391,7 +391,7 @@ public partial class CopyViewModel(ApiService api) : ObservableObject
 
                 // Board logins must be unique, because ToDictionary throws on a duplicate key and
                 // that ends in the catch below.
-                _masterNames = masters0.Where(m => !string.IsNullOrEmpty(m.Name)).ToDictionary(m => m.Login, m => m.Name);
+                _masterNames = boardMasters.Where(m => !string.IsNullOrEmpty(m.Name)).ToDictionary(m => m.Login, m => m.Name);
                 // Subscription names override board names and cover masters that are no longer on
                 // the board.
                 foreach (var s in subs) if (!string.IsNullOrEmpty(s.MasterName)) _masterNames[s.Master] = s.MasterName;
@@ -399,7 +399,7 @@ public partial class CopyViewModel(ApiService api) : ObservableObject
 
                 // Scored rows come first, then by score, then verified, before any screen sort is
                 // applied.
-                var rows = masters0.Select(m => new CopyMasterRow(m, following.Contains(m.Login), this))
+                var rows = boardMasters.Select(m => new CopyMasterRow(m, following.Contains(m.Login), this))
                     .OrderByDescending(r => r.Score.HasValue).ThenByDescending(r => r.Score ?? 0)
                     .ThenByDescending(r => r.Verified).ToArray();
                 // Board and subscriptions are published before history is awaited, so the board

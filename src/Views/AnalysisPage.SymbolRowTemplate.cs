@@ -1,7 +1,6 @@
 using DorlaZo.Mobile.Services;
 using DorlaZo.Mobile.ViewModels;
 using Microsoft.Maui.Graphics;
-using BackendConnection = DorlaZo.Mobile.Services.ApiService;
 
 namespace DorlaZo.Mobile.Views;
 
@@ -11,10 +10,10 @@ public partial class AnalysisPage : ContentPage
     /// Builds its own view model over the given backend connection. Private, so DI only ever
     /// sees the view-model constructor.
     /// </summary>
-    private AnalysisPage(BackendConnection conn)
+    private AnalysisPage(ApiService api)
     {
         InitializeComponent();
-        _vm = new AnalysisViewModel(conn);
+        _vm = new AnalysisViewModel(api);
         BindingContext = _vm;
     }
 
