@@ -152,14 +152,14 @@ public class SignalRService
         var cts = _cts;
         try
         {
-            // A null _cts counts as cancelled, so the loop stops.
-            while (ws.State == WebSocketState.Open && !(_cts?.IsCancellationRequested ?? true))
+            // A null source counts as cancelled, so the loop stops.
+            while (ws.State == WebSocketState.Open && !(cts?.IsCancellationRequested ?? true))
             {
                 sb.Clear();
                 WebSocketReceiveResult result;
                 do
                 {
-                    result = await ws.ReceiveAsync(buffer, _cts!.Token);
+                    result = await ws.ReceiveAsync(buffer, cts!.Token);
                     // Returning still runs the finally block, so a Close frame on the trade socket
                     // starts a reconnect.
                     if (result.MessageType == WebSocketMessageType.Close) return;

@@ -62,6 +62,9 @@ public partial class OrdersViewModel : ObservableObject
     [RelayCommand]
     private Task OpenClose(Order order) => Shell.Current.GoToAsync($"closeposition?ticket={order.Ticket}");
 
+    [RelayCommand]
+    private Task OpenModify(Order order) => Shell.Current.GoToAsync($"modifyorder?ticket={order.Ticket}");
+
     /// <summary>A tapped order: modify, close, close by an opposite position, or cancel a pending order.</summary>
     [RelayCommand]
     private async Task OpenOrderSheet(Order order)

@@ -13,7 +13,10 @@ public partial class OrdersTab : ContentPage
         // sharing one instance across rows would not work because a view can have only one parent.
         return new DataTemplate(() =>
         {
+            // The actions are the page's commands, reached through the enclosing ContentPage.
+            var pageSource = new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(ContentPage));
             var closeItem = new SwipeItem();
+            closeItem.SetBinding(MenuItem.CommandProperty, new Binding("BindingContext.OpenCloseCommand", source: pageSource));
             // Close is offered only for open positions; pending orders show only the edit action.
             closeItem.SetBinding(SwipeItem.IsVisibleProperty, nameof(Order.IsPosition));
             // "." binds to the row's Order itself, so the swipe action acts on the row it was
@@ -21,6 +24,7 @@ public partial class OrdersTab : ContentPage
             closeItem.SetBinding(MenuItem.CommandParameterProperty, ".");
 
             var editItem = new SwipeItem();
+            editItem.SetBinding(MenuItem.CommandProperty, new Binding("BindingContext.OpenModifyCommand", source: pageSource));
             editItem.SetBinding(MenuItem.CommandParameterProperty, ".");
 
             var symbolLabel = new Label();

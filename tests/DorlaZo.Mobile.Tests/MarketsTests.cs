@@ -256,6 +256,19 @@ public class MarketsTests(TheApp app)
             var op = Assert.Single(vm.History.BalanceOps, b => b.Comment == "Initial deposit");
             Assert.StartsWith("+", op.AmountStr);
             Assert.Equal(Loc.T("history.deposit"), op.TypeLabel);
+
+            // A deal's row as the list shows it, swiped and its edit action tapped.
+            await TheApp.Ui(() =>
+            {
+                var list = TheApp.Page<OrdersTab>().FindByName<CollectionView>("DealsList");
+                var row = (SwipeView)list.ItemTemplate.CreateContent();
+                row.BindingContext = vm.History.Deals[0];
+                row.Parent = list;
+                var edit = (SwipeItem)row.RightItems[1];
+                edit.Command.Execute(edit.CommandParameter);
+            });
+            Assert.Contains($"#{pos.Ticket}", Vm<ModifyOrderViewModel>(TheApp.Top<ModifyOrderPage>()).ErrorMessage);
+            await TheApp.Go("..");
         }
         finally
         {
