@@ -79,7 +79,7 @@ public partial class OrdersViewModel : ObservableObject
         var actions = order.IsPending ? new[] { modify, cancelPending }
                     : opposite.Count > 0 ? new[] { modify, close, closeBy } : new[] { modify, close };
         var choice = await page.DisplayActionSheet($"{order.Symbol} #{order.Ticket}", Loc.T("common.cancel"), null, actions);
-        if (choice == modify) await Shell.Current.GoToAsync($"modifyorder?ticket={order.Ticket}");
+        if (choice == modify) await OpenModify(order);
         else if (choice == close) await OpenClose(order);
         else if (choice == cancelPending) await _signalR.DeletePendingOrderAsync(order.Ticket);
         else if (choice == closeBy)
